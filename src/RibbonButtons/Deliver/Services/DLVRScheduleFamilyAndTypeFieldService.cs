@@ -1,0 +1,60 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+
+namespace AlnoRex.RibbonButtons.Deliver.Services
+{
+    internal static class DLVRScheduleFamilyAndTypeFieldService
+    {
+        /// <summary>
+        /// Matches on the parameter id first, then on the field name with whitespace collapsed and
+        /// compared case-insensitively. ReadElementIdValue returns long.MinValue for a missing id,
+        /// which never matches any of the listed ids.
+        /// </summary>
+        public static bool IsFamilyAndTypeField(ScheduleField field)
+        {
+            if (field == null)
+                return false;
+
+            long parameterId = DLVRScheduleFieldIdentityService.ReadElementIdValue(field.ParameterId);
+            if (parameterId == (long)BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM
+                || parameterId == -1002003L
+                || parameterId == -1012017L
+                || parameterId == -1139998L
+                || parameterId == -1012106L)
+                return true;
+
+            string fieldName = NormalizeComparable(DLVRScheduleFieldIdentityService.ReadFieldName(field)).ToUpperInvariant();
+            return fieldName == "FAMILY AND TYPE"
+                || fieldName == "FAMILY TYPE"
+                || fieldName == "FAMILY & TYPE";
+        }
+
+        /// <summary>
+        /// Returns the first matching field in display order, or null when there is no definition
+        /// or no match.
+        /// </summary>
+        public static ScheduleField FindFamilyAndTypeField(ScheduleDefinition definition)
+        {
+            foreach (ScheduleFieldId fieldId in definition?.GetFieldOrder() ?? new System.Collections.Generic.List<ScheduleFieldId>())
+            {
+                ScheduleField field = DLVRScheduleFieldIdentityService.SafeGetField(definition, fieldId);
+                if (IsFamilyAndTypeField(field))
+                    return field;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Collapses any run of spaces, tabs or line breaks into one space. For example,
+        /// "Family\r\n  and\tType" becomes "Family and Type".
+        /// </summary>
+        private static string NormalizeComparable(string value)
+        {
+            return string.Join(" ", (value ?? string.Empty)
+                .Replace("\r\n", "\n")
+                .Replace("\r", "\n")
+                .Split(new[] { ' ', '\t', '\n' }, System.StringSplitOptions.RemoveEmptyEntries))
+                .Trim();
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using AlnoRex.RibbonButtons.Flow.FlowTable;
+using Autodesk.Revit.DB;
+
+namespace AlnoRex.Utils.Converters
+{
+    public static class ParameterConverter
+    {
+        /// <summary>
+        /// The parameter id is always null in the result. Only the three listed built-in ids count
+        /// as type fields, and only those fields can be edited. Every other field is read-only.
+        /// </summary>
+        public static TableElementParameter ToTableParameter(this string value, TableField tableField)
+        {
+            ElementId parameterId = null;
+            string name = tableField.Name;
+            bool isType = tableField?.ParameterId?.Value is -1002002L
+                or -1002050L
+                or -1002052L;
+
+            bool isReadOnly = !isType;
+            // When tableField or its ValueKind is null, the kind falls back to Text. Note that
+            // tableField.Name is read before this, without a null check.
+            var valueKind = tableField?.ValueKind ?? FlowParameterValueKind.Text;
+
+            return new TableElementParameter(parameterId, name)
+            {
+                Value = value,
+                IsReadOnly = isReadOnly,
+                IsType = isType,
+                StorageType = valueKind == FlowParameterValueKind.YesNo || valueKind == FlowParameterValueKind.Integer
+                    ? StorageType.Integer
+                    : valueKind == FlowParameterValueKind.Double
+                        ? StorageType.Double
+                        : StorageType.String,
+                ValueKind = valueKind,
+                IsSelectableList = valueKind is FlowParameterValueKind.MaterialReference
+                    or FlowParameterValueKind.LevelReference
+                    or FlowParameterValueKind.PhaseReference
+                    or FlowParameterValueKind.WorksetReference
+                    or FlowParameterValueKind.FunctionEnum
+                    or FlowParameterValueKind.YesNo
+                    || (tableField?.ParameterId is ElementId parameterIdValue
+                        && parameterIdValue != ElementId.InvalidElementId
+                        && ParameterTypeChecker.IsIfcToggleParameterId(parameterIdValue.Value))
+            };
+        }
+    }
+}
