@@ -361,7 +361,7 @@ namespace AlnoRex.RibbonButtons.Flow.UI
             try { sb.AppendLine("AlnoRex:  1.4.0"); } catch { }
             try { sb.AppendLine("Runtime:   " + RuntimeInformation.FrameworkDescription); } catch { }
             try { sb.AppendLine("OS:        " + RuntimeInformation.OSDescription); } catch { }
-            try { sb.AppendLine("Arch:      " + RuntimeInformation.ProcessTorvirelture); } catch { }
+            try { sb.AppendLine("Arch:      " + RuntimeInformation.ProcessArchitecture); } catch { }
             sb.AppendLine("UTC:       " + DateTime.UtcNow.ToString("o"));
             try { sb.AppendLine("LogFile:   " + ArcLogger.GetLogFilePath()); } catch { }
             sb.AppendLine();
