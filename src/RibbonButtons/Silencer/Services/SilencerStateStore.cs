@@ -562,7 +562,7 @@ namespace AlnoRex.RibbonButtons.Silencer.Services
                     existing.LastSeenUtc = discovered.LastSeenUtc;
                 }
 
-                // Saving a rule forces the project's profile on. ForceOff and FollowGlobal are
+                // Saving a rule forces the project's profile on. ForceOff and InheritGlobal are
                 // switched to ForceOn, so the new rule takes effect.
                 EnsureProjectProfileForRuleUnsafe(projectKey, string.Empty, utcNow);
 
@@ -1066,7 +1066,7 @@ namespace AlnoRex.RibbonButtons.Silencer.Services
             }
 
             profile.IsEnabled = true;
-            if (profile.Mode == ProjectSilencerMode.ForceOff || profile.Mode == ProjectSilencerMode.FollowGlobal)
+            if (profile.Mode == ProjectSilencerMode.ForceOff || profile.Mode == ProjectSilencerMode.InheritGlobal)
             {
                 profile.Mode = ProjectSilencerMode.ForceOn;
             }

@@ -228,8 +228,8 @@ namespace AlnoRex.RibbonButtons.Silencer.UI
         private IEnumerable<DialogHistoryEntry> ApplyFilter(IEnumerable<DialogHistoryEntry> entries)
         {
             // The cutoff is taken once per bind. With now = 12:00:00, the 5-minute filter keeps
-            // entries stamped at 11:55:00 or later, inclusive. Timestamps are compared in UTC.
-            var now = DateTime.UtcNow;
+            // entries stamped at 11:55:00 or later, inclusive. Timestamps are local times, as stamped.
+            var now = DateTime.Now;
             switch (_filter)
             {
                 case HistoryFilter.Auto:

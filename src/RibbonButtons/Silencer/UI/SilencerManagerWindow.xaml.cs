@@ -78,7 +78,7 @@ namespace AlnoRex.RibbonButtons.Silencer.UI
                 HasKnownButtons = KnownButtons.Count > 0;
                 HasKnownButtonsVisibility = HasKnownButtons ? Visibility.Visible : Visibility.Collapsed;
                 NoKnownButtonsVisibility = HasKnownButtons ? Visibility.Collapsed : Visibility.Visible;
-                ManualDecisionStats stats = ManualDecisionStatsService.GetStats(Id);
+                ManualDecisionStats stats = SilencerStateStore.GetManualDecisionStats(Id);
                 NoKnownButtonsText = loc.T("silencer.no_buttons", "No buttons detected yet");
                 DetailsHeader = loc.T("silencer.details", "Details");
                 ManualDecisionSummary = BuildManualDecisionSummary(stats, loc);
@@ -679,7 +679,7 @@ namespace AlnoRex.RibbonButtons.Silencer.UI
             IEnumerable<DiscoveredDialog> filtered = discovered.Where(x => MatchesDiscoveredSearch(x, discoveredSearch));
             // "now" is taken once so every time window compares against the same instant; e.g.
             // Last15Minutes keeps dialogs seen at or after now minus 15 minutes.
-            DateTime now = DateTime.UtcNow;
+            DateTime now = DateTime.Now;
             switch (_discoveredFilterMode)
             {
                 case DiscoveredFilterMode.ThisSession:
@@ -848,7 +848,7 @@ namespace AlnoRex.RibbonButtons.Silencer.UI
                     MatchedRuleId = action.DiscoveredId ?? string.Empty,
                     KnownDialog = true
                 });
-                ManualDecisionStatsService.RecordManualDecision(
+                SilencerStateStore.RecordManualDecision(
                     action.DiscoveredId,
                     action.Label,
                     string.Empty,
