@@ -168,7 +168,7 @@ public class ScheduleDataRetriever : IExternalEventHandler
         var def = tempSchedule.Definition;
         // The ElementId column is only needed when a Revit-sorted order with IDs is wanted;
         // OriginalPolyline mode reads rows without IDs, so every ID stays -1.
-        bool sortRevitEnabled = elementSortMode != FlowElementSortMode.OriginalPolyline;
+        bool sortRevitEnabled = elementSortMode != FlowElementSortMode.ByElementId;
 
         bool omitIdColumn = false;
         int idColIndex = -1;

@@ -44,7 +44,7 @@ namespace AlnoRex.Scheduler
             {
                 case ScheduleFilterType.Invalid:
                     return null;
-                case ScheduleFilterType.HasAParameter:
+                case ScheduleFilterType.HasParameter:
                     // HasAParameter is built with the same has-value rule as HasValue, so both
                     // types produce identical filters here.
                     return CreateHasAParameterFilter(parameterId);

@@ -19,7 +19,7 @@ namespace AlnoRex.Tables
             // Null input becomes an empty list and null entries are dropped, so the sorters never
             // see a null schedule.
             var sourceSchedules = (schedules == null ? null : schedules.Where(schedule => schedule != null).ToList()) ?? new List<ViewSchedule>();
-            if (sortMode == ScheduleSortMode.Name)
+            if (sortMode == ScheduleSortMode.Alphabetical)
                 return sourceSchedules.OrderBy(schedule => schedule.Name, StringComparer.CurrentCultureIgnoreCase).ThenBy(schedule => schedule.Id.Value).ToList();
 
             var snapshot = _scheduleGroupingService.GetSnapshot(document, sourceSchedules);

@@ -1,3 +1,4 @@
+using System;
 using Autodesk.Revit.DB;
 
 namespace AlnoRex.Utils.Converters
@@ -38,6 +39,34 @@ namespace AlnoRex.Utils.Converters
             return null;
         }
 
+        /// <summary>
+        /// Outcome of TryToElementFilter: the filter on success, otherwise the reason.
+        /// </summary>
+        public sealed class FilterConversionResult
+        {
+            public bool Success { get; set; }
+            public string Reason { get; set; }
+            public ElementFilter ElementFilter { get; set; }
+        }
+
+        /// <summary>
+        /// ToElementFilters that reports instead of returning null or throwing.
+        /// </summary>
+        public static FilterConversionResult TryToElementFilter(ScheduleFilter scheduleFilter, ViewSchedule schedule)
+        {
+            try
+            {
+                var elementFilter = ToElementFilters(scheduleFilter, schedule);
+                return elementFilter != null
+                    ? new FilterConversionResult { Success = true, ElementFilter = elementFilter }
+                    : new FilterConversionResult { Success = false, Reason = $"Filter type {scheduleFilter?.FilterType} has no element filter." };
+            }
+            catch (Exception ex)
+            {
+                return new FilterConversionResult { Success = false, Reason = ex.Message };
+            }
+        }
+
         private static ElementFilter GetElementFilterForScheduleFilter(ScheduleFilter scheduleFilter, ElementId parameterId)
         {
             // The comparison types check the value kinds in this order: ElementId, then integer,
@@ -47,7 +76,7 @@ namespace AlnoRex.Utils.Converters
             {
                 case ScheduleFilterType.Invalid:
                     return null;
-                case ScheduleFilterType.HasAParameter:
+                case ScheduleFilterType.HasParameter:
                     return CreateHasAParameterFilter(parameterId);
                 case ScheduleFilterType.Equal:
                     return CreateEqualsFilter(scheduleFilter, parameterId);
@@ -63,19 +92,19 @@ namespace AlnoRex.Utils.Converters
                     return CreateLessThanOrEqualFilter(scheduleFilter, parameterId);
                 case ScheduleFilterType.Contains:
                     return CreateContainsFilter(scheduleFilter, parameterId);
-                case ScheduleFilterType.DoesNotContain:
+                case ScheduleFilterType.NotContains:
                     return CreateNotContainsFilter(scheduleFilter, parameterId);
                 case ScheduleFilterType.BeginsWith:
                     return CreateBeginsWithFilter(scheduleFilter, parameterId);
-                case ScheduleFilterType.DoesNotBeginWith:
+                case ScheduleFilterType.NotBeginsWith:
                     return CreateNotBeginsWithFilter(scheduleFilter, parameterId);
                 case ScheduleFilterType.EndsWith:
                     return CreateEndsWithFilter(scheduleFilter, parameterId);
-                case ScheduleFilterType.DoesNotEndWith:
+                case ScheduleFilterType.NotEndsWith:
                     return CreateNotEndsWithFilter(scheduleFilter, parameterId);
-                case ScheduleFilterType.AssociatedWithGlobalParameter:
+                case ScheduleFilterType.IsAssociatedWithGlobalParameter:
                     return CreateIsAssociatedWithGlobalParameterFilter(scheduleFilter, parameterId);
-                case ScheduleFilterType.NotAssociatedWithGlobalParameter:
+                case ScheduleFilterType.IsNotAssociatedWithGlobalParameter:
                     return CreateIsNotAssociatedWithGlobalParameterFilter(scheduleFilter, parameterId);
                 case ScheduleFilterType.HasValue:
                     return CreateHasValueFilter(parameterId);

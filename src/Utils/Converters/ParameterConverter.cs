@@ -1,10 +1,42 @@
 using AlnoRex.RibbonButtons.Flow.FlowTable;
+using AlnoRex.Utils.Localization;
+using AlnoRex.Utils.Retrievers;
 using Autodesk.Revit.DB;
 
 namespace AlnoRex.Utils.Converters
 {
     public static class ParameterConverter
     {
+        /// <summary>
+        /// Reads a model parameter into a table parameter: the invariant text for Yes/No, function,
+        /// IFC toggle and workset values, otherwise the value string (doubles in display units, two
+        /// decimals). Null for a null parameter.
+        /// </summary>
+        public static TableElementParameter ToTableParameter(this Parameter parameter, Document document)
+        {
+            if (parameter == null)
+                return null;
+
+            string value = InvariantEnumLocalizationService.Default.TryGetInvariantValue(parameter, document, out var invariantValue)
+                ? invariantValue
+                : parameter.GetValueString();
+
+            return new TableElementParameter(parameter.Id, parameter.Definition?.Name)
+            {
+                Value = value,
+                StorageType = parameter.StorageType,
+                IsReadOnly = parameter.IsReadOnly,
+                IsType = parameter.IsType(),
+                IsYesNo = parameter.IsYesNo(),
+                IsShared = parameter.IsShared,
+                SharedGUID = parameter.IsShared ? parameter.GUID.ToString() : null,
+                IsMaterial = parameter.IsMaterial(document),
+                IsSelectableList = parameter.IsSelectableListParameter(document),
+                ValueKind = parameter.GetFlowParameterValueKind(document),
+                DataType = parameter.GetParameterDataType(document)
+            };
+        }
+
         /// <summary>
         /// The parameter id is always null in the result. Only the three listed built-in ids count
         /// as type fields, and only those fields can be edited. Every other field is read-only.

@@ -3,15 +3,9 @@ using System.Collections.Generic;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using AlnoRex.RibbonButtons.Flow.Context;
-using AlnoRex.RibbonButtons.Flow.Diagnostics;
 using AlnoRex.RibbonButtons.Flow.Localization;
 using AlnoRex.RibbonButtons.Shared.ModuleHandoff;
-using AlnoRex.Utils.DataExchange;
 using AlnoRex.Utils;
-using AlnoRex.Utils.Filtering;
-using AlnoRex.Utils.Forms;
-using AlnoRex.Utils.Models;
 
 namespace AlnoRex.RibbonButtons.Flow.Commands;
 

@@ -293,6 +293,8 @@ namespace AlnoRex.RibbonButtons.Flow.Excel
             if (functionsColumns.Count > 0 && table.TableElements.Count > 0)
             {
                 ApplyFunctionValidationByCategory(listSheet, workbook, worksheet, table, functionsColumns, ref nextListRow);
+            }
+
                 var yesNoOptions = GetYesNoOptions();
                 if (yesNoColumns.Count > 0 && yesNoOptions.Count > 0)
                 {
@@ -309,7 +311,6 @@ namespace AlnoRex.RibbonButtons.Flow.Excel
                         ApplyListValidationForColumns(worksheet, yesNoColumns, dataStartRow, dataEndRow, yesNoNamedRange);
                     }
                 }
-            }
 
             if (_isCancellationRequested()) { return; }
             ApplyIfcToggleValidation(listSheet, workbook, worksheet, table, ifcToggleColumns, ref nextListRow);
@@ -404,13 +405,12 @@ namespace AlnoRex.RibbonButtons.Flow.Excel
             {
                 FlowParameterValueKind.Text => StorageType.String.ToString(),
                 FlowParameterValueKind.Integer => StorageType.Integer.ToString(),
-                FlowParameterValueKind.Number => StorageType.Double.ToString(),
+                FlowParameterValueKind.Double => StorageType.Double.ToString(),
                 FlowParameterValueKind.YesNo => StorageType.Integer.ToString(),
                 FlowParameterValueKind.MaterialReference => StorageType.ElementId.ToString(),
                 FlowParameterValueKind.LevelReference => StorageType.ElementId.ToString(),
                 FlowParameterValueKind.PhaseReference => StorageType.ElementId.ToString(),
                 FlowParameterValueKind.WorksetReference => StorageType.Integer.ToString(),
-                FlowParameterValueKind.IfcToggle => StorageType.Integer.ToString(),
                 FlowParameterValueKind.ElementReference => StorageType.ElementId.ToString(),
                 _ => StorageType.None.ToString()
             };
@@ -1499,6 +1499,7 @@ namespace AlnoRex.RibbonButtons.Flow.Excel
             var sheetName = !failReport ? table.Name : "FailReport";
             if (!failReport && sheetName.Length > 31)
                 sheetName = sheetName.Substring(sheetName.Length - 31);
+            sheetName = SanitizeSheetName(sheetName);
             SetPathAndName(!failReport ? table.Name : table.Name + sheetName);
             var saveFileDialog = new SaveFileDialog
             {

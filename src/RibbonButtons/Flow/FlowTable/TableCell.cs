@@ -13,10 +13,10 @@ namespace AlnoRex.RibbonButtons.Flow.FlowTable
         /// Only this constructor sets Content to empty; the single-argument one leaves Content
         /// null.
         /// </summary>
-        public TableCell(int id, int rowId)
-            : this(id)
+        public TableCell(int index, int rowIndex)
+            : this(index)
         {
-            RowId = rowId;
+            RowId = rowIndex;
             Content = string.Empty;
             CellType = TableCellTypes.Default;
             TableRow = null;

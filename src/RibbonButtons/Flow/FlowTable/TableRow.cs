@@ -21,7 +21,7 @@ namespace AlnoRex.RibbonButtons.Flow.FlowTable
             Id = id;
         }
 
-        public TableRow(int id, TableRowTypes tableRowType) : this(id)
+        public TableRow(int index, TableRowTypes tableRowType) : this(index)
         {
             TableRowType = tableRowType;
         }

@@ -207,7 +207,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
                 else
                 {
                     ArcLogger.Action("[ACTION] Experimental Type Export enabled.");
-                    ContinueProcessing(pending.ScheduleName, pending.Schedule, processedTable, isTypeExport: true, useExperimentalPath: true);
+                    ContinueProcessing(pending.ScheduleName, pending.Schedule, processedTable, typeExport: true, useExperimentalPath: true);
                     return;
                 }
             }
@@ -221,7 +221,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
                 else
                 {
                     ArcLogger.Action("[ACTION] Experimental Direct Instance Export enabled.");
-                    ContinueProcessing(pending.ScheduleName, pending.Schedule, processedTable, isTypeExport: false, useExperimentalPath: true);
+                    ContinueProcessing(pending.ScheduleName, pending.Schedule, processedTable, typeExport: false, useExperimentalPath: true);
                     return;
                 }
             }
@@ -270,7 +270,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
             // mode.
             if (_readyTables.Count == 1)
             {
-                _excelExporter.ExportSchedule(_readyTables[0], syncBeforeExport: false);
+                _excelExporter.ExportSchedule(_readyTables[0]);
                 if (TryReportExportCancelled())
                 {
                     LogCancelObserved("excel-write");
@@ -283,9 +283,9 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
             }
 
             if (_exportMode == MultiScheduleExportMode.SingleWorkbook)
-                _excelExporter.ExportSchedulesToSingleWorkbook(_readyTables, syncBeforeExport: false);
+                _excelExporter.ExportSchedulesToSingleWorkbook(_readyTables);
             else
-                _excelExporter.ExportSchedulesToSeparateFiles(_readyTables, syncBeforeExport: false);
+                _excelExporter.ExportSchedulesToSeparateFiles(_readyTables);
             if (TryReportExportCancelled())
             {
                 LogCancelObserved("workbook-creating");
@@ -377,7 +377,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
                 {
                     table.ExportAggregationMode = FlowExportAggregationMode.Itemized;
                     LogPhaseStart("table-elements");
-                    _tableElementProcessor.Process(table, _elementSortMode, cancellationProbe: IsCancellationRequested);
+                    _tableElementProcessor.Process(table, _elementSortMode, isCancellationRequested: IsCancellationRequested);
                     LogPhaseEnd("table-elements");
                 }
                 else
@@ -386,7 +386,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
                     table.ExportAggregationMode = FlowExportAggregationMode.TypeAggregated;
                     table.AddTypeExportIdentityFields();
                     LogPhaseStart("table-type-elements");
-                    _tableTypeElementProcessor.Process(table, _elementSortMode, useExperimentalTypePipeline, cancellationProbe: IsCancellationRequested);
+                    _tableTypeElementProcessor.Process(table, _elementSortMode, useExperimentalTypePipeline, isCancellationRequested: IsCancellationRequested);
                     LogPhaseEnd("table-type-elements");
                 }
             }
@@ -547,6 +547,16 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
 
         private void OnExcelWriteProgressChanged(ExcelWriteProgressInfo info)
         {
+            if (info == null)
+                return;
+
+            ReportProgress(
+                info.MessageKey,
+                info.FallbackMessage,
+                info.CurrentDataRow,
+                info.TotalDataRows,
+                info.Detail,
+                isIndeterminate: info.TotalDataRows <= 0);
         }
 
         private void LogPhaseStart(string phaseName)

@@ -968,7 +968,7 @@ public class ImportParametersProcessor
         if (decision == TypeRenameImportDecision.Cancel)
             return false;
 
-        if (decision == TypeRenameImportDecision.Confirm)
+        if (decision == TypeRenameImportDecision.Apply)
             ApplyTypeIdentityChanges(changes);
 
         // Rejecting rewrites the cells so the parameter pass compares against the current names.
@@ -1034,7 +1034,7 @@ public class ImportParametersProcessor
         if (decision == TypeRenameImportDecision.Cancel)
             return false;
 
-        if (decision == TypeRenameImportDecision.Confirm)
+        if (decision == TypeRenameImportDecision.Apply)
             ApplyMaterialIdentityChanges(changes);
 
         if (decision == TypeRenameImportDecision.Reject)
@@ -1648,7 +1648,7 @@ public class ImportParametersProcessor
             // The report is always exported in English, whatever the Revit language.
             _excelExporter = new ExcelExporter(_document, FlowLocale.English);
         }
-        _excelExporter.ExportSchedule(table, exportingReport: true);
+        _excelExporter.ExportSchedule(table, failReport: true);
     }
     private FailReportRow ReportInvalidElement(TableElement tableElement)
     {

@@ -30,11 +30,21 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
 
         private readonly Document _document;
         private readonly ScheduleElementOrderingService _scheduleElementOrderingService;
+        private readonly FlowLocale? _locale;
 
         public TableElementProcessor(Document document)
         {
             _document = document ?? throw new ArgumentNullException(nameof(document), "Document cannot be null");
             _scheduleElementOrderingService = new ScheduleElementOrderingService();
+        }
+
+        /// <summary>
+        /// The locale sets the language of the "&lt;varies&gt;" text instead of the saved Flow language.
+        /// </summary>
+        public TableElementProcessor(Document document, FlowLocale locale)
+            : this(document)
+        {
+            _locale = locale;
         }
 
         public void Process(Table table,
@@ -156,7 +166,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
                 return;
 
             var orderedElements = _scheduleElementOrderingService.Order(table.RevitElements, table.RevitSchedule, sortMode, _document);
-            var variesValue = FlowLocalization.Load(FlowSettingsStore.GetLanguage() ?? FlowLocale.English).T("export.type.varies", "<varies>");
+            var variesValue = FlowLocalization.Load(_locale ?? FlowSettingsStore.GetLanguage() ?? FlowLocale.English).T("export.type.varies", "<varies>");
             // Elements are grouped by material id value. An element that uses several materials is
             // added to each of those groups, so its quantities are counted once per material.
             // Groups come out in the order each material was first seen in the ordered elements.

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using AlnoRex.RibbonButtons.Flow.FlowTable;
-using AlnoRex.RibbonButtons.Flow.LoggerService;
 using AlnoRex.Utils.Enums;
 using Autodesk.Revit.DB;
 using ClosedXML.Excel;

@@ -41,7 +41,7 @@ namespace AlnoRex.RibbonButtons.Flow.Services
 
             if (source.Count <= 1) return source;
 
-            if (sortMode == FlowElementSortMode.Id)
+            if (sortMode == FlowElementSortMode.ByElementId)
             {
                 // Elements without an id sort first, as long.MinValue.
                 return source

@@ -127,7 +127,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
 
                 // Every row stores the full field id list, including the first two fields that
                 // value retrieval skips.
-                var tableElement = new TableElement(element.UniqueId, element.Id, isFiltered: true)
+                var tableElement = new TableElement(element.UniqueId, element.Id, createFixed: true)
                 {
                     RevitElement = element,
                     ParameterIds = table.Fields.Select(f => f.ParameterId).ToList()
@@ -263,7 +263,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
 
                     TableElement tableElement = new TableElement(rowOwner.UniqueId,
                                                                  rowOwner.Id,
-                                                                 isFiltered: true)
+                                                                 createFixed: true)
                     {
                         RevitElement = rowOwner,
                         RevitMaterial = material,

@@ -60,7 +60,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
             {
                 // Materials of inserts such as doors in walls are excluded. The "first" material
                 // follows the order of the returned collection.
-                var materialIds = element.GetMaterialIds(includeInserts: false);
+                var materialIds = element.GetMaterialIds(returnPaintMaterials: false);
                 if (materialIds != null && materialIds.Count > 0)
                 {
                     ElementId firstMaterialId = materialIds.First();
