@@ -33,9 +33,14 @@ public partial class Element
         set
         {
             Document.EnsureModifiable();
+            if (value != _name && Document.Elements.Any(e => e != this && e.Name == value && NameClashesWith(e)))
+                throw new ArgumentException("The name is already in use.", nameof(value));
             _name = value;
         }
     }
+
+    /// <summary>Elements whose names must differ from each other (views, types of one family, families, materials).</summary>
+    internal virtual bool NameClashesWith(Element other) => false;
 
     public ElementId GetTypeId() => TypeElement?.Id ?? ElementId.InvalidElementId;
 
@@ -122,18 +127,23 @@ public partial class ElementType : Element
 
     public virtual string FamilyName => _familyName;
 
+    internal override bool NameClashesWith(Element other) =>
+        other is ElementType t && t.FamilyName == FamilyName && t.Category?.Id == Category?.Id;
+
     internal void AddBuiltIn(BuiltInParameter bip, Func<string> value) =>
         AddParameter(Parameter.Computed(bip, StorageType.String, () => value(), value));
 }
 
 public partial class Family : Element
 {
-    public Family(Document document, Category? category, string name) : base(document, name, category)
+    public Family(Document document, Category? category, string name) : base(document, name)
     {
         FamilyCategory = category;
     }
 
     public Category? FamilyCategory { get; }
+
+    internal override bool NameClashesWith(Element other) => other is Family;
 }
 
 public partial class FamilySymbol : ElementType
@@ -177,6 +187,8 @@ public partial class FamilyInstance : Element
 public partial class Material : Element
 {
     public Material(Document document, string name) : base(document, name) { }
+
+    internal override bool NameClashesWith(Element other) => other is Material;
 }
 
 public partial class Level : Element

@@ -56,7 +56,8 @@ public partial class Parameter
             StorageType.String => value as string,
             StorageType.Integer when value is int i =>
                 spec == SpecTypeId.Boolean.YesNo ? (i != 0 ? "Yes" : "No") : i.ToString(CultureInfo.InvariantCulture),
-            StorageType.Double when value is double d => UnitFormatUtils.Format(Element.Document.GetUnits(), spec, d, false),
+            StorageType.Double when value is double d =>
+                UnitFormatUtils.Format(Element?.Document.GetUnits() ?? new Units(UnitSystem.Metric), spec, d, false),
             StorageType.ElementId when value is ElementId id => Element?.Document.GetElement(id)?.Name
                 ?? (id == ElementId.InvalidElementId ? "" : id.ToString()),
             _ => null,

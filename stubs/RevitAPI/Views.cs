@@ -13,10 +13,15 @@ public partial class View : Element
     public bool IsTemplate { get; set; }
     public bool CanBePrinted { get; set; } = true;
 
+    internal override bool NameClashesWith(Element other) => other is View;
+
     public ElementId Duplicate(ViewDuplicateOption duplicateOption)
     {
         Document.EnsureModifiable();
-        return DuplicateCore(Name + " Copy 1").Id;
+        var n = 1;
+        while (Document.Elements.Any(e => e is View && e.Name == Name + " Copy " + n))
+            n++;
+        return DuplicateCore(Name + " Copy " + n).Id;
     }
 
     internal virtual View DuplicateCore(string name) => new(Document, name, ViewType);
