@@ -1,0 +1,65 @@
+using AlnoRex.RibbonButtons.Flow.Excel;
+using AlnoRex.RibbonButtons.Flow.FlowTable;
+using AlnoRex.RibbonButtons.Flow.Processing;
+using AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance;
+using AlnoRex.RibbonButtons.Flow.Services;
+using AlnoRex.RibbonButtons.Flow.Settings;
+using Autodesk.Revit.DB;
+using ClosedXML.Excel;
+using Xunit;
+
+namespace AlnoRex.Tests.Flow;
+
+public class FlowExportTests
+{
+    /// <summary>The itemized direct export, in FeatureExportProcessor.ContinueProcessing's order.</summary>
+    private static Table BuildInstanceTable(FlowModel model)
+    {
+        var schedule = model.Schedule;
+        var table = new Table(schedule, schedule.Name, schedule.Definition.GetFilters());
+        new TableFieldProcessor(model.Document).Process(schedule, table);
+        new TableElementProcessor(model.Document).GetRevitElements(table);
+        new ExperimentalInstanceExportProcessor(model.Document)
+            .ProcessTable(table, FlowElementSortMode.ByElementId, table.RevitElements, () => false);
+        new TableRowProcessor().Process(table);
+        new TableFinalSortService(model.Document).Apply(table, FlowElementSortMode.ByElementId, false, () => false);
+        return table;
+    }
+
+    [Fact]
+    public void Instance_export_writes_field_info_headers_ids_values_and_lists()
+    {
+        var model = new FlowModel();
+        var table = BuildInstanceTable(model);
+
+        using var workbook = FlowModel.WriteAndReopen(model.Document, table, table.Name);
+        var sheet = workbook.Worksheet("Walls 01");
+
+        Assert.True(sheet.Row(1).IsHidden);
+        Assert.True(sheet.Column(1).IsHidden);
+        Assert.Contains("Name: UniqueId", sheet.Cell(1, 1).GetString());
+        Assert.Contains("IsReadOnly: True", sheet.Cell(1, 2).GetString());
+        Assert.Contains("ParameterId: -1010106", sheet.Cell(1, 3).GetString());
+        Assert.Contains("ValueKind: YesNo", sheet.Cell(1, 4).GetString());
+        Assert.Equal(new[] { "UniqueID", "ElementId", "Comments", "Checked", "Offset" },
+            Enumerable.Range(1, 5).Select(c => sheet.Cell(2, c).GetString()));
+
+        Assert.Equal(model.First.UniqueId, sheet.Cell(3, 1).GetString());
+        Assert.Equal(model.First.Id.ToString(), sheet.Cell(3, 2).GetString());
+        Assert.Equal("first", sheet.Cell(3, 3).GetString());
+        Assert.Equal("Yes", sheet.Cell(3, 4).GetString());
+        Assert.Equal(304.8.ToString("F2"), sheet.Cell(3, 5).GetString());
+        Assert.Equal(model.Second.Id.ToString(), sheet.Cell(4, 2).GetString());
+        Assert.Equal("second", sheet.Cell(4, 3).GetString());
+        Assert.Equal("No", sheet.Cell(4, 4).GetString());
+
+        // Yes/No columns get their dropdown even without a Function column.
+        var lists = workbook.Worksheet("_FLOW_LISTS");
+        Assert.Equal(XLWorksheetVisibility.VeryHidden, lists.Visibility);
+        Assert.Equal(new[] { "KEY", "VALUE", "ID" }, Enumerable.Range(1, 3).Select(c => lists.Cell(1, c).GetString()));
+        var yesNo = lists.RowsUsed().Where(r => r.Cell(1).GetString() == "YESNO")
+            .Select(r => r.Cell(2).GetString() + "=" + r.Cell(3).GetString()).ToList();
+        Assert.Equal(new[] { "Yes=1", "No=0" }, yesNo);
+        Assert.True(sheet.Cell(3, 4).HasDataValidation);
+    }
+}
