@@ -62,4 +62,46 @@ public class FlowExportTests
         Assert.Equal(new[] { "Yes=1", "No=0" }, yesNo);
         Assert.True(sheet.Cell(3, 4).HasDataValidation);
     }
+
+    [Fact]
+    public void Material_export_writes_one_row_per_material_with_its_name_editable()
+    {
+        var model = new FlowModel();
+        var document = model.Document;
+        var finish = new ParameterElement(document, "Finish code", new ForgeTypeId("autodesk.spec:spec.string-2.0.0"));
+        var brick = new Material(document, "Brick");
+        var plaster = new Material(document, "Plaster");
+        brick.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "B-1"));
+        plaster.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "P-2"));
+        model.First.SetMaterialQuantity(brick.Id, 10, 2);
+        model.First.SetMaterialQuantity(plaster.Id, 10, 0.2);
+        model.Second.SetMaterialQuantity(brick.Id, 5, 1);
+        var takeoff = new ViewSchedule(document, FlowModel.Walls.Id, "Wall materials");
+        takeoff.Definition.IsMaterialTakeoff = true;
+        takeoff.Definition.AddField(ScheduleFieldType.Material, finish.Id);
+
+        // FeatureExportProcessor.ContinueProcessing, material mode.
+        var table = new Table(takeoff, takeoff.Name, takeoff.Definition.GetFilters());
+        new TableFieldProcessor(document).Process(takeoff, table);
+        table.ExportMaterialMode = true;
+        table.ExportAggregationMode = FlowExportAggregationMode.MaterialAggregated;
+        table.AddMaterialExportIdentityFields();
+        new TableElementProcessor(document).ProcessMaterialExportAggregated(table, FlowElementSortMode.ByElementId, () => false);
+        new TableRowProcessor().Process(table);
+        new TableFinalSortService(document).Apply(table, FlowElementSortMode.ByElementId, false, () => false);
+
+        using var workbook = FlowModel.WriteAndReopen(document, table, table.Name);
+        var sheet = workbook.Worksheet("Wall materials");
+        Assert.Contains("ParameterId: -1140355", sheet.Cell(1, 3).GetString());
+        Assert.Contains("IsReadOnly: False", sheet.Cell(1, 3).GetString());
+        var rows = Enumerable.Range(3, 2)
+            .Select(r => sheet.Cell(r, 2).GetString() + "|" + sheet.Cell(r, 3).GetString() + "|" + sheet.Cell(r, 4).GetString())
+            .ToList();
+        Assert.Equal(new[] { brick.Id + "|Brick|B-1", plaster.Id + "|Plaster|P-2" }, rows);
+        Assert.True(sheet.Cell(5, 2).IsEmpty());
+
+        var metadata = FlowWorkbookMetadata.ReadWorksheetMetadata(workbook, sheet.Name);
+        Assert.Equal(FlowScheduleMode.MaterialTakeoff, metadata.ScheduleMode);
+        Assert.Equal(FlowExportAggregationMode.MaterialAggregated, metadata.ExportAggregationMode);
+    }
 }
