@@ -12,25 +12,11 @@ namespace AlnoRex.Tests.Flow;
 
 public class FlowExportTests
 {
-    /// <summary>The itemized direct export, in FeatureExportProcessor.ContinueProcessing's order.</summary>
-    private static Table BuildInstanceTable(FlowModel model)
-    {
-        var schedule = model.Schedule;
-        var table = new Table(schedule, schedule.Name, schedule.Definition.GetFilters());
-        new TableFieldProcessor(model.Document).Process(schedule, table);
-        new TableElementProcessor(model.Document).GetRevitElements(table);
-        new ExperimentalInstanceExportProcessor(model.Document)
-            .ProcessTable(table, FlowElementSortMode.ByElementId, table.RevitElements, () => false);
-        new TableRowProcessor().Process(table);
-        new TableFinalSortService(model.Document).Apply(table, FlowElementSortMode.ByElementId, false, () => false);
-        return table;
-    }
-
     [Fact]
     public void Instance_export_writes_field_info_headers_ids_values_and_lists()
     {
         var model = new FlowModel();
-        var table = BuildInstanceTable(model);
+        var table = model.ExportInstanceTable();
 
         using var workbook = FlowModel.WriteAndReopen(model.Document, table, table.Name);
         var sheet = workbook.Worksheet("Walls 01");

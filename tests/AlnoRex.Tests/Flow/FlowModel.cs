@@ -2,6 +2,10 @@ using System.Reflection;
 using AlnoRex.RibbonButtons.Flow.Excel;
 using AlnoRex.RibbonButtons.Flow.FlowTable;
 using AlnoRex.RibbonButtons.Flow.Localization;
+using AlnoRex.RibbonButtons.Flow.Processing;
+using AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance;
+using AlnoRex.RibbonButtons.Flow.Services;
+using AlnoRex.RibbonButtons.Flow.Settings;
 using Autodesk.Revit.DB;
 using ClosedXML.Excel;
 
@@ -52,7 +56,10 @@ internal sealed class FlowModel
     /// The workbook part of ExcelExporter.ExportSchedule without its save dialog: the data sheet and
     /// its metadata, saved to a temporary file and opened again.
     /// </summary>
-    public static XLWorkbook WriteAndReopen(Document document, Table table, string sheetName, bool failReport = false)
+    public static XLWorkbook WriteAndReopen(Document document, Table table, string sheetName, bool failReport = false) =>
+        new(Write(document, table, sheetName, failReport));
+
+    public static string Write(Document document, Table table, string sheetName, bool failReport = false)
     {
         var exporter = new ExcelExporter(document, FlowLocale.English);
         var path = Path.Combine(TestProfile.NewFolder("flow-export"), "export.xlsx");
@@ -68,6 +75,19 @@ internal sealed class FlowModel
             workbook.SaveAs(path);
         }
 
-        return new XLWorkbook(path);
+        return path;
+    }
+
+    /// <summary>The itemized direct export, in FeatureExportProcessor.ContinueProcessing's order.</summary>
+    public Table ExportInstanceTable()
+    {
+        var table = new Table(Schedule, Schedule.Name, Schedule.Definition.GetFilters());
+        new TableFieldProcessor(Document).Process(Schedule, table);
+        new TableElementProcessor(Document).GetRevitElements(table);
+        new ExperimentalInstanceExportProcessor(Document)
+            .ProcessTable(table, FlowElementSortMode.ByElementId, table.RevitElements, () => false);
+        new TableRowProcessor().Process(table);
+        new TableFinalSortService(Document).Apply(table, FlowElementSortMode.ByElementId, false, () => false);
+        return table;
     }
 }

@@ -1,0 +1,108 @@
+using System.Globalization;
+using System.Reflection;
+using AlnoRex.RibbonButtons.Flow.Excel;
+using AlnoRex.RibbonButtons.Flow.FailReporter;
+using AlnoRex.RibbonButtons.Flow.FlowTable;
+using AlnoRex.Utils;
+using AlnoRex.Utils.Retrievers;
+using Autodesk.Revit.DB;
+using ClosedXML.Excel;
+using Xunit;
+
+namespace AlnoRex.Tests.Flow;
+
+public class FlowImportTests
+{
+    /// <summary>ExcelImporter's reading of one data sheet, without its file dialog.</summary>
+    private static Table ReadSheet(Document document, string path, string sheetName)
+    {
+        var importer = new ExcelImporter(document);
+        using var workbook = new XLWorkbook(path);
+        var metadata = FlowWorkbookMetadata.ReadWorksheetMetadata(workbook, sheetName);
+        var table = (Table)typeof(ExcelImporter).GetMethod("ParseWorksheet", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(importer, new object[] { path, workbook.Worksheet(sheetName), false, metadata, null });
+        table.ImportLookup = (FlowImportLookup)typeof(ExcelImporter).GetMethod("BuildImportLookup", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { workbook });
+        return table;
+    }
+
+    /// <summary>
+    /// The per-cell write of ImportParametersProcessor.AddParameters for instance fields: editable
+    /// fields with a parameter id, the cell of the element's source row, ParameterSetter's report.
+    /// </summary>
+    private static List<TableRow> Apply(Document document, Table table)
+    {
+        var failures = new List<TableRow>();
+        foreach (var tableElement in table.TableElements)
+        {
+            var element = document.GetElement(tableElement.ElementId);
+            for (var f = 2; f < table.Fields.Count; f++)
+            {
+                var field = table.Fields[f];
+                if (field.IsReadOnly || field.ParameterId == null || field.ParameterId == ElementId.InvalidElementId)
+                    continue;
+                var parameter = ParameterRetriever.IdToParameter(field.ParameterId, element, document);
+                var failure = ParameterSetter.SetParameterWithReport(parameter, table.Rows[tableElement.SourceRowIndex].Cells[f].Content);
+                if (failure != null)
+                    failures.Add(failure);
+            }
+        }
+
+        return failures;
+    }
+
+    [Fact]
+    public void Edited_workbook_is_read_back_and_written_inside_a_transaction()
+    {
+        var model = new FlowModel();
+        var path = FlowModel.Write(model.Document, model.ExportInstanceTable(), "Walls 01");
+        using (var workbook = new XLWorkbook(path))
+        {
+            var sheet = workbook.Worksheet("Walls 01");
+            sheet.Cell(3, 3).Value = "changed";
+            sheet.Cell(4, 4).Value = "Ano";
+            sheet.Cell(3, 5).Value = 1250.0.ToString(CultureInfo.CurrentCulture);
+            sheet.Cell(4, 5).Value = "abc";
+            workbook.Save();
+        }
+
+        var table = ReadSheet(model.Document, path, "Walls 01");
+        Assert.Equal("export", table.Name);
+        Assert.Equal(new long[] { -1, -1, FlowModel.CommentsId, model.Checked.Id.Value, model.Offset.Id.Value },
+            table.Fields.Select(f => f.ParameterId?.Value ?? -1));
+        Assert.True(table.Fields[0].IsReadOnly && table.Fields[1].IsReadOnly);
+        Assert.Equal(new[] { model.First.Id, model.Second.Id }, table.TableElements.Select(e => e.ElementId));
+        Assert.True(table.ImportLookup.TryGetId("YESNO", "Yes", out var yes) && yes == 1);
+
+        List<TableRow> failures;
+        using (var transaction = new Transaction(model.Document, "AlnoRex Flow - Import"))
+        {
+            transaction.Start();
+            failures = Apply(model.Document, table);
+            transaction.Commit();
+        }
+
+        Assert.Equal("changed", model.First.LookupParameter("Comments").AsString());
+        Assert.Equal("second", model.Second.LookupParameter("Comments").AsString());
+        Assert.Equal(1, model.Second.get_Parameter(model.Checked.GetDefinition()).AsInteger());
+        Assert.Equal(1250 / 304.8, model.First.get_Parameter(model.Offset.GetDefinition()).AsDouble(), 6);
+        Assert.Equal(2.0, model.Second.get_Parameter(model.Offset.GetDefinition()).AsDouble());
+
+        // The cell that can't be set is reported, with the value it kept.
+        var failure = Assert.IsType<FailReportRow>(Assert.Single(failures));
+        Assert.Equal(new[] { model.Second.Id.ToString(), "Offset", "False", "Double", model.Second.get_Parameter(model.Offset.GetDefinition()).AsValueString(), "abc" },
+            failure.Cells.Select(c => c.Content));
+
+        // "Generate Error report?" Yes: the report sheet as ExportSchedule(report, failReport: true) writes it.
+        var report = new FailReportTable { Name = table.Name };
+        failure.Id = report.Rows.Count + 1;
+        report.Rows.Add(failure);
+        using var reportBook = FlowModel.WriteAndReopen(model.Document, report, "FailReport", failReport: true);
+        var reportSheet = reportBook.Worksheet("FailReport");
+        Assert.Equal(new[] { "ElementId", "Parameter Name", "IsReadOnly", "Storage Type", "Original Value", "Import Value" },
+            Enumerable.Range(1, 6).Select(c => reportSheet.Cell(1, c).GetString()));
+        Assert.Equal("abc", reportSheet.Cell(2, 6).GetString());
+        Assert.False(reportSheet.Row(1).IsHidden);
+        Assert.False(reportBook.Worksheets.Contains("_FLOW_LISTS"));
+    }
+}
