@@ -16,6 +16,8 @@ internal static class TestProfile
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
+        // GetFolderPath(ApplicationData) gives "" for a folder that doesn't exist.
+        Directory.CreateDirectory(Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
     }
 
