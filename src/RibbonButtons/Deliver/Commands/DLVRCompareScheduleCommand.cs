@@ -31,7 +31,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Commands
         private readonly DLVRUiApiEventHandler _apiEventHandler;
         private readonly ExternalEvent _apiEvent;
         private readonly DLVRSnapshotStorageService _storageService;
-        private readonly DLVRCurrentScheduleSnapshotBuilder _currentBuilder;
+        private readonly DLVRSnapshotBuildService _currentBuilder;
         private readonly DLVRSnapshotComparisonService _comparisonService;
 
         public DLVRCompareScheduleCommand(
@@ -48,7 +48,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Commands
             _apiEvent = apiEvent;
             _storageService = new DLVRSnapshotStorageService();
             // The snapshot builder is always built with a null argument here.
-            _currentBuilder = new DLVRCurrentScheduleSnapshotBuilder(null);
+            _currentBuilder = new DLVRSnapshotBuildService(null);
             _comparisonService = new DLVRSnapshotComparisonService();
         }
 
@@ -114,7 +114,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Commands
                         return;
                     }
 
-                    var current = _currentBuilder.Build(_document, schedule, request.PrintFormat, request.Orientation);
+                    var current = _currentBuilder.BuildSnapshot(_document, schedule, request.PrintFormat, request.Orientation);
                     var result = _comparisonService.Compare(baseline, current, request.ComparisonIntent);
                     var settings = new DeliverLocalSettingsService();
                     // Debug dumps are written only when local settings load and the debug option

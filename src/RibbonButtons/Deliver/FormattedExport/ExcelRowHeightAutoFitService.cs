@@ -333,6 +333,50 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
             return Math.Max(1, total);
         }
 
+        // The WPF measuring lines stand in their own non-inlined methods, so a missing WPF
+        // runtime fails inside the callers' try blocks and their fallbacks apply.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static double MeasureWpfSingleLineHeightPx(string fontName, double sizePx)
+        {
+            Typeface typeface = new Typeface(
+                new FontFamily(fontName ?? "Arial"),
+                FontStyles.Normal,
+                FontWeights.Normal,
+                FontStretches.Normal);
+
+            FormattedText ft = new FormattedText(
+                "Ag",
+                CultureInfo.InvariantCulture,
+                FlowDirection.LeftToRight,
+                typeface,
+                sizePx,
+                Brushes.Black,
+                1.0);
+
+            return ft.Height;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static double MeasureWpfTextWidthPx(string text, string fontName, double sizePx)
+        {
+            Typeface typeface = new Typeface(
+                new FontFamily(fontName ?? "Arial"),
+                FontStyles.Normal,
+                FontWeights.Normal,
+                FontStretches.Normal);
+
+            FormattedText ft = new FormattedText(
+                text ?? string.Empty,
+                CultureInfo.InvariantCulture,
+                FlowDirection.LeftToRight,
+                typeface,
+                sizePx,
+                Brushes.Black,
+                1.0);
+
+            return ft.WidthIncludingTrailingWhitespace;
+        }
+
         /// <summary>
         /// Measures the height of "Ag" so that both ascender and descender are included. The WPF
         /// height is in device-independent pixels at 96 per inch, so it is converted back to points
@@ -343,22 +387,7 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
             try
             {
                 double sizePx = fontSizePt * 96.0 / 72.0;
-                Typeface typeface = new Typeface(
-                    new FontFamily(fontName ?? "Arial"),
-                    FontStyles.Normal,
-                    FontWeights.Normal,
-                    FontStretches.Normal);
-
-                FormattedText ft = new FormattedText(
-                    "Ag",
-                    CultureInfo.InvariantCulture,
-                    FlowDirection.LeftToRight,
-                    typeface,
-                    sizePx,
-                    Brushes.Black,
-                    1.0);
-
-                double heightPx = ft.Height;
+                double heightPx = MeasureWpfSingleLineHeightPx(fontName, sizePx);
                 double heightPt = heightPx * 72.0 / 96.0;
 
                 return heightPt * Math.Max(1.0, lineHeightMultiplier);
@@ -376,23 +405,9 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
             try
             {
                 double sizePx = fontSizePt * 96.0 / 72.0;
-                Typeface typeface = new Typeface(
-                    new FontFamily(fontName ?? "Arial"),
-                    FontStyles.Normal,
-                    FontWeights.Normal,
-                    FontStretches.Normal);
-
-                FormattedText ft = new FormattedText(
-                    text ?? string.Empty,
-                    CultureInfo.InvariantCulture,
-                    FlowDirection.LeftToRight,
-                    typeface,
-                    sizePx,
-                    Brushes.Black,
-                    1.0);
 
                 // Trailing spaces are included in the width, and the result is never below 1 px.
-                return Math.Max(1.0, ft.WidthIncludingTrailingWhitespace);
+                return Math.Max(1.0, MeasureWpfTextWidthPx(text, fontName, sizePx));
             }
             catch
             {

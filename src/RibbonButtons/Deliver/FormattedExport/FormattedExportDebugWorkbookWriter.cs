@@ -199,7 +199,7 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
             header.Style.Fill.PatternType = XLFillPatternValues.Solid;
             header.Style.Fill.BackgroundColor = XLColor.FromHtml("#E2EFDA");
 
-            var columns = columnMap?.Columns ?? Array.Empty<VisibleScheduleColumn>();
+            var columns = (IReadOnlyList<VisibleScheduleColumn>)columnMap?.Columns ?? Array.Empty<VisibleScheduleColumn>();
             for (int i = 0; i < columns.Count; i++)
             {
                 var column = columns[i];
@@ -234,7 +234,7 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
             header.Style.Fill.PatternType = XLFillPatternValues.Solid;
             header.Style.Fill.BackgroundColor = XLColor.FromHtml("#FFF2CC");
 
-            var columns = renderedColumnMap?.Columns ?? Array.Empty<RenderedTableColumn>();
+            var columns = (IReadOnlyList<RenderedTableColumn>)renderedColumnMap?.Columns ?? Array.Empty<RenderedTableColumn>();
             for (int i = 0; i < columns.Count; i++)
             {
                 var column = columns[i];

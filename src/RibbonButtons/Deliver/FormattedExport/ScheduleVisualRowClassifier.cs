@@ -291,7 +291,7 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
             Dictionary<int, IReadOnlyList<string>> bodyRows = rows
                 .Where(r => string.Equals(r.SourceSection, "Body", StringComparison.OrdinalIgnoreCase))
                 .GroupBy(r => r.SourceSectionRowIndex)
-                .ToDictionary(g => g.Key, g => g.First().Cells);
+                .ToDictionary(g => g.Key, g => (IReadOnlyList<string>)g.First().Cells);
 
             if (bodyRows.Count == 0 || !boundary.FirstDataBodyRow.HasValue)
             {

@@ -19,7 +19,7 @@ public sealed class DLVRCompareResultWindow : Window
     {
         // The help router is attached before any content is built, using fixed identifiers for
         // this window.
-        ArcDialogHelpRouter.Attach(this, dialogId: "deliver.compare.result", uiPath: "Deliver/Compare/Result");
+        ArcDialogHelpRouter.Attach(this, localeProvider: null, dialogId: "deliver.compare.result", uiPath: "Deliver/Compare/Result");
         Title = title;
         Width = 980;
         Height = 680;
@@ -227,7 +227,7 @@ internal static class DLVRDialogService
 
         // Theme brushes must be in the dialog's resources before EnsureDialogResources and the
         // FindResource calls below; a missing key makes FindResource throw.
-        AlnoRexThemeService.Apply(dialog.Resources, themeMode, applyWindowBackground: false);
+        AlnoRexThemeService.Apply(dialog.Resources, themeMode);
         EnsureDialogResources(dialog.Resources);
         // This replaces the initial White with the theme's text brush after resources are in
         // place.

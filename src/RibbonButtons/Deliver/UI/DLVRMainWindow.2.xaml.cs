@@ -318,6 +318,7 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
             }
 
             SelectScheduleItem(item);
+            e.Handled = true;
 
             // A double click first selects the row through the first click and then opens it, so
             // opening always follows a selection.
@@ -525,15 +526,15 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
                     "deliver.export.mode.selection",
                     "Deliver/Export/ModeSelection");
                 // A null choice or "cancel" aborts with no export context stored.
-                if (choice == null || choice == "cancel")
+                if (string.IsNullOrEmpty(choice) || choice == "cancel")
                 {
                     return;
                 }
 
                 // Any key other than "multiple_files" falls back to a single file.
                 mode = choice == "multiple_files"
-                    ? FormattedExportMode.MultipleFiles
-                    : FormattedExportMode.SingleFile;
+                    ? FormattedExportMode.MultiFile
+                    : FormattedExportMode.MultiSheet;
             }
 
             var selectedItems = ResolveSelectedScheduleItems(selected);

@@ -2,17 +2,10 @@ using Autodesk.Revit.DB;
 using AlnoRex.RibbonButtons.Deliver.FormattedExport;
 using AlnoRex.RibbonButtons.Deliver.Localization;
 using AlnoRex.RibbonButtons.Deliver.Services;
-using AlnoRex.RibbonButtons.Deliver.Settings;
 using AlnoRex.RibbonButtons.Deliver.Models;
 using AlnoRex.RibbonButtons.Flow.Localization;
-using AlnoRex.RibbonButtons.Shared.Dialogs;
-using AlnoRex.RibbonButtons.Shared.Compression;
-using AlnoRex.RibbonButtons.Shared.Github;
-using AlnoRex.RibbonButtons.Shared.Github.Dialogs;
 using AlnoRex.RibbonButtons.Shared.Localization;
-using AlnoRex.RibbonButtons.Shared.UI.Dialogs;
 using AlnoRex.Tables;
-using AlnoRex.Support;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -20,7 +13,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ScheduleTableItem = AlnoRex.Tables.ScheduleTableItem;
 
 namespace AlnoRex.RibbonButtons.Deliver.UI
 {
@@ -112,16 +104,16 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
                 bool isGroupHeader,
                 int indentLevel,
                 string groupKey,
-                bool isExpanded,
-                IReadOnlyList<string> printFormats,
+                bool isGroupExpanded,
+                IReadOnlyList<string> availableFormats,
                 IReadOnlyList<DLVROrientationOption> orientationOptions,
-                string initialPrintFormat,
-                DLVROrientation? initialOrientation,
+                string selectedFormat,
+                DLVROrientation? selectedOrientation,
                 DLVRLocalization loc,
-                DLVRComparisonEligibility eligibility,
-                bool isCompareModeChecked,
-                int snapshotCount,
-                bool isActiveSchedule = false)
+                DLVRComparisonEligibility eligibility = null,
+                bool isCompareModeChecked = false,
+                int snapshotCount = 0,
+                bool isActive = false)
             {
                 Name = name;
                 ScheduleKey = scheduleKey;
@@ -130,15 +122,15 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
                 IsGroupHeader = isGroupHeader;
                 IndentLevel = indentLevel;
                 GroupKey = groupKey ?? string.Empty;
-                IsExpanded = isExpanded;
+                IsExpanded = isGroupExpanded;
                 // Null format or orientation lists become empty arrays, so the resolvers and
                 // bindings below never see null.
-                PrintFormats = printFormats ?? System.Array.Empty<string>();
+                PrintFormats = availableFormats ?? System.Array.Empty<string>();
                 OrientationOptions = orientationOptions ?? System.Array.Empty<DLVROrientationOption>();
                 // The initial format and orientation are resolved against the lists, so a stored
                 // preference that is no longer offered falls back to the first entry.
-                _selectedPrintFormat = ResolveInitialPrintFormat(PrintFormats, initialPrintFormat);
-                _selectedOrientationOption = ResolveInitialOrientation(OrientationOptions, initialOrientation);
+                _selectedPrintFormat = ResolveInitialPrintFormat(PrintFormats, selectedFormat);
+                _selectedOrientationOption = ResolveInitialOrientation(OrientationOptions, selectedOrientation);
                 CompareModeLabel = loc?.T("DLVR_CompareMode", "Compare") ?? "Compare";
                 SavedSnapshotsButtonText = loc?.T("DLVR_SavedSnapshots", "Saved snapshots") ?? "Saved snapshots";
                 // Without eligibility data a row counts as export-only.
@@ -158,7 +150,7 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
                     "DLVR_FormattedExportExportOnly",
                     "Formatted export is export-only") ?? "Formatted export is export-only";
                 _isCompareModeChecked = isCompareModeChecked;
-                _isActiveSchedule = isActiveSchedule;
+                _isActiveSchedule = isActive;
             }
 
             public string Name { get; }

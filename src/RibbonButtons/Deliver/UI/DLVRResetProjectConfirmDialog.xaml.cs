@@ -21,8 +21,8 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
             InitializeComponent();
 
             Owner = owner;
-            AlnoRexThemeService.Apply(Resources, themeMode, refreshIcons: false);
-            _loc = localization ?? AlnoRexLocalization.Load(AlnoRexLocale.English, context: "dlvr");
+            AlnoRexThemeService.Apply(Resources, themeMode);
+            _loc = localization ?? AlnoRexLocalization.Load(AlnoRexLocale.English, appId: "dlvr");
             ArcDialogHelpRouter.Attach(
                 this,
                 () => AlnoRexLocaleResolver.ToKbLocale(_loc?.LoadedLocale ?? AlnoRexLocale.Czech),

@@ -607,7 +607,7 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
             AppliedSettings = new FlowSettingsApplyResult(
                 selectedLanguage,
                 effectiveLocale,
-                LocaleChanged: effectiveLocale != _activeLocale,
+                languageChanged: effectiveLocale != _activeLocale,
                 selectedSortMode,
                 selectedScheduleSortMode,
                 selectedThemeMode,

@@ -782,9 +782,9 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
         /// </summary>
         private void OpenColorDialog(TextBox target)
         {
-            ColorPickerDialog dialog = _loc != null
-                ? new ColorPickerDialog(this, _loc, target.Text)
-                : new ColorPickerDialog(this, _deliverLoc, target.Text);
+            Flow.UI.ColorPickerDialog dialog = _loc != null
+                ? new Flow.UI.ColorPickerDialog(this, _loc, target.Text)
+                : new Flow.UI.ColorPickerDialog(this, _deliverLoc, target.Text);
             bool? result = dialog.ShowDialog();
             if (result.GetValueOrDefault())
             {

@@ -157,16 +157,16 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
             string snapshotName,
             bool createMode)
         {
-            manager.SetBusy(true, createMode
+            manager?.SetBusy(true);
+            StartOperationProgressNow(createMode
                 ? _loc.T("DLVR_Status_SnapshotCreating", "Creating snapshot...")
                 : _loc.T("DLVR_Status_SnapshotAdding", "Adding snapshot..."));
 
-            ExternalEvent? localEvent = null;
-            // The handler captures this variable, not its value. It is assigned below, before
+            // The handler captures this variable, not its value. It is assigned here, before
             // Raise, so the handler sees the final operation name.
-            string? operationName = null;
+            string? operationName = createMode ? "deliver.snapshot.create" : "deliver.snapshot.add";
 
-            localEvent = ExternalEvent.Create(new DLVRWindowRequestHandler(actionApp =>
+            _apiEventHandler.Enqueue(actionApp =>
             {
                 List<DLVRSnapshotListItem>? beforeList = null;
                 List<DLVRSnapshotListItem>? afterList = null;
@@ -323,7 +323,7 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
                         // After a failure the list is reloaded from the repository, because the
                         // listing held here may be missing or partial.
                         RefreshSnapshotManagerItems(request, manager);
-                        FinishOperationProgress(_loc.T("DLVR_Status_OperationFailedSeeLog", "Operation failed. See log for details."));
+                        FinishOperationProgress(_loc.T("DLVR_Status_OperationFailedSeeLog", "Operation failed. See log for details."), false);
 
                         DLVRDialogService.ShowInfo(
                             this,
@@ -335,18 +335,13 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
                             "Deliver/SavedSnapshots/SaveFailed");
                     }));
                 }
-            }));
+            });
 
-            operationName = createMode ? "deliver.snapshot.create" : "deliver.snapshot.add";
-            // The pending request has to be stored before Raise so the window can associate the
-            // event with its operation name.
-            _pendingWindowRequest = new DLVRWindowRequest
+            if (_apiEvent.Raise() != ExternalEventRequest.Accepted)
             {
-                OperationName = operationName,
-                LocalExternalEvent = localEvent
-            };
-
-            localEvent.Raise();
+                manager?.SetBusy(false);
+                FailOperationWithLog(operationName, request, null, "ExternalEvent.Raise was not accepted.");
+            }
         }
 
         /// <summary>

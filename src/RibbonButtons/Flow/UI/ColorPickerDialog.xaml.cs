@@ -34,6 +34,18 @@ namespace AlnoRex.RibbonButtons.Flow.UI
             ApplyHex(string.IsNullOrWhiteSpace(initialHex) ? "#FFFFFF" : initialHex);
         }
 
+        public ColorPickerDialog(Window owner, AlnoRex.RibbonButtons.Shared.Localization.AlnoRexLocalization loc, string initialHex)
+        {
+            InitializeComponent();
+            Owner = owner;
+            Title = loc?.T("settings.style_editor.pick_color", "Pick color") ?? "Pick color";
+            OkButton.Content    = loc?.T("settings.btn_save",   "Save")   ?? "Save";
+            CancelButton.Content = loc?.T("settings.btn_cancel", "Cancel") ?? "Cancel";
+            ArcDialogHelpRouter.Attach(this, () => AlnoRex.RibbonButtons.Shared.Localization.AlnoRexLocaleResolver.ToKbLocale(loc?.LoadedLocale ?? AlnoRex.RibbonButtons.Shared.Localization.AlnoRexLocale.Czech),
+                "flow.settings.color_picker", "Flow/Settings/StyleEditor/ColorPicker");
+            ApplyHex(string.IsNullOrWhiteSpace(initialHex) ? "#FFFFFF" : initialHex);
+        }
+
         /// <summary>
         /// Single place that syncs sliders, number boxes, hex box, preview and SelectedHex from one
         /// color. Setting each control raises its change handler, which _updating suppresses.
