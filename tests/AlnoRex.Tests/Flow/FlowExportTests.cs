@@ -1,0 +1,93 @@
+using AlnoRex.RibbonButtons.Flow.Excel;
+using AlnoRex.RibbonButtons.Flow.FlowTable;
+using AlnoRex.RibbonButtons.Flow.Processing;
+using AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance;
+using AlnoRex.RibbonButtons.Flow.Services;
+using AlnoRex.RibbonButtons.Flow.Settings;
+using Autodesk.Revit.DB;
+using ClosedXML.Excel;
+using Xunit;
+
+namespace AlnoRex.Tests.Flow;
+
+public class FlowExportTests
+{
+    [Fact]
+    public void Instance_export_writes_field_info_headers_ids_values_and_lists()
+    {
+        var model = new FlowModel();
+        var table = model.ExportInstanceTable();
+
+        using var workbook = FlowModel.WriteAndReopen(model.Document, table, table.Name);
+        var sheet = workbook.Worksheet("Walls 01");
+
+        Assert.True(sheet.Row(1).IsHidden);
+        Assert.True(sheet.Column(1).IsHidden);
+        Assert.Contains("Name: UniqueId", sheet.Cell(1, 1).GetString());
+        Assert.Contains("IsReadOnly: True", sheet.Cell(1, 2).GetString());
+        Assert.Contains("ParameterId: -1010106", sheet.Cell(1, 3).GetString());
+        Assert.Contains("ValueKind: YesNo", sheet.Cell(1, 4).GetString());
+        Assert.Equal(new[] { "UniqueID", "ElementId", "Comments", "Checked", "Offset" },
+            Enumerable.Range(1, 5).Select(c => sheet.Cell(2, c).GetString()));
+
+        Assert.Equal(model.First.UniqueId, sheet.Cell(3, 1).GetString());
+        Assert.Equal(model.First.Id.ToString(), sheet.Cell(3, 2).GetString());
+        Assert.Equal("first", sheet.Cell(3, 3).GetString());
+        Assert.Equal("Yes", sheet.Cell(3, 4).GetString());
+        Assert.Equal(304.8.ToString("F2"), sheet.Cell(3, 5).GetString());
+        Assert.Equal(model.Second.Id.ToString(), sheet.Cell(4, 2).GetString());
+        Assert.Equal("second", sheet.Cell(4, 3).GetString());
+        Assert.Equal("No", sheet.Cell(4, 4).GetString());
+
+        // Yes/No columns get their dropdown even without a Function column.
+        var lists = workbook.Worksheet("_FLOW_LISTS");
+        Assert.Equal(XLWorksheetVisibility.VeryHidden, lists.Visibility);
+        Assert.Equal(new[] { "KEY", "VALUE", "ID" }, Enumerable.Range(1, 3).Select(c => lists.Cell(1, c).GetString()));
+        var yesNo = lists.RowsUsed().Where(r => r.Cell(1).GetString() == "YESNO")
+            .Select(r => r.Cell(2).GetString() + "=" + r.Cell(3).GetString()).ToList();
+        Assert.Equal(new[] { "Yes=1", "No=0" }, yesNo);
+        Assert.True(sheet.Cell(3, 4).HasDataValidation);
+    }
+
+    [Fact]
+    public void Material_export_writes_one_row_per_material_with_its_name_editable()
+    {
+        var model = new FlowModel();
+        var document = model.Document;
+        var finish = new ParameterElement(document, "Finish code", new ForgeTypeId("autodesk.spec:spec.string-2.0.0"));
+        var brick = new Material(document, "Brick");
+        var plaster = new Material(document, "Plaster");
+        brick.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "B-1"));
+        plaster.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "P-2"));
+        model.First.SetMaterialQuantity(brick.Id, 10, 2);
+        model.First.SetMaterialQuantity(plaster.Id, 10, 0.2);
+        model.Second.SetMaterialQuantity(brick.Id, 5, 1);
+        var takeoff = new ViewSchedule(document, FlowModel.Walls.Id, "Wall materials");
+        takeoff.Definition.IsMaterialTakeoff = true;
+        takeoff.Definition.AddField(ScheduleFieldType.Material, finish.Id);
+
+        // FeatureExportProcessor.ContinueProcessing, material mode.
+        var table = new Table(takeoff, takeoff.Name, takeoff.Definition.GetFilters());
+        new TableFieldProcessor(document).Process(takeoff, table);
+        table.ExportMaterialMode = true;
+        table.ExportAggregationMode = FlowExportAggregationMode.MaterialAggregated;
+        table.AddMaterialExportIdentityFields();
+        new TableElementProcessor(document).ProcessMaterialExportAggregated(table, FlowElementSortMode.ByElementId, () => false);
+        new TableRowProcessor().Process(table);
+        new TableFinalSortService(document).Apply(table, FlowElementSortMode.ByElementId, false, () => false);
+
+        using var workbook = FlowModel.WriteAndReopen(document, table, table.Name);
+        var sheet = workbook.Worksheet("Wall materials");
+        Assert.Contains("ParameterId: -1140355", sheet.Cell(1, 3).GetString());
+        Assert.Contains("IsReadOnly: False", sheet.Cell(1, 3).GetString());
+        var rows = Enumerable.Range(3, 2)
+            .Select(r => sheet.Cell(r, 2).GetString() + "|" + sheet.Cell(r, 3).GetString() + "|" + sheet.Cell(r, 4).GetString())
+            .ToList();
+        Assert.Equal(new[] { brick.Id + "|Brick|B-1", plaster.Id + "|Plaster|P-2" }, rows);
+        Assert.True(sheet.Cell(5, 2).IsEmpty());
+
+        var metadata = FlowWorkbookMetadata.ReadWorksheetMetadata(workbook, sheet.Name);
+        Assert.Equal(FlowScheduleMode.MaterialTakeoff, metadata.ScheduleMode);
+        Assert.Equal(FlowExportAggregationMode.MaterialAggregated, metadata.ExportAggregationMode);
+    }
+}
