@@ -5,6 +5,7 @@ using AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance;
 using AlnoRex.RibbonButtons.Flow.Services;
 using AlnoRex.RibbonButtons.Flow.Settings;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using ClosedXML.Excel;
 using Xunit;
 
@@ -89,5 +90,30 @@ public class FlowExportTests
         var metadata = FlowWorkbookMetadata.ReadWorksheetMetadata(workbook, sheet.Name);
         Assert.Equal(FlowScheduleMode.MaterialTakeoff, metadata.ScheduleMode);
         Assert.Equal(FlowExportAggregationMode.MaterialAggregated, metadata.ExportAggregationMode);
+    }
+
+    [Fact]
+    public void Schedule_body_is_read_from_a_rolled_back_copy_in_the_user_sort_order()
+    {
+        var model = new FlowModel();
+        var definition = model.Schedule.Definition;
+        definition.AddSortGroupField(new ScheduleSortGroupField(definition.GetFieldId(0), ScheduleSortOrder.Descending));
+        var table = new Table(model.Schedule, model.Schedule.Name, definition.GetFilters());
+        Table received = null;
+
+        // What FeatureExportProcessor raises for the schedule-reading path; Revit then calls Execute.
+        var retriever = new ScheduleDataRetriever();
+        retriever.SetSchedule(model.Schedule, model.Schedule.Name, table, false, FlowElementSortMode.ByElementId,
+            (name, schedule, t, typeExport) => received = t);
+        retriever.Execute(new UIApplication(model.Document));
+
+        Assert.Same(table, received);
+        Assert.Equal(new[] { "second", "first" }, table.RevitSortedBodyData.Select(row => row[2]));
+        Assert.Equal(new[] { "first", "second" }, table.TableBodyData.Select(row => row[2]));
+        Assert.Equal(new[] { "UniqueId", "ElementId", "first", "Yes", "305" }, table.TableBodyData[0]);
+
+        // The copy and its edits were rolled back.
+        Assert.Equal(new[] { "Walls 01" }, new FilteredElementCollector(model.Document).OfClass(typeof(ViewSchedule)).Select(v => v.Name));
+        Assert.Equal(3, definition.GetFieldCount());
     }
 }
