@@ -39,4 +39,14 @@ public class FlowSettingsTests
         Assert.Equal(folder, stored.DefaultSaveDirectory);
         Assert.Equal("Dark", stored.ThemeMode);
     }
+
+    [Fact]
+    public void Texts_load_from_the_files_beside_the_add_in_with_English_under_the_locale()
+    {
+        Assert.Equal("Ready.", FlowLocalization.Load(FlowLocale.English).T("feature.progress.idle", "fallback"));
+        var czech = FlowLocalization.Load(FlowLocale.Czech);
+        Assert.Equal("Připraveno.", czech.T("feature.progress.idle", "fallback"));
+        Assert.Equal("How to edit:", czech.T("excel.instructions.line_1", "fallback"));
+        Assert.Equal("fallback", czech.T("no.such.key", "fallback"));
+    }
 }
