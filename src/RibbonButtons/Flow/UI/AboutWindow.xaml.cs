@@ -681,9 +681,8 @@ namespace AlnoRex.RibbonButtons.Flow.UI
 
         private static string ResolveSettingsFolderPath()
         {
-            string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             // Settings live under the roaming application data folder of the current user.
-            return Path.Combine(appData, "Torvirel", "AlnoRexFlow");
+            return AlnoRex.Utils.FlowPaths.RootDirectory;
         }
     }
 }

@@ -479,7 +479,7 @@ namespace AlnoRex.RibbonButtons.Flow.UI
             // Revit reports a dark theme.
             var mode = FlowSettingsStore.GetThemeMode();
             return mode == FlowThemeMode.Dark
-                   || (mode == FlowThemeMode.System && IsRevitDarkTheme());
+                   || (mode == FlowThemeMode.Auto && IsRevitDarkTheme());
         }
 
         private void SetBrush(string key, string hex)
