@@ -11,7 +11,7 @@ public partial class UIApplication
     /// <summary>Stand-in constructor: a session with this document active (or none). The newest one receives ExternalEvent calls.</summary>
     public UIApplication(Document? document)
     {
-        ActiveUIDocument = document is null ? null : new UIDocument(document);
+        ActiveUIDocument = document is null ? null : new UIDocument(document) { Application = this };
         Application = document?.Application ?? new Application();
         Current = this;
     }
