@@ -15,7 +15,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Models
         /// </summary>
         public bool CanCompare
         {
-            get { return Status == DLVRCompareStatus.Compared || Status == DLVRCompareStatus.NoSnapshot; }
+            get { return Status == DLVRCompareStatus.Comparable || Status == DLVRCompareStatus.NoSnapshot; }
         }
     }
 

@@ -326,7 +326,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
 
             // Current-sourced entries are judged by their row kind in the current snapshot, and
             // all others by the kind in the compared snapshot.
-            var kind = entry.SourceKind == DLVRCompareExportRowEntry.EntrySourceKind.Current
+            var kind = entry.SourceKind == DLVRCompareRenderSourceKind.Current
                 ? entry.CurrentSnapshotRowKind
                 : entry.SnapshotRowKind;
 

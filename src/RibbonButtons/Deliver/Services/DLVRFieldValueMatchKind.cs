@@ -1,4 +1,3 @@
-using AlnoRex.RibbonButtons.Deliver.Abstractions;
 using AlnoRex.RibbonButtons.Deliver.Models;
 // revit-api-ignore: namespace match
 using Autodesk.Revit.DB;

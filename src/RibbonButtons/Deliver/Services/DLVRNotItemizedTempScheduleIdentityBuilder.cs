@@ -16,7 +16,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
     /// to visible rows by position. Every visible data row either gets an identity or is marked
     /// invalid.
     /// </summary>
-    public sealed class DLVRNotItemizedTempScheduleIdentityBuilder
+    public sealed class DLVRNotItemizedTempScheduleIdentityBuilder : INotItemizedSnapshotBuilder
     {
         private const string SortGroupMethod = "TempSortGroupRowId";
         private const string SortGroupReason = "Resolved non-itemized row identity from stripped temp schedule sort/group fields.";

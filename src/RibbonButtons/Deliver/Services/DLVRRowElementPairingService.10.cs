@@ -1,35 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AlnoRex.RibbonButtons.Deliver.LeaderContent;
 using AlnoRex.RibbonButtons.Deliver.Models;
 using AlnoRex.RibbonButtons.Deliver.Services.Comparison;
-using AlnoRex.RibbonButtons.Deliver.Services.Comparison.Discipline;
-using AlnoRex.RibbonButtons.Deliver.Services.Comparison.FieldComparator;
-using AlnoRex.RibbonButtons.Deliver.Services.Comparison.VisibleParameters;
 using AlnoRex.RibbonButtons.Deliver.Services.Comparison.RowElementPairing;
 using Autodesk.Revit.DB;
-using AlnoRex.RibbonButtons.Deliver.Scripting;
 using Microsoft.Win32;
 using ClosedXML.Excel;
-using AlnoRex.RibbonButtons.Deliver.Services.Deliverables;
-using AlnoRex.RibbonButtons.Deliver.Services.Deliverables.OutputSettings;
-using AlnoRex.RibbonButtons.Deliver.Services.Deliverables.SheetRuleParsing;
-using AlnoRex.RibbonButtons.Deliver.Services.CoordinationSheetSync;
-using AlnoRex.RibbonButtons.Deliver.Services.CoordinationSheetSync.LinkedFilePackageValidation;
-using Autodesk.Revit.DB.Lighting;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.DB.Electrical;
 using System.Security.Principal;
 using System.Security.Cryptography;
 using AlnoRex.RibbonButtons.Deliver.Commands;
-using AlnoRex.RibbonButtons.Deliver.Performance;
-using AlnoRex.RibbonButtons.Deliver.Services.Model;
-using AlnoRex.RibbonButtons.Deliver.Services.Headers;
-using AlnoRex.RibbonButtons.Deliver.Services.Headers.SpecConfigDefaults;
-using AlnoRex.RibbonButtons.Deliver.Services.Settings;
-using AlnoRex.RibbonButtons.Deliver.Services.Ui;
-using AlnoRex.RibbonButtons.Deliver.Services.CoordinationSheetSync.CombinedDocumentImportCleanup;
 
 namespace AlnoRex.RibbonButtons.Deliver.Services
 {

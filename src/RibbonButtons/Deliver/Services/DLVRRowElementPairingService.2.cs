@@ -228,8 +228,8 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                 try { filters = schedule.Definition?.GetFilters(); } catch { filters = null; }
 
                 var flowTable = filters != null
-                    ? new FlowTable.Table(schedule, schedule.Name ?? string.Empty, filters)
-                    : new FlowTable.Table(schedule, schedule.Name ?? string.Empty);
+                    ? new Flow.FlowTable.Table(schedule, schedule.Name ?? string.Empty, filters)
+                    : new Flow.FlowTable.Table(schedule, schedule.Name ?? string.Empty);
 
                 // Fields must be processed before definitions are read and before elements are
                 // loaded, since later steps index by these fields.
@@ -267,7 +267,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                 for (int i = 0; i < count; i++)
                 {
                     Autodesk.Revit.DB.Element element = flowTable.RevitElements[i];
-                    FlowTable.TableElement tableElement = flowTable.TableElements[i];
+                    Flow.FlowTable.TableElement tableElement = flowTable.TableElements[i];
                     if (element == null || tableElement == null)
                         continue;
 
@@ -306,7 +306,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
         }
 
         private static List<ResolvedScheduleFieldValue> BuildResolvedScheduleFieldDefinitionsFromFlowTable(
-            FlowTable.Table table,
+            Flow.FlowTable.Table table,
             int maxComparableColumnCount
         )
         {
@@ -314,7 +314,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
             if (table?.Fields == null || maxComparableColumnCount <= 0)
                 return result;
 
-            foreach (FlowTable.TableField field in table.Fields
+            foreach (Flow.FlowTable.TableField field in table.Fields
                 .Where(field => field != null && field.Index >= 2)
                 .OrderBy(field => field.Index))
             {

@@ -195,7 +195,7 @@ public sealed partial class DLVRRowElementPairingService
         // earlier pass resolved is never paired again. Keys are grouped with ordinal comparison,
         // so values that differ only in case or culture form separate buckets.
         IEnumerable<IGrouping<string, TempIdentityRow>> rowBuckets = tempRows
-            .Where(item => string.IsNullOrWhiteSpace(item.ResolvedElementId))
+            .Where(item => !item.IsResolved)
             .Select(item => new KeyValuePair<string, TempIdentityRow>(rowKeySelector(item), item))
             .Where(item => !string.IsNullOrWhiteSpace(item.Key))
             .GroupBy(item => item.Key, item => item.Value, StringComparer.Ordinal);

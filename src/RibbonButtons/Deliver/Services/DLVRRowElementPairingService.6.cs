@@ -7,8 +7,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using AlnoRex.RibbonButtons.Deliver.Models;
 using AlnoRex.RibbonButtons.Deliver.Services.Comparison.RowElementPairing;
-using AlnoRex.RibbonButtons.Deliver.Models.Features;
-using AlnoRex.RibbonButtons.Deliver.Services.Events;
 
 namespace AlnoRex.RibbonButtons.Deliver.Services
 {

@@ -268,7 +268,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
             return $"{family}: {type}";
         }
 
-        private static (string DataTypeId, string DisplayUnitTypeId, double? Tolerance) ResolveFieldUnitMetadata(
+        private static (string SpecTypeId, string UnitTypeId, double? ComparisonTolerance) ResolveFieldUnitMetadata(
             VisibleFieldInfo field,
             DeliverSnapshotIdentityFieldDescriptor descriptor,
             ADB.Document? document,

@@ -45,6 +45,34 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
         }
 
         /// <summary>
+        /// Adds a visible family-and-type field when the definition has none, so the temp copy
+        /// carries the family and type of each row. Family and Type (-1002052) is tried first,
+        /// then the other ids IsFamilyAndTypeField accepts; at most one field is added.
+        /// </summary>
+        public static void InjectFamilyAndTypeHelperIfMissing(ScheduleDefinition definition)
+        {
+            if (definition == null || FindFamilyAndTypeField(definition) != null)
+                return;
+
+            foreach (long parameterId in new[] { (long)BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, -1002003L, -1012017L, -1139998L, -1012106L })
+            {
+                SchedulableField schedulableField = definition.GetSchedulableFields()?.FirstOrDefault(f => f?.ParameterId?.Value == parameterId);
+                if (schedulableField == null)
+                    continue;
+
+                try
+                {
+                    definition.AddField(schedulableField).IsHidden = false;
+                    return;
+                }
+                catch
+                {
+                    // try the next id
+                }
+            }
+        }
+
+        /// <summary>
         /// Collapses any run of spaces, tabs or line breaks into one space. For example,
         /// "Family\r\n  and\tType" becomes "Family and Type".
         /// </summary>

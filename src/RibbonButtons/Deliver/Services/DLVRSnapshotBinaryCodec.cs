@@ -516,7 +516,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                     groups.Add(group);
                 }
 
-                if (row.RowKind == DLVRExportSnapshotRowKind.DataRow)
+                if (row.RowKind == DLVRExportSnapshotRowKind.Data)
                 {
                     group.DataRowIndexes.Add(row.RowIndex);
                 }

@@ -119,7 +119,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                 SortGroupFingerprint = fingerprint.SortGroupFingerprint,
                 FilterFingerprint = fingerprint.FilterFingerprint,
                 ItemizationMode = fingerprint.ItemizationMode,
-                SnapshotMode = isItemized ? DLVRSnapshotMode.ItemizedScheduleRows : DLVRSnapshotMode.GroupedDataOnlyRows,
+                SnapshotMode = isItemized ? DLVRSnapshotMode.Itemized : DLVRSnapshotMode.NotItemized,
                 ComparisonMode = comparison.ComparisonMode,
                 IdentityResolutionStats = identityStats,
                 Rows = rows,

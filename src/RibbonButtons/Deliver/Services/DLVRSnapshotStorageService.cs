@@ -55,7 +55,8 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                 return false;
             }
 
-            return DLVRSnapshotPayloadStore.TryFindLatest(payload, scheduleUniqueId, out snapshot);
+            DLVRSnapshotPayloadStore.TryFindLatest(payload, scheduleUniqueId, out snapshot);
+            return true;
         }
 
         public bool TryLoadSnapshotById(
@@ -143,7 +144,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
             // snapshot handed to the repository, which replaces by SnapshotId.
             payload = DLVRSnapshotPayloadStore.AddOrReplaceLatest(payload, snapshot);
             payloadJson = BuildPayloadSummary(payload);
-            bool saved = _repository.TrySaveSnapshot(document, snapshot, snapshot.SnapshotId, replaceExisting: true, out error);
+            bool saved = _repository.TrySaveSnapshot(document, snapshot, snapshot.SnapshotId, replaceLatestForSchedule: true, out error);
             if (!saved)
             {
                 DLVRLogService.Warn($"SaveLatestSnapshot failed for schedule '{snapshot.ScheduleName}' ({snapshot.ScheduleUniqueId}): {error}");
@@ -289,7 +290,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
             payloadJson = BuildPayloadSummary(payload);
             // snapshotName is passed where SaveLatestSnapshot passes the snapshot id, so the
             // repository receives the display name in that argument.
-            bool saved = _repository.TrySaveSnapshot(document, snapshot, snapshotName, replaceExisting: false, out error);
+            bool saved = _repository.TrySaveSnapshot(document, snapshot, snapshotName, replaceLatestForSchedule: false, out error);
             if (!saved)
             {
                 DLVRLogService.Warn($"SaveNamedSnapshot failed for schedule '{snapshot.ScheduleName}' ({snapshot.ScheduleUniqueId}): {error}");
@@ -358,7 +359,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
 
                 // Because of &=, a single failed save makes ok false for good, even if later saves
                 // succeed.
-                ok &= repository.TrySaveSnapshot(document, snapshot, entry.SnapshotName, replaceExisting: false, out error);
+                ok &= repository.TrySaveSnapshot(document, snapshot, entry.SnapshotName, replaceLatestForSchedule: false, out error);
             }
 
             return ok;

@@ -540,7 +540,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                 // that is not virtual is flagged IsFormula but not IsCalculated.
                 var isCalculated = resolvedDescriptor?.IsVirtualField == true
                     && string.Equals(resolvedDescriptor.FieldTypeName, ScheduleFieldType.Formula.ToString(), StringComparison.Ordinal);
-                var isCombined = string.Equals(resolvedDescriptor?.FieldTypeName, ScheduleFieldType.Combined.ToString(), StringComparison.Ordinal);
+                var isCombined = string.Equals(resolvedDescriptor?.FieldTypeName, ScheduleFieldType.CombinedParameter.ToString(), StringComparison.Ordinal);
                 var isFormula = string.Equals(resolvedDescriptor?.FieldTypeName, ScheduleFieldType.Formula.ToString(), StringComparison.Ordinal);
                 var isPercentage = string.Equals(resolvedDescriptor?.FieldTypeName, ScheduleFieldType.Percentage.ToString(), StringComparison.Ordinal);
                 var isCount = string.Equals(resolvedDescriptor?.FieldTypeName, ScheduleFieldType.Count.ToString(), StringComparison.Ordinal);

@@ -1,4 +1,3 @@
-using AlnoRex.Utils.Revit;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System;
