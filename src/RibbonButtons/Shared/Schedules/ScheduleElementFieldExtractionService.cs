@@ -44,7 +44,7 @@ internal static class ScheduleElementFieldExtractionService
             return false;
         }
 
-        if (scheduleField.FieldType == ScheduleFieldType.Combined)
+        if (scheduleField.FieldType == ScheduleFieldType.CombinedParameter)
         {
             return true;
         }
@@ -397,7 +397,7 @@ internal static class ScheduleElementFieldExtractionService
             // ignored
         }
 
-        return scheduleField.FieldType == ScheduleFieldType.Calculated;
+        return scheduleField.FieldType == ScheduleFieldType.Formula;
     }
 
     private static string SafeGetFieldTypeName(ScheduleField field)

@@ -1,0 +1,88 @@
+using AlnoRex.RibbonButtons.Deliver.Models;
+using AlnoRex.RibbonButtons.Deliver.Services;
+using Autodesk.Revit.DB;
+using Xunit;
+
+namespace AlnoRex.Tests.Deliver;
+
+/// <summary>Comparing a stored snapshot with the schedule as it is now.</summary>
+public class DeliverCompareTests
+{
+    private readonly DLVRSnapshotComparisonService _comparison = new();
+
+    [Fact]
+    public void Itemized_compare_reports_the_changed_cell_the_deleted_and_the_added_row()
+    {
+        var model = new DeliverModel();
+        var before = model.Snapshot(model.Itemized);
+        model.Edit(() =>
+        {
+            model.Doors1[1].get_Parameter(BuiltInParameter.ALL_MODEL_MARK).Set("D2b");
+            model.Document.Delete(model.Doors1[2].Id);
+            model.AddDoor(model.TypeTwo, "D4");
+        });
+        var after = model.Snapshot(model.Itemized);
+
+        var result = _comparison.Compare(before, after);
+
+        Assert.Equal("Itemized", result.PairingMode);
+        var data = result.RowDiffs.Where(d => (d.NewRow ?? d.OldRow).RowKind == DLVRExportSnapshotRowKind.Data).ToList();
+        Assert.Equal(4, data.Count);
+        Assert.Equal("D1", data.Single(d => d.Status == DLVRRowCompareStatus.Unchanged).NewRow.VisibleCellTexts[1]);
+        var changed = data.Single(d => d.Status == DLVRRowCompareStatus.Changed);
+        var cell = Assert.Single(changed.CellDiffs, c => c.IsChanged);
+        Assert.Equal(("D2", "D2b"), (cell.OldText, cell.NewText));
+        Assert.Equal("D3", data.Single(d => d.Status == DLVRRowCompareStatus.Deleted).OldRow.VisibleCellTexts[1]);
+        Assert.Equal("D4", data.Single(d => d.Status == DLVRRowCompareStatus.Added).NewRow.VisibleCellTexts[1]);
+        Assert.False(result.ComparisonBasisChanged);
+
+        // The debug dump of the comparison writes every file it names.
+        var dump = new DLVRDebugSnapshotDumpService().WriteComparisonDump(before, after, result);
+        Assert.Empty(dump.Errors);
+        Assert.NotEmpty(dump.FilesWritten);
+        Assert.All(dump.FilesWritten, path => Assert.True(File.Exists(path), path));
+    }
+
+    [Fact]
+    public void Not_itemized_compare_reports_the_changed_count_of_the_group_that_gained_an_element()
+    {
+        var model = new DeliverModel();
+        var before = model.Snapshot(model.Grouped);
+        model.Edit(() => model.AddDoor(model.TypeTwo, "D4"));
+        var after = model.Snapshot(model.Grouped);
+
+        var result = _comparison.Compare(before, after);
+
+        Assert.Equal("NotItemized", result.PairingMode);
+        var changed = Assert.Single(result.RowDiffs, d => d.Status == DLVRRowCompareStatus.Changed);
+        Assert.Equal("Door: T2", changed.NewRow.VisibleCellTexts[0]);
+        var cell = Assert.Single(changed.CellDiffs, c => c.IsChanged);
+        Assert.Equal(("1", "2"), (cell.OldText, cell.NewText));
+        Assert.DoesNotContain(result.RowDiffs, d => d.Status == DLVRRowCompareStatus.Added || d.Status == DLVRRowCompareStatus.Deleted);
+    }
+
+    [Fact]
+    public void A_changed_field_list_is_reported_as_a_structure_change()
+    {
+        var model = new DeliverModel();
+        var before = model.Snapshot(model.Itemized);
+        model.Itemized.Definition.AddField(ScheduleFieldType.Instance, new ElementId(BuiltInParameter.ELEM_TYPE_PARAM));
+        var after = model.Snapshot(model.Itemized);
+
+        var result = _comparison.Compare(before, after);
+
+        Assert.True(result.ComparisonBasisChanged);
+        Assert.Contains(result.Warnings, w => w.Contains("columns/field identities/order/visibility changed"));
+    }
+
+    [Fact]
+    public void Snapshots_of_different_modes_are_not_compared()
+    {
+        var model = new DeliverModel();
+
+        var result = _comparison.Compare(model.Snapshot(model.Itemized), model.Snapshot(model.Grouped));
+
+        Assert.Equal("IncompatibleSnapshotMode", result.PairingMode);
+        Assert.Empty(result.RowDiffs);
+    }
+}

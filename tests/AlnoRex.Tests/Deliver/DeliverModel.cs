@@ -1,0 +1,65 @@
+using AlnoRex.RibbonButtons.Deliver.Models;
+using AlnoRex.RibbonButtons.Deliver.Services;
+using Autodesk.Revit.DB;
+
+namespace AlnoRex.Tests.Deliver;
+
+/// <summary>
+/// A small in-memory model for Deliver's jobs: three doors of two types with distinct marks, an
+/// itemized door schedule (Family and Type, Mark; sorted by Family and Type) and a non-itemized
+/// one (Family and Type, Count).
+/// </summary>
+internal sealed class DeliverModel
+{
+    public static readonly Category Doors = new(-2000023, "Doors");
+    private static readonly ElementId MarkId = new(BuiltInParameter.ALL_MODEL_MARK);
+
+    public DeliverModel()
+    {
+        Document = new Document("Office");
+        var family = new Family(Document, Doors, "Door");
+        TypeOne = new FamilySymbol(Document, family, "T1");
+        TypeTwo = new FamilySymbol(Document, family, "T2");
+        Doors1 = new[] { AddDoor(TypeOne, "D1"), AddDoor(TypeOne, "D2"), AddDoor(TypeTwo, "D3") };
+
+        Itemized = new ViewSchedule(Document, Doors.Id, "Door list");
+        var familyAndType = Itemized.Definition.AddField(ScheduleFieldType.Instance, new ElementId(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM));
+        Itemized.Definition.AddField(ScheduleFieldType.Instance, MarkId);
+        Itemized.Definition.AddSortGroupField(new ScheduleSortGroupField(familyAndType.FieldId));
+
+        Grouped = new ViewSchedule(Document, Doors.Id, "Door counts");
+        var groupedFamilyAndType = Grouped.Definition.AddField(ScheduleFieldType.Instance, new ElementId(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM));
+        Grouped.Definition.AddField(new SchedulableField(ScheduleFieldType.Count));
+        Grouped.Definition.AddSortGroupField(new ScheduleSortGroupField(groupedFamilyAndType.FieldId));
+        Grouped.Definition.IsItemized = false;
+    }
+
+    public Document Document { get; }
+    public FamilySymbol TypeOne { get; }
+    public FamilySymbol TypeTwo { get; }
+    public FamilyInstance[] Doors1 { get; }
+    public ViewSchedule Itemized { get; }
+    public ViewSchedule Grouped { get; }
+
+    public FamilyInstance AddDoor(FamilySymbol type, string mark)
+    {
+        var door = new FamilyInstance(Document, Doors, type);
+        door.AddParameter(new Parameter(new InternalDefinition("Mark", MarkId), StorageType.String, mark));
+        return door;
+    }
+
+    /// <summary>Runs a model edit inside a committed transaction, as the add-in's commands do.</summary>
+    public void Edit(Action change)
+    {
+        using var transaction = new Transaction(Document, "Test edit");
+        transaction.Start();
+        change();
+        transaction.Commit();
+    }
+
+    public DLVRExportSnapshot Snapshot(ViewSchedule schedule) =>
+        new DLVRSnapshotBuildService().BuildSnapshot(Document, schedule, "A4", DLVROrientation.Portrait);
+
+    public static List<DLVRExportSnapshotRow> DataRows(DLVRExportSnapshot snapshot) =>
+        snapshot.Rows.Where(r => r.RowKind == DLVRExportSnapshotRowKind.Data).OrderBy(r => r.RowIndex).ToList();
+}
