@@ -171,6 +171,8 @@ public partial class FamilyInstance : Element
             () => symbol.Id, () => symbol.FamilyName));
         AddParameter(Parameter.Computed(BuiltInParameter.ELEM_TYPE_PARAM, StorageType.ElementId,
             () => symbol.Id, () => symbol.Name));
+        AddParameter(Parameter.Computed(BuiltInParameter.ID_PARAM, StorageType.ElementId,
+            () => Id, () => Id.ToString()));
     }
 
     public FamilySymbol Symbol { get; }

@@ -152,6 +152,10 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                     ScheduleFieldId elementIdFieldId = EnsureElementIdField(definition);
                     MoveAppendedHelperFieldsToEnd(definition, originalVisible, elementIdFieldId);
                     StripNonDataRows(temp);
+                    if (temp.IsDataOutOfDate())
+                    {
+                        temp.RefreshData();
+                    }
 
                     // The body reader leaves rows unclassified; with titles, headers and totals
                     // stripped every non-empty body row of the copy is a data row.

@@ -209,9 +209,9 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                         // parameters, gets an empty string, so the list still holds one entry per
                         // comparable field.
                         if (visibleIndex >= 0 &&
-                            visibleIndex < (tableElement.TableParameters?.Count ?? 0))
+                            visibleIndex + 2 < (tableElement.TableParameters?.Count ?? 0))
                         {
-                            displayValue = tableElement.TableParameters[visibleIndex]?.Value ?? string.Empty;
+                            displayValue = tableElement.TableParameters[visibleIndex + 2]?.Value ?? string.Empty;
                         }
                         else
                         {

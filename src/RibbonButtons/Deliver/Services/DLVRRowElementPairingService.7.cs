@@ -92,9 +92,9 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                         // An index outside TableParameters becomes an empty cell instead of
                         // shifting the remaining columns. This keeps every signature at the same
                         // column count.
-                        var value = index < 0 || index >= tableElement.TableParameters.Count
+                        var value = index < 0 || index + 2 >= tableElement.TableParameters.Count
                             ? string.Empty
-                            : tableElement.TableParameters[index]?.Value ?? string.Empty;
+                            : tableElement.TableParameters[index + 2]?.Value ?? string.Empty;
                         cells.Add(value);
                     }
 
