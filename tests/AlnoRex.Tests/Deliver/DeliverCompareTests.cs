@@ -1,6 +1,7 @@
 using AlnoRex.RibbonButtons.Deliver.Models;
 using AlnoRex.RibbonButtons.Deliver.Services;
 using Autodesk.Revit.DB;
+using ClosedXML.Excel;
 using Xunit;
 
 namespace AlnoRex.Tests.Deliver;
@@ -35,6 +36,19 @@ public class DeliverCompareTests
         Assert.Equal("D3", data.Single(d => d.Status == DLVRRowCompareStatus.Deleted).OldRow.VisibleCellTexts[1]);
         Assert.Equal("D4", data.Single(d => d.Status == DLVRRowCompareStatus.Added).NewRow.VisibleCellTexts[1]);
         Assert.False(result.ComparisonBasisChanged);
+
+        // The exported sheet of the current rows gets one synthetic row for the deleted door.
+        using var workbook = new XLWorkbook();
+        var sheet = workbook.Worksheets.Add("Doors");
+        for (var i = 0; i < after.Rows.Count; i++)
+            for (var c = 0; c < after.Rows[i].VisibleCellTexts.Count; c++)
+                sheet.Cell(i + 1, c + 1).Value = after.Rows[i].VisibleCellTexts[c];
+        var map = new DLVRCompareExportRowMapBuilder().Build(sheet, result);
+        var deleted = Assert.Single(map.Entries, e => e.IsSynthetic);
+        Assert.Equal(DLVRCompareRenderSourceKind.SnapshotDeleted, deleted.SourceKind);
+        Assert.Equal("D3", deleted.CellTexts[1]);
+        Assert.All(map.Entries.Where(e => !e.IsSynthetic), e => Assert.True(e.ExcelRowNumberBeforeSyntheticInsertion > 0));
+        Assert.Equal(after.Rows.Count, map.Entries.Count(e => !e.IsSynthetic));
 
         // The debug dump of the comparison writes every file it names.
         var dump = new DLVRDebugSnapshotDumpService().WriteComparisonDump(before, after, result);

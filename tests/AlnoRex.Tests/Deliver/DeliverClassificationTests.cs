@@ -1,0 +1,51 @@
+using AlnoRex.RibbonButtons.Deliver.Models;
+using AlnoRex.RibbonButtons.Deliver.Services;
+using Autodesk.Revit.DB;
+using Xunit;
+
+namespace AlnoRex.Tests.Deliver;
+
+/// <summary>Row classification for the formatted export and the compare eligibility of a schedule.</summary>
+public class DeliverClassificationTests
+{
+    [Fact]
+    public void Classification_counts_the_data_rows_under_group_headers_and_footers_with_a_stable_hash()
+    {
+        var model = new DeliverModel();
+        var grouping = model.Itemized.Definition.GetSortGroupField(0);
+        grouping.ShowHeader = true;
+        grouping.ShowFooter = true;
+        grouping.ShowFooterCount = true;
+        model.Itemized.Definition.SetSortGroupField(0, grouping);
+        var service = new DLVRSnapshotBuildService();
+
+        var first = service.Classify(model.Document, model.Itemized, new ScheduleClassificationOptions());
+        var second = service.Classify(model.Document, model.Itemized, new ScheduleClassificationOptions());
+
+        Assert.Equal(3, first.DataRowCount);
+        Assert.Equal(0, first.UnknownRowCount);
+        Assert.Contains(first.Rows, r => r.RowKind == DLVRExportSnapshotRowKind.GroupHeader);
+        Assert.Contains(first.Rows, r => r.RowKind == DLVRExportSnapshotRowKind.GroupFooter);
+        Assert.Equal(first.ClassificationHash, second.ClassificationHash);
+    }
+
+    [Fact]
+    public void Eligibility_needs_sort_fields_and_unique_keys_in_an_itemized_schedule()
+    {
+        var model = new DeliverModel();
+        var service = new DLVRScheduleComparisonEligibilityService();
+
+        var sorted = service.Evaluate(model.Itemized, new[] { "a", "b" });
+        Assert.Equal(DLVRCompareStatus.NoSnapshot, sorted.Status);
+        Assert.True(sorted.CanCompare);
+
+        var duplicated = service.Evaluate(model.Itemized, new[] { "a", "a" });
+        Assert.Equal(DLVRCompareStatus.Broken, duplicated.Status);
+        Assert.False(duplicated.CanCompare);
+
+        model.Itemized.Definition.ClearSortGroupFields();
+        var unsorted = service.Evaluate(model.Itemized);
+        Assert.Equal(DLVRCompareStatus.ExportOnly, unsorted.Status);
+        Assert.False(unsorted.CanCompare);
+    }
+}
