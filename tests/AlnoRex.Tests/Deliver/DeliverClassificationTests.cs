@@ -1,5 +1,6 @@
 using AlnoRex.RibbonButtons.Deliver.Models;
 using AlnoRex.RibbonButtons.Deliver.Services;
+using AlnoRex.RibbonButtons.Shared.Schedules;
 using Autodesk.Revit.DB;
 using Xunit;
 
@@ -27,6 +28,28 @@ public class DeliverClassificationTests
         Assert.Contains(first.Rows, r => r.RowKind == DLVRExportSnapshotRowKind.GroupHeader);
         Assert.Contains(first.Rows, r => r.RowKind == DLVRExportSnapshotRowKind.GroupFooter);
         Assert.Equal(first.ClassificationHash, second.ClassificationHash);
+    }
+
+    [Fact]
+    public void Data_only_rows_for_deliver_put_family_and_type_first_and_sort_by_it_on_a_rolled_back_copy()
+    {
+        var model = new DeliverModel();
+        var marks = new ViewSchedule(model.Document, DeliverModel.Doors.Id, "Marks");
+        var mark = marks.Definition.AddField(ScheduleFieldType.Instance, new ElementId(BuiltInParameter.ALL_MODEL_MARK));
+        marks.Definition.AddSortGroupField(new ScheduleSortGroupField(mark.FieldId, ScheduleSortOrder.Descending));
+
+        var rows = ScheduleDataOnlyExtractionService.BuildDataOnlyRowsForDeliver(marks, ReadBody, "Test copy");
+
+        Assert.Equal(new[] { "Door: T1|D1", "Door: T1|D2", "Door: T2|D3" }, rows.Select(r => string.Join("|", r)));
+        Assert.Equal(new[] { "Mark", "D3", "D2", "D1" }, ReadBody(marks).Select(r => string.Join("|", r)));
+    }
+
+    private static List<IReadOnlyList<string>> ReadBody(ViewSchedule schedule)
+    {
+        var body = schedule.GetTableData().GetSectionData(SectionType.Body);
+        return Enumerable.Range(0, body.NumberOfRows)
+            .Select(r => (IReadOnlyList<string>)Enumerable.Range(0, body.NumberOfColumns).Select(c => schedule.GetCellText(SectionType.Body, r, c)).ToList())
+            .ToList();
     }
 
     [Fact]
