@@ -475,7 +475,7 @@ public static class ArcLicenseRuntime
         };
     }
 
-    public static async Task<(bool success, string? error)> RefreshDashboardStatusAsync()
+    public static async Task<(bool Success, string? ErrorMessage)> RefreshDashboardStatusAsync()
     {
         var initResult = await EnsureManagerReadyAsync().ConfigureAwait(false);
         var isReady = initResult.ready;
@@ -489,7 +489,7 @@ public static class ArcLicenseRuntime
         return await manager.RefreshDashboardStatusAsync(CancellationToken.None).ConfigureAwait(false);
     }
 
-    public static async Task<(bool success, string? error)> UpdateLicenseCredentialsAsync(string? licenseKey, string? email)
+    public static async Task<(bool Success, string? ErrorMessage)> UpdateLicenseCredentialsAsync(string? licenseKey, string? email)
     {
         var initResult = await EnsureManagerReadyAsync().ConfigureAwait(false);
         var isReady = initResult.ready;
@@ -503,7 +503,7 @@ public static class ArcLicenseRuntime
         return await manager.UpdateLicenseCredentialsAsync(licenseKey, email, CancellationToken.None).ConfigureAwait(false);
     }
 
-    public static async Task<(bool success, string? error)> LogoutSessionAsync(bool clearLicenseCredentials)
+    public static async Task<(bool Success, string? ErrorMessage)> LogoutSessionAsync(bool includeLicenseDeactivation)
     {
         var initResult = await EnsureManagerReadyAsync().ConfigureAwait(false);
         var ok = initResult.ready;
@@ -514,7 +514,7 @@ public static class ArcLicenseRuntime
             return (false, string.IsNullOrWhiteSpace(error) ? "Licencování není inicializováno." : error);
         }
 
-        return await manager.LogoutSessionAsync(clearLicenseCredentials, CancellationToken.None).ConfigureAwait(false);
+        return await manager.LogoutSessionAsync(includeLicenseDeactivation, CancellationToken.None).ConfigureAwait(false);
     }
 
     public static async Task StartUsageSessionAsync()
@@ -686,7 +686,7 @@ public static class ArcLicenseRuntime
         try
         {
             var (success, error) = UpdateLicenseCredentialsAsync(normalizedKey, normalizedEmail).GetAwaiter().GetResult();
-            if (success)
+            if (success && IsFeatureAccessAllowed())
             {
                 return true;
             }

@@ -286,7 +286,7 @@ namespace AlnoRex.RibbonButtons.Shared.UI
             {
                 var content = System.IO.File.ReadAllText(path);
                 var title = Path.GetFileNameWithoutExtension(path);
-                var window = new LegalTextWindow(this, title, content, _loc, _settingsStore);
+                var window = new Flow.UI.LegalTextWindow(this, title, content, Flow.Localization.FlowLocalization.Load(FlowAppUiSettingsStore.ToFlowLocale(_loc.LoadedLocale)));
                 window.ShowDialog();
             }
             catch (Exception ex)

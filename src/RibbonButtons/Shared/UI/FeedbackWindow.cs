@@ -504,7 +504,7 @@ namespace AlnoRex.RibbonButtons.Shared.UI
         {
             // With no settings store, theme mode 0 is applied. The animation is off because the
             // window is not yet shown.
-            AlnoRexThemeService.Apply(Resources, (AlnoRexThemeMode)(_settingsStore?.GetThemeMode() ?? 0), animate: false);
+            AlnoRexThemeService.Apply(Resources, (AlnoRexThemeMode)(_settingsStore?.GetThemeMode() ?? 0));
         }
     }
 }
