@@ -1,0 +1,55 @@
+using AlnoRex.App;
+using AlnoRex.Licensing;
+using AlnoRex.Utils;
+using Autodesk.Revit.UI;
+
+namespace AlnoRex.Tests.Licensing;
+
+/// <summary>
+/// The add-in's start as Revit runs it: OnStartup builds the ribbon, the commands' licence check
+/// still refuses, OnShutdown ends licensing.
+/// </summary>
+[Collection("Licence")]
+public class StartupTests
+{
+    [Fact]
+    public void Startup_builds_the_ribbon_and_shutdown_ends_licensing()
+    {
+        LicenceTestServer.WriteConfigFile(null);
+        var app = new UIControlledApplication();
+        var entry = new MainEntryPoint2024();
+
+        Assert.Equal(Result.Succeeded, entry.OnStartup(app));
+        List<PushButton> buttons;
+        try
+        {
+            buttons = app.GetRibbonPanels(RibbonName.TAB).SelectMany(p => p.GetItems()).OfType<PushButton>().ToList();
+            Assert.Equal(
+                new[] { "AlnoRex.RibbonButtons.Flow.Main.FlowMain", "AlnoRex.RibbonButtons.Deliver.Main.DLVRMain" },
+                buttons.Select(b => b.ClassName));
+            foreach (var button in buttons)
+            {
+                Assert.Equal(PathFinder.GetAssemblyPath(), button.AssemblyName);
+                Assert.True(typeof(IExternalCommand).IsAssignableFrom(typeof(MainEntryPoint2024).Assembly.GetType(button.ClassName)));
+                Assert.True(button.Enabled);
+            }
+
+            buttons[0].Enabled = false;
+            app.RaiseIdling();
+            Assert.True(buttons[0].Enabled);
+
+            Assert.False(ArcLicenseRuntime.EnsureLicensedOrShowMessage("AlnoRex Flow"));
+            Assert.Equal("mode_unknown", ArcLicenseRuntime.GetDashboardStatus().BlockReason);
+        }
+        finally
+        {
+            Assert.Equal(Result.Succeeded, entry.OnShutdown(app));
+        }
+
+        buttons[0].Enabled = false;
+        app.RaiseIdling();
+        Assert.False(buttons[0].Enabled);
+        Assert.False(ArcLicenseRuntime.EnsureLicensedOrShowMessage("AlnoRex Deliver"));
+        Assert.Equal("Licencování není inicializováno.", ArcLicenseRuntime.GetDashboardStatus().StatusMessage);
+    }
+}
