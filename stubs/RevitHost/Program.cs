@@ -39,6 +39,7 @@ var commandData = new ExternalCommandData(new UIApplication(document));
 foreach (var button in buttons)
 {
     Console.WriteLine($"Press '{button.ItemText}':");
+    var dialogsBefore = TaskDialog.Shown.Count;
     try
     {
         var command = (IExternalCommand)Activator.CreateInstance(Assembly.LoadFrom(button.AssemblyName).GetType(button.ClassName, true)!)!;
@@ -50,6 +51,9 @@ foreach (var button in buttons)
     {
         Console.WriteLine($"  {ex.GetType().FullName}: {ex.Message}");
     }
+
+    foreach (var dialog in TaskDialog.Shown.Skip(dialogsBefore))
+        Console.WriteLine("  Task dialog: " + dialog.Replace("\n", " "));
 }
 
 Console.WriteLine("OnShutdown: " + application.OnShutdown(controlledApplication));

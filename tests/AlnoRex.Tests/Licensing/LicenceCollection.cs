@@ -1,3 +1,5 @@
+using Xunit;
+
 namespace AlnoRex.Tests.Licensing;
 
 /// <summary>

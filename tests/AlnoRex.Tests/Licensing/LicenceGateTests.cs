@@ -1,4 +1,5 @@
 using AlnoRex.Licensing;
+using Xunit;
 
 namespace AlnoRex.Tests.Licensing;
 

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using AlnoRex.Licensing;
 using Autodesk.Revit.UI;
+using Xunit;
 
 namespace AlnoRex.Tests.Licensing;
 
@@ -81,8 +82,8 @@ public class LicenceServicesTests
             Assert.True(stored.GetProperty("has_dump").GetBoolean());
             Assert.NotEmpty(stored.GetProperty("session_id").GetString());
             Assert.NotEmpty(stored.GetProperty("client_hash").GetString());
-            Assert.False(notSent.Success);
-            Assert.False(string.IsNullOrWhiteSpace(notSent.ErrorMessage));
+            Assert.False(notSent.success);
+            Assert.False(string.IsNullOrWhiteSpace(notSent.error));
         }
         finally
         {

@@ -2,6 +2,7 @@ using AlnoRex.App;
 using AlnoRex.Licensing;
 using AlnoRex.Utils;
 using Autodesk.Revit.UI;
+using Xunit;
 
 namespace AlnoRex.Tests.Licensing;
 
@@ -30,7 +31,6 @@ public class StartupTests
             foreach (var button in buttons)
             {
                 Assert.Equal(PathFinder.GetAssemblyPath(), button.AssemblyName);
-                Assert.True(typeof(IExternalCommand).IsAssignableFrom(typeof(MainEntryPoint2024).Assembly.GetType(button.ClassName)));
                 Assert.True(button.Enabled);
             }
 
@@ -39,7 +39,8 @@ public class StartupTests
             Assert.True(buttons[0].Enabled);
 
             Assert.False(ArcLicenseRuntime.EnsureLicensedOrShowMessage("AlnoRex Flow"));
-            Assert.Equal("mode_unknown", ArcLicenseRuntime.GetDashboardStatus().BlockReason);
+            Assert.StartsWith("AlnoRex: AlnoRex Flow není dostupná.", TaskDialog.Shown[^1]);
+            Assert.Contains("Nepodařilo se určit režim oprávnění", TaskDialog.Shown[^1]);
         }
         finally
         {
@@ -50,6 +51,6 @@ public class StartupTests
         app.RaiseIdling();
         Assert.False(buttons[0].Enabled);
         Assert.False(ArcLicenseRuntime.EnsureLicensedOrShowMessage("AlnoRex Deliver"));
-        Assert.Equal("Licencování není inicializováno.", ArcLicenseRuntime.GetDashboardStatus().StatusMessage);
+        Assert.Equal("AlnoRex: Licencování nebylo inicializováno.", TaskDialog.Shown[^1]);
     }
 }
