@@ -39,6 +39,7 @@ public class FlowImportEventHandlerTests
         var last = progress.Last();
         Assert.True(last.IsTerminal);
         Assert.Equal(terminalKey, last.MessageKey);
+        Assert.Equal(fail, TaskDialog.Shown.Contains("AlnoRex Flow: workbook unreadable"));
         using var next = new Transaction(model.Document, "next");
         Assert.Equal(TransactionStatus.Started, next.Start());
     }
