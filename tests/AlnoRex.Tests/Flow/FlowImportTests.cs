@@ -3,6 +3,7 @@ using System.Reflection;
 using AlnoRex.RibbonButtons.Flow.Excel;
 using AlnoRex.RibbonButtons.Flow.FailReporter;
 using AlnoRex.RibbonButtons.Flow.FlowTable;
+using AlnoRex.RibbonButtons.Flow.Processing;
 using AlnoRex.Utils;
 using AlnoRex.Utils.Retrievers;
 using Autodesk.Revit.DB;
@@ -104,5 +105,44 @@ public class FlowImportTests
         Assert.Equal("abc", reportSheet.Cell(2, 6).GetString());
         Assert.False(reportSheet.Row(1).IsHidden);
         Assert.False(reportBook.Worksheets.Contains("_FLOW_LISTS"));
+    }
+
+    [Fact]
+    public void Family_and_type_names_edited_in_a_type_workbook_rename_the_type()
+    {
+        var model = new FlowModel();
+        var path = Path.Combine(TestProfile.NewFolder("flow-import"), "types.xlsx");
+        using (var workbook = new XLWorkbook())
+        {
+            // The identity columns of a type export: hidden field info, headings, one row per type.
+            var sheet = workbook.Worksheets.Add("Walls 01");
+            sheet.Cell(1, 1).Value = "Name: UniqueId\r\nIsReadOnly: True\r\nParameterId:";
+            sheet.Cell(1, 2).Value = "Name: ElementIdField\r\nIsReadOnly: True\r\nParameterId:";
+            sheet.Cell(1, 3).Value = "Name: FamilyName\r\nParameterId: -1002002\r\nParameterSource: Type\r\nValueKind: Text";
+            sheet.Cell(1, 4).Value = "Name: TypeName\r\nParameterId: -1002050\r\nParameterSource: Type\r\nValueKind: Text";
+            sheet.Cell(2, 1).Value = "UniqueID";
+            sheet.Cell(3, 1).Value = model.WallType.UniqueId;
+            sheet.Cell(3, 2).Value = model.WallType.Id.ToString();
+            sheet.Cell(3, 3).Value = "Brick Wall";
+            sheet.Cell(3, 4).Value = "Generic 250";
+            workbook.SaveAs(path);
+        }
+
+        var table = ReadSheet(model.Document, path, "Walls 01");
+        // What ImportParametersProcessor.HandleTypeIdentityRenames does once the warning is answered Apply.
+        var processor = new ImportParametersProcessor(model.Document);
+        var changes = typeof(ImportParametersProcessor).GetMethod("CollectTypeIdentityChanges", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(processor, new object[] { table, 3, 4, -1 });
+        using (var transaction = new Transaction(model.Document, "AlnoRex Flow - Import"))
+        {
+            transaction.Start();
+            typeof(ImportParametersProcessor).GetMethod("ApplyTypeIdentityChanges", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(processor, new[] { changes });
+            transaction.Commit();
+        }
+
+        Assert.Equal("Generic 250", model.WallType.Name);
+        Assert.Equal("Brick Wall", model.WallType.FamilyName);
+        Assert.Equal("Generic 250", model.First.Name);
     }
 }
