@@ -1,4 +1,3 @@
-using System;
 using Autodesk.Revit.DB;
 
 namespace AlnoRex.Utils.Converters
