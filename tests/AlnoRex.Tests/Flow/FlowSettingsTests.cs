@@ -46,7 +46,7 @@ public class FlowSettingsTests
         Assert.Equal("Ready.", FlowLocalization.Load(FlowLocale.English).T("feature.progress.idle", "fallback"));
         var czech = FlowLocalization.Load(FlowLocale.Czech);
         Assert.Equal("Připraveno.", czech.T("feature.progress.idle", "fallback"));
-        Assert.Equal("How to edit:", czech.T("excel.instructions.line_1", "fallback"));
+        Assert.Equal("Bold", czech.T("settings.style_editor.bold", "fallback"));
         Assert.Equal("fallback", czech.T("no.such.key", "fallback"));
     }
 }
