@@ -525,7 +525,8 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
                     },
                     "deliver.export.mode.selection",
                     "Deliver/Export/ModeSelection");
-                // A null choice or "cancel" aborts with no export context stored.
+                // A null or empty choice (the dialog closed) or "cancel" aborts with no export
+                // context stored.
                 if (string.IsNullOrEmpty(choice) || choice == "cancel")
                 {
                     return;
