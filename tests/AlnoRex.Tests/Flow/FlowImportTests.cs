@@ -56,6 +56,10 @@ public class FlowImportTests
     public void Edited_workbook_is_read_back_and_written_inside_a_transaction()
     {
         var model = new FlowModel();
+        var mark = new ParameterElement(model.Document, "Mark", new ForgeTypeId("autodesk.spec:spec.string-2.0.0"));
+        foreach (var wall in new[] { model.First, model.Second })
+            wall.AddParameter(new Parameter(mark.GetDefinition(), StorageType.String, "M") { IsReadOnly = true });
+        model.Schedule.Definition.AddField(ScheduleFieldType.Instance, mark.Id);
         var path = FlowModel.Write(model.Document, model.ExportInstanceTable(), "Walls 01");
         using (var workbook = new XLWorkbook(path))
         {
@@ -64,12 +68,13 @@ public class FlowImportTests
             sheet.Cell(4, 4).Value = "Ano";
             sheet.Cell(3, 5).Value = 1250.0.ToString(CultureInfo.CurrentCulture);
             sheet.Cell(4, 5).Value = "abc";
+            sheet.Cell(3, 6).Value = "read-only";
             workbook.Save();
         }
 
         var table = ReadSheet(model.Document, path, "Walls 01");
         Assert.Equal("export", table.Name);
-        Assert.Equal(new long[] { -1, -1, FlowModel.CommentsId, model.Checked.Id.Value, model.Offset.Id.Value },
+        Assert.Equal(new long[] { -1, -1, FlowModel.CommentsId, model.Checked.Id.Value, model.Offset.Id.Value, mark.Id.Value },
             table.Fields.Select(f => f.ParameterId?.Value ?? -1));
         Assert.True(table.Fields[0].IsReadOnly && table.Fields[1].IsReadOnly);
         Assert.Equal(new[] { model.First.Id, model.Second.Id }, table.TableElements.Select(e => e.ElementId));
@@ -88,8 +93,9 @@ public class FlowImportTests
         Assert.Equal(1, model.Second.get_Parameter(model.Checked.GetDefinition()).AsInteger());
         Assert.Equal(1250 / 304.8, model.First.get_Parameter(model.Offset.GetDefinition()).AsDouble(), 6);
         Assert.Equal(2.0, model.Second.get_Parameter(model.Offset.GetDefinition()).AsDouble());
+        Assert.Equal("M", model.First.LookupParameter("Mark").AsString());
 
-        // The cell that can't be set is reported, with the value it kept.
+        // The cell that can't be set is reported, with the value it kept; the read-only one is left alone.
         var failure = Assert.IsType<FailReportRow>(Assert.Single(failures));
         Assert.Equal(new[] { model.Second.Id.ToString(), "Offset", "False", "Double", model.Second.get_Parameter(model.Offset.GetDefinition()).AsValueString(), "abc" },
             failure.Cells.Select(c => c.Content));
