@@ -31,6 +31,7 @@ public class StartupTests
             foreach (var button in buttons)
             {
                 Assert.Equal(PathFinder.GetAssemblyPath(), button.AssemblyName);
+                Assert.True(typeof(IExternalCommand).IsAssignableFrom(typeof(MainEntryPoint2024).Assembly.GetType(button.ClassName)));
                 Assert.True(button.Enabled);
             }
 
