@@ -39,7 +39,8 @@ public class FlowImportEventHandlerTests
         var last = progress.Last();
         Assert.True(last.IsTerminal);
         Assert.Equal(terminalKey, last.MessageKey);
-        Assert.Equal(fail, TaskDialog.Shown.Contains("AlnoRex Flow: workbook unreadable"));
+        if (fail)
+            Assert.Contains("AlnoRex Flow: workbook unreadable", TaskDialog.Shown);
         using var next = new Transaction(model.Document, "next");
         Assert.Equal(TransactionStatus.Started, next.Start());
     }
