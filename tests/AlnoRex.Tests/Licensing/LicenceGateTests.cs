@@ -119,4 +119,26 @@ public class LicenceGateTests
             LicenceTestServer.WriteConfigFile(null);
         }
     }
+
+    [Fact]
+    public void Server_replies_map_to_operating_modes()
+    {
+        static ArcOperatingMode Mode(string type, bool? allowed, string reason = null, string paidFrom = null) =>
+            ArcEntitlementResolver.ResolveModeFromPayload(new ArcLicenseServerResponse
+            {
+                EntitlementType = type, Allowed = allowed, BlockReason = reason, PaidRequiredFromVersion = paidFrom
+            }, "1.2.0");
+
+        Assert.Equal(ArcOperatingMode.Unknown, ArcEntitlementResolver.ResolveModeFromPayload(null, "1.2.0"));
+        Assert.Equal(ArcOperatingMode.Disabled, Mode("FREE", true, "APP_DISABLED"));
+        Assert.Equal(ArcOperatingMode.Disabled, Mode("PAID", false, "VERSION_BELOW_MIN"));
+        Assert.Equal(ArcOperatingMode.Free, Mode("FREE", true));
+        Assert.Equal(ArcOperatingMode.PaidRequired, Mode("FREE", false, "PAID_REQUIRED_VERSION"));
+        Assert.Equal(ArcOperatingMode.Blocked, Mode("FREE", false));
+        Assert.Equal(ArcOperatingMode.Free, Mode("PAID", false, null, "2.0"));
+        Assert.Equal(ArcOperatingMode.PaidRequired, Mode("PAID", false));
+        Assert.Equal(ArcOperatingMode.Blocked, Mode("OTHER", false));
+        Assert.False(new ArcLicenseServerResponse { Allowed = false, Ok = true }.IsAllowedByServer());
+        Assert.False(new ArcLicenseServerResponse().IsAllowedByServer());
+    }
 }
