@@ -3,6 +3,7 @@ using System.Reflection;
 using AlnoRex.RibbonButtons.Flow.Excel;
 using AlnoRex.RibbonButtons.Flow.FailReporter;
 using AlnoRex.RibbonButtons.Flow.FlowTable;
+using AlnoRex.RibbonButtons.Flow.Processing;
 using AlnoRex.Utils;
 using AlnoRex.Utils.Retrievers;
 using Autodesk.Revit.DB;
@@ -55,6 +56,10 @@ public class FlowImportTests
     public void Edited_workbook_is_read_back_and_written_inside_a_transaction()
     {
         var model = new FlowModel();
+        var mark = new ParameterElement(model.Document, "Mark", new ForgeTypeId("autodesk.spec:spec.string-2.0.0"));
+        foreach (var wall in new[] { model.First, model.Second })
+            wall.AddParameter(new Parameter(mark.GetDefinition(), StorageType.String, "M") { IsReadOnly = true });
+        model.Schedule.Definition.AddField(ScheduleFieldType.Instance, mark.Id);
         var path = FlowModel.Write(model.Document, model.ExportInstanceTable(), "Walls 01");
         using (var workbook = new XLWorkbook(path))
         {
@@ -63,12 +68,13 @@ public class FlowImportTests
             sheet.Cell(4, 4).Value = "Ano";
             sheet.Cell(3, 5).Value = 1250.0.ToString(CultureInfo.CurrentCulture);
             sheet.Cell(4, 5).Value = "abc";
+            sheet.Cell(3, 6).Value = "read-only";
             workbook.Save();
         }
 
         var table = ReadSheet(model.Document, path, "Walls 01");
         Assert.Equal("export", table.Name);
-        Assert.Equal(new long[] { -1, -1, FlowModel.CommentsId, model.Checked.Id.Value, model.Offset.Id.Value },
+        Assert.Equal(new long[] { -1, -1, FlowModel.CommentsId, model.Checked.Id.Value, model.Offset.Id.Value, mark.Id.Value },
             table.Fields.Select(f => f.ParameterId?.Value ?? -1));
         Assert.True(table.Fields[0].IsReadOnly && table.Fields[1].IsReadOnly);
         Assert.Equal(new[] { model.First.Id, model.Second.Id }, table.TableElements.Select(e => e.ElementId));
@@ -87,8 +93,9 @@ public class FlowImportTests
         Assert.Equal(1, model.Second.get_Parameter(model.Checked.GetDefinition()).AsInteger());
         Assert.Equal(1250 / 304.8, model.First.get_Parameter(model.Offset.GetDefinition()).AsDouble(), 6);
         Assert.Equal(2.0, model.Second.get_Parameter(model.Offset.GetDefinition()).AsDouble());
+        Assert.Equal("M", model.First.LookupParameter("Mark").AsString());
 
-        // The cell that can't be set is reported, with the value it kept.
+        // The cell that can't be set is reported, with the value it kept; the read-only one is left alone.
         var failure = Assert.IsType<FailReportRow>(Assert.Single(failures));
         Assert.Equal(new[] { model.Second.Id.ToString(), "Offset", "False", "Double", model.Second.get_Parameter(model.Offset.GetDefinition()).AsValueString(), "abc" },
             failure.Cells.Select(c => c.Content));
@@ -104,5 +111,44 @@ public class FlowImportTests
         Assert.Equal("abc", reportSheet.Cell(2, 6).GetString());
         Assert.False(reportSheet.Row(1).IsHidden);
         Assert.False(reportBook.Worksheets.Contains("_FLOW_LISTS"));
+    }
+
+    [Fact]
+    public void Family_and_type_names_edited_in_a_type_workbook_rename_the_type()
+    {
+        var model = new FlowModel();
+        var path = Path.Combine(TestProfile.NewFolder("flow-import"), "types.xlsx");
+        using (var workbook = new XLWorkbook())
+        {
+            // The identity columns of a type export: hidden field info, headings, one row per type.
+            var sheet = workbook.Worksheets.Add("Walls 01");
+            sheet.Cell(1, 1).Value = "Name: UniqueId\r\nIsReadOnly: True\r\nParameterId:";
+            sheet.Cell(1, 2).Value = "Name: ElementIdField\r\nIsReadOnly: True\r\nParameterId:";
+            sheet.Cell(1, 3).Value = "Name: FamilyName\r\nParameterId: -1002002\r\nParameterSource: Type\r\nValueKind: Text";
+            sheet.Cell(1, 4).Value = "Name: TypeName\r\nParameterId: -1002050\r\nParameterSource: Type\r\nValueKind: Text";
+            sheet.Cell(2, 1).Value = "UniqueID";
+            sheet.Cell(3, 1).Value = model.WallType.UniqueId;
+            sheet.Cell(3, 2).Value = model.WallType.Id.ToString();
+            sheet.Cell(3, 3).Value = "Brick Wall";
+            sheet.Cell(3, 4).Value = "Generic 250";
+            workbook.SaveAs(path);
+        }
+
+        var table = ReadSheet(model.Document, path, "Walls 01");
+        // What ImportParametersProcessor.HandleTypeIdentityRenames does once the warning is answered Apply.
+        var processor = new ImportParametersProcessor(model.Document);
+        var changes = typeof(ImportParametersProcessor).GetMethod("CollectTypeIdentityChanges", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(processor, new object[] { table, 3, 4, -1 });
+        using (var transaction = new Transaction(model.Document, "AlnoRex Flow - Import"))
+        {
+            transaction.Start();
+            typeof(ImportParametersProcessor).GetMethod("ApplyTypeIdentityChanges", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(processor, new[] { changes });
+            transaction.Commit();
+        }
+
+        Assert.Equal("Generic 250", model.WallType.Name);
+        Assert.Equal("Brick Wall", model.WallType.FamilyName);
+        Assert.Equal("Generic 250", model.First.Name);
     }
 }
