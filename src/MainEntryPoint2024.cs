@@ -1,6 +1,7 @@
 using Autodesk.Revit.UI;
 using AlnoRex.App;
 using AlnoRex.Licensing;
+using AlnoRex.RibbonButtons.Silencer.Services;
 using AlnoRex.Utils;
 
 namespace AlnoRex
@@ -27,13 +28,17 @@ namespace AlnoRex
                 "AlnoRex.RibbonButtons.Deliver.Main.DLVRMain",
                 "Snímky výkazů, porovnání se současným stavem a formátovaný export do Excelu.");
 
-            // Silencer button: added with the Silencer command.
+            AddProtectedButton(panel, RibbonName.SILENCER, "Silencer",
+                "AlnoRex.RibbonButtons.Silencer.Main.SilencerMain",
+                "Záznam dialogů Revitu a jejich automatické odpovídání podle pravidel projektu.");
 
             return Result.Succeeded;
         }
 
         public Result OnShutdown(UIControlledApplication application)
         {
+            // The dialog listener, if a Silencer launch started it, runs until Revit closes.
+            SilencerDialogLogger.Stop();
             ArcLicenseRuntime.Shutdown();
             return Result.Succeeded;
         }

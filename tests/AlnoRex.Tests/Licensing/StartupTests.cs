@@ -26,7 +26,7 @@ public class StartupTests
         {
             buttons = app.GetRibbonPanels(RibbonName.TAB).SelectMany(p => p.GetItems()).OfType<PushButton>().ToList();
             Assert.Equal(
-                new[] { "AlnoRex.RibbonButtons.Flow.Main.FlowMain", "AlnoRex.RibbonButtons.Deliver.Main.DLVRMain" },
+                new[] { "AlnoRex.RibbonButtons.Flow.Main.FlowMain", "AlnoRex.RibbonButtons.Deliver.Main.DLVRMain", "AlnoRex.RibbonButtons.Silencer.Main.SilencerMain" },
                 buttons.Select(b => b.ClassName));
             foreach (var button in buttons)
             {
