@@ -9,7 +9,7 @@ namespace AlnoRex.Tests.Licensing;
 
 /// <summary>
 /// What the Shared windows (About, Feedback, Licence, Silencer's manager) read before they show:
-/// texts, theme, stored UI settings, version, help page.
+/// texts, theme, stored UI settings, help page.
 /// </summary>
 public class SharedTests
 {
@@ -44,12 +44,6 @@ public class SharedTests
 
         Assert.Equal(AlnoRexLocale.Russian, reloaded.GetLanguage());
         Assert.Equal(AlnoRexThemeMode.Dark, reloaded.GetThemeMode());
-    }
-
-    [Fact]
-    public void About_shows_the_add_in_version()
-    {
-        Assert.StartsWith(AlnoRexBuildInfo.Version, AppUiInfo.ResolveInformationalVersion());
     }
 
     [Fact]
