@@ -39,9 +39,11 @@ public class StartupTests
             app.RaiseIdling();
             Assert.True(buttons[0].Enabled);
 
+            // Other tests' dialogs may land in the shared list meanwhile: look only at the new ones.
+            var shownBefore = TaskDialog.Shown.Count;
             Assert.False(ArcLicenseRuntime.EnsureLicensedOrShowMessage("AlnoRex Flow"));
-            Assert.StartsWith("AlnoRex: AlnoRex Flow není dostupná.", TaskDialog.Shown[^1]);
-            Assert.Contains("Nepodařilo se určit režim oprávnění", TaskDialog.Shown[^1]);
+            Assert.Contains(TaskDialog.Shown.Skip(shownBefore),
+                d => d.StartsWith("AlnoRex: AlnoRex Flow není dostupná.") && d.Contains("Nepodařilo se určit režim oprávnění"));
         }
         finally
         {
@@ -51,7 +53,8 @@ public class StartupTests
         buttons[0].Enabled = false;
         app.RaiseIdling();
         Assert.False(buttons[0].Enabled);
+        var shownAfterShutdown = TaskDialog.Shown.Count;
         Assert.False(ArcLicenseRuntime.EnsureLicensedOrShowMessage("AlnoRex Deliver"));
-        Assert.Equal("AlnoRex: Licencování nebylo inicializováno.", TaskDialog.Shown[^1]);
+        Assert.Contains("AlnoRex: Licencování nebylo inicializováno.", TaskDialog.Shown.Skip(shownAfterShutdown));
     }
 }
