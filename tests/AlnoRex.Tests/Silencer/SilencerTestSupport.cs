@@ -35,20 +35,17 @@ internal static class SilencerTestSupport
     }
 
     /// <summary>
-    /// What SilencerDialogLogger.OnDialogBoxShowing does with one dialog, service by service in its
-    /// order (the handler is subscribed only by the WPF-bound EnsureStarted). The OK/Cancel buttons
-    /// are what its message probes give for the geometry dialog.
+    /// What SilencerDialogLogger.OnDialogBoxShowing does with one dialog, call by call in its order
+    /// (only the WPF-bound EnsureStarted subscribes it). It stops after the history entry's update:
+    /// the auto-action record, the log line and the overlay hand-off are left out.
     /// </summary>
     public static SilencerDecision Handle(UIApplication app, TaskDialogShowingEventArgs args, out int historyIndex)
     {
         var now = DateTime.Now;
         var argsType = args.GetType().FullName;
         var data = DialogMessageNormalizer.NormalizeWithPlaceholders(args.Message);
-        var buttons = new List<SilencerButtonOption>
-        {
-            new SilencerButtonOption { Label = "OK", Action = SilencerDialogAction.Ok, ResultCode = 1, IsVerified = true },
-            new SilencerButtonOption { Label = "Cancel", Action = SilencerDialogAction.Cancel, ResultCode = 2, IsVerified = true }
-        };
+        var buttons = typeof(SilencerDialogLogger).GetMethod("DetectKnownButtons", BindingFlags.NonPublic | BindingFlags.Static)
+            .Invoke(null, new object[] { args, data.RawMessage, data.NormalizedMessage, now }) as List<SilencerButtonOption>;
         var project = SilencerProjectContext.ResolveActiveProject(app);
         var rule = SilencerStateStore.ResolveMatchingEnabledRuleAndMarkSeen(project.ProjectKey, args.DialogId, argsType, data.NormalizedMessage, now);
         SilencerStateStore.UpsertDiscoveredDialog(args.DialogId, argsType, data.NormalizedMessage, data.RawMessage, buttons, now);
@@ -59,18 +56,7 @@ internal static class SilencerTestSupport
             new DialogCapture { DialogId = args.DialogId, ArgsType = argsType, RawMessage = data.RawMessage, NormalizedMessage = data.NormalizedMessage },
             SilencerStateStore.IsProjectProfileEnabled(project.ProjectKey),
             rule);
-        historyIndex = DialogHistoryService.RecordDialog(new DialogHistoryEntry
-        {
-            UtcTimestamp = now,
-            Mode = mode,
-            SourceEvent = "TaskDialogShowing",
-            ArgsType = argsType,
-            DialogId = args.DialogId,
-            RawMessage = data.RawMessage,
-            NormalizedMessage = data.NormalizedMessage,
-            PlaceholderMap = data.PlaceholderMap,
-            MatchedRuleId = rule?.Id ?? string.Empty
-        });
+        historyIndex = DialogHistoryService.RecordDialog(new DialogHistoryEntry { Mode = mode, DialogId = args.DialogId, MatchedRuleId = rule?.Id ?? string.Empty });
         if (decision.ShouldAutoResolve && decision.OverrideResult.HasValue)
         {
             args.OverrideResult(decision.OverrideResult.Value);

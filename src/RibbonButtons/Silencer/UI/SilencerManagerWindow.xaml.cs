@@ -15,6 +15,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using ComboBox = System.Windows.Controls.ComboBox;
 
 namespace AlnoRex.RibbonButtons.Silencer.UI
 {
