@@ -58,6 +58,26 @@ public class DeliverCompareTests
     }
 
     [Fact]
+    public void A_recreated_element_pairs_for_data_delivery_but_not_for_an_element_audit()
+    {
+        var model = new DeliverModel();
+        var before = model.Snapshot(model.Itemized);
+        model.Edit(() =>
+        {
+            model.Document.Delete(model.Doors1[2].Id);
+            model.AddDoor(model.TypeTwo, "D3");
+        });
+        var after = model.Snapshot(model.Itemized);
+
+        var delivery = _comparison.Compare(before, after, DLVRComparisonIntent.DataDelivery);
+        var audit = _comparison.Compare(before, after, DLVRComparisonIntent.ElementAudit);
+
+        Assert.All(delivery.RowDiffs, d => Assert.Equal(DLVRRowCompareStatus.Unchanged, d.Status));
+        Assert.Equal("D3", audit.RowDiffs.Single(d => d.Status == DLVRRowCompareStatus.Deleted).OldRow.VisibleCellTexts[1]);
+        Assert.Equal("D3", audit.RowDiffs.Single(d => d.Status == DLVRRowCompareStatus.Added).NewRow.VisibleCellTexts[1]);
+    }
+
+    [Fact]
     public void Not_itemized_compare_reports_the_changed_count_of_the_group_that_gained_an_element()
     {
         var model = new DeliverModel();

@@ -10,6 +10,7 @@ using ClosedXML.Excel;
 using Autodesk.Revit.UI;
 using System.Security.Principal;
 using System.Security.Cryptography;
+using AlnoRex.RibbonButtons.Deliver.Commands;
 
 namespace AlnoRex.RibbonButtons.Deliver.Services
 {
