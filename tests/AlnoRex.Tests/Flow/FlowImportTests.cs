@@ -29,7 +29,8 @@ public class FlowImportTests
 
     /// <summary>
     /// The per-cell write of ImportParametersProcessor.AddParameters for instance fields: editable
-    /// fields with a parameter id, the cell of the element's source row, ParameterSetter's report.
+    /// fields with a parameter id, the cell of the element's source row normalized as the processor
+    /// does, ParameterSetter's report. (AddParameters itself names the WPF conflict dialog.)
     /// </summary>
     private static List<TableRow> Apply(Document document, Table table)
     {
@@ -43,7 +44,9 @@ public class FlowImportTests
                 if (field.IsReadOnly || field.ParameterId == null || field.ParameterId == ElementId.InvalidElementId)
                     continue;
                 var parameter = ParameterRetriever.IdToParameter(field.ParameterId, element, document);
-                var failure = ParameterSetter.SetParameterWithReport(parameter, table.Rows[tableElement.SourceRowIndex].Cells[f].Content);
+                var value = typeof(ImportParametersProcessor).GetMethod("NormalizeImportValueForParameter", BindingFlags.NonPublic | BindingFlags.Static)!
+                    .Invoke(null, new object[] { table, field, parameter, element, table.Rows[tableElement.SourceRowIndex].Cells[f].Content });
+                var failure = ParameterSetter.SetParameterWithReport(parameter, (string)value);
                 if (failure != null)
                     failures.Add(failure);
             }
