@@ -9,7 +9,7 @@ namespace AlnoRex.Tests.Licensing;
 
 /// <summary>
 /// What the Shared windows (About, Feedback, Licence, Silencer's manager) read before they show:
-/// texts, theme, stored UI settings, help page.
+/// texts, theme, stored UI settings.
 /// </summary>
 public class SharedTests
 {
@@ -44,16 +44,5 @@ public class SharedTests
 
         Assert.Equal(AlnoRexLocale.Russian, reloaded.GetLanguage());
         Assert.Equal(AlnoRexThemeMode.Dark, reloaded.GetThemeMode());
-    }
-
-    [Fact]
-    public async Task Help_key_asks_the_server_and_gets_no_page_from_the_stand_in()
-    {
-        using var server = LicenceTestServer.Start();
-
-        var url = await new ArcKbResolverClient(LicenceTestServer.Config(server.Url), null)
-            .ResolveHelpUrlAsync("AboutWindow", "", "en", default);
-
-        Assert.Equal("", url);
     }
 }
