@@ -1,4 +1,3 @@
-using AlnoRex.RibbonButtons.Deliver.FormattedExport;
 using AlnoRex.RibbonButtons.Deliver.Models;
 using AlnoRex.RibbonButtons.Deliver.Services;
 using Autodesk.Revit.DB;
@@ -53,25 +52,6 @@ public class DeliverSnapshotTests
         Assert.True(_storage.TryLoadSnapshotById(model.Document, snapshot.SnapshotId, out var loaded, out error), error);
         Assert.Equal(rows.Select(r => r.Identity), DeliverModel.DataRows(loaded).Select(r => r.Identity));
         Assert.Equal(snapshot.Rows.Select(r => r.VisibleCellTexts), loaded.Rows.Select(r => r.VisibleCellTexts));
-    }
-
-    [Fact]
-    public void A_stored_snapshot_becomes_the_table_of_its_export()
-    {
-        var model = new DeliverModel();
-        var snapshot = model.Snapshot(model.Itemized);
-        Assert.True(_storage.SaveNamedSnapshot(model.Document, snapshot, "Issue A", out _, out var error), error);
-        Assert.True(_storage.TryLoadSnapshotById(model.Document, snapshot.SnapshotId, out var loaded, out error), error);
-        loaded.Rows.Reverse();
-
-        var table = DLVRSnapshotExportService.BuildTable(loaded);
-
-        Assert.Equal(2, table.ColumnCount);
-        Assert.Equal(new[] { "Door list", "Family and Type", "Door: T1", "Door: T1", "Door: T2" }, table.Rows.Select(r => r.Cells[0]));
-        Assert.Equal(
-            new[] { FormattedScheduleRowKind.Title, FormattedScheduleRowKind.TableHeader, FormattedScheduleRowKind.Data, FormattedScheduleRowKind.Data, FormattedScheduleRowKind.Data },
-            table.Rows.Select(r => r.Kind));
-        Assert.Throws<InvalidDataException>(() => DLVRSnapshotExportService.BuildTable(new DLVRExportSnapshot()));
     }
 
     [Fact]

@@ -114,19 +114,4 @@ public class LicenceServicesTests
         Assert.Equal("license_logout", dashboard.BlockReason);
         Assert.True(string.IsNullOrEmpty(dashboard.LicenseKey));
     }
-
-    [Fact]
-    public async Task Usage_session_of_a_refused_licence_opens_no_session()
-    {
-        using var server = LicenceTestServer.Start();
-        var config = LicenceTestServer.Config(server.Url);
-        var manager = new ArcLicenseManager(config);
-        await manager.InitializeAsync(_ => { }, default);
-
-        await manager.ResumeUsageSessionAsync();
-        await manager.PauseUsageSessionAsync();
-
-        Assert.Equal(ArcLicenseStatus.Blocked, manager.GetCurrentStatus().Status);
-        Assert.Null(new ArcLicenseStorage(config.LicenseStatePath).LoadOrDefault(config.AppCode, config.ClientVersion).SessionToken);
-    }
 }

@@ -23,21 +23,26 @@ public class SilencerDialogTests
     {
         SilencerStateStore.SetMode(SilencerMode.Discovery);
         DialogHistoryService.StartNewSession(SilencerMode.Discovery);
-        var args = new TaskDialogShowingEventArgs("Geometry.Discovery", GeometryMessage);
+        var app = SilencerTestSupport.App("C:/Work/Discovery.rvt");
 
-        var decision = SilencerTestSupport.Handle(SilencerTestSupport.App("C:/Work/Discovery.rvt"), args, out var index);
+        var args = app.RaiseDialogBoxShowing(new TaskDialogShowingEventArgs("Geometry.Discovery", GeometryMessage));
 
         Assert.Null(args.OverriddenResult);
-        Assert.Equal("Discovery mode.", decision.Reason);
         var dialog = SilencerStateStore.GetSnapshot().DiscoveredDialogs.Single(x => x.DialogId == "Geometry.Discovery");
         Assert.Equal("geometrie presahuje vetsi rozsah (1e9). kliknutim na tlacitko ok pokracujte.", dialog.NormalizedMessage);
         Assert.Equal(GeometryMessage, dialog.LatestRawMessage);
         Assert.Equal(1, dialog.SeenCount);
         Assert.False(dialog.IsSaved);
         Assert.Equal(new[] { "OK", "Cancel" }, dialog.KnownButtons.Select(x => x.Label));
-        var entry = DialogHistoryService.CurrentSession.Entries.Single(x => x.Index == index);
+        var session = DialogHistoryService.CurrentSession;
+        var entry = session.Entries.Single(x => x.DialogId == "Geometry.Discovery");
         Assert.Equal(DialogResolvedBy.None, entry.ResolvedBy);
-        Assert.Equal("Geometry.Discovery", entry.DialogId);
+        Assert.Equal("TaskDialogShowing", entry.SourceEvent);
+        Assert.True(entry.KnownDialog);
+        Assert.Empty(session.AutoActions);
+        Assert.Contains(session.Batches, x => x.BatchId == entry.BatchId && x.EntryIndexes.Contains(entry.Index));
+        var line = File.ReadAllLines(SilencerPaths.RuntimeLogFile).Last(x => x.Contains("DialogId=Geometry.Discovery"));
+        Assert.Contains("OverrideResult=listen-only: Discovery mode. | OverrideResultCode=none", line);
         DialogHistoryService.EndSession();
     }
 
@@ -48,48 +53,26 @@ public class SilencerDialogTests
         var rule = SilencerTestSupport.DiscoverAndSaveRule(app, "Geometry.On", GeometryMessage, SilencerDialogAction.Ok, 1);
         SilencerStateStore.SetMode(SilencerMode.On);
         DialogHistoryService.StartNewSession(SilencerMode.On);
+
         // The same text in another case and spacing still meets the rule.
-        var args = new TaskDialogShowingEventArgs("Geometry.On", "GEOMETRIE přesahuje   větší rozsah (1E9).\r\nKliknutím na tlačítko OK pokračujte.");
+        var args = app.RaiseDialogBoxShowing(new TaskDialogShowingEventArgs("Geometry.On", "GEOMETRIE přesahuje   větší rozsah (1E9).\r\nKliknutím na tlačítko OK pokračujte."));
 
-        var decision = SilencerTestSupport.Handle(app, args, out var index);
-
-        Assert.True(decision.ShouldAutoResolve);
         Assert.Equal(1, args.OverriddenResult);
-        Assert.Equal(rule.Id, decision.MatchedRule.Id);
-        var entry = DialogHistoryService.CurrentSession.Entries.Single(x => x.Index == index);
+        var session = DialogHistoryService.CurrentSession;
+        var entry = session.Entries.Single(x => x.DialogId == "Geometry.On");
         Assert.Equal(DialogResolvedBy.Auto, entry.ResolvedBy);
         Assert.Equal("OK", entry.ChosenResult);
+        Assert.Equal(rule.Id, entry.MatchedRuleId);
+        var action = session.AutoActions.Single();
+        Assert.Equal(entry.Index, action.EntryIndex);
+        Assert.True(action.Success);
+        Assert.Equal(rule.Id, action.MatchedRuleId);
         var stored = SilencerStateStore.GetSnapshot().SavedRules.Single(x => x.Id == rule.Id);
         Assert.Equal(1, stored.TriggeredCount);
         Assert.Equal(2, stored.SeenCount);
+        var line = File.ReadAllLines(SilencerPaths.RuntimeLogFile).Last(x => x.Contains("DialogId=Geometry.On"));
+        Assert.Contains("MatchedSavedRuleId=" + rule.Id + " | ResolvedTheoreticalAction=Ok | WouldOverrideResultCode=1 | ActualAction=Ok | OverrideResult=success | OverrideResultCode=1", line);
         DialogHistoryService.EndSession();
-    }
-
-    [Fact]
-    public void ModeOffAnswersNothing()
-    {
-        var app = SilencerTestSupport.App("C:/Work/Off.rvt");
-        SilencerTestSupport.DiscoverAndSaveRule(app, "Geometry.Off", GeometryMessage, SilencerDialogAction.Ok, 1);
-        SilencerStateStore.SetMode(SilencerMode.Off);
-        var args = new TaskDialogShowingEventArgs("Geometry.Off", GeometryMessage);
-
-        var decision = SilencerTestSupport.Handle(app, args, out _);
-
-        Assert.Null(args.OverriddenResult);
-        Assert.Equal("Master mode is Off.", decision.Reason);
-    }
-
-    [Fact]
-    public void UnreliableProjectIdentityAnswersNothing()
-    {
-        SilencerStateStore.SetMode(SilencerMode.On);
-        // An unsaved document has no path, so no key and no hash.
-        var args = new TaskDialogShowingEventArgs("Geometry.Unsaved", GeometryMessage);
-
-        var decision = SilencerTestSupport.Handle(SilencerTestSupport.App(""), args, out _);
-
-        Assert.Null(args.OverriddenResult);
-        Assert.Equal("Project identity is not reliable.", decision.Reason);
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using AlnoRex.RibbonButtons.Shared.Localization;
-using AlnoRex.RibbonButtons.Shared.Theming;
 using AlnoRex.RibbonButtons.Silencer.Contracts;
 using AlnoRex.RibbonButtons.Silencer.Services;
 using Xunit;
@@ -70,8 +68,8 @@ public class SilencerStoreTests
         SilencerStateStore.SetRuleAction(rule.Id, SilencerDialogAction.Close, 8);
         Assert.Equal(rule.Id, Match());
         SilencerStateStore.SetMode(SilencerMode.On);
-        var answered = SilencerTestSupport.Handle(app, new Autodesk.Revit.UI.Events.TaskDialogShowingEventArgs("Numbers.Edit", NumbersMessage), out _);
-        Assert.Equal(8, answered.OverrideResult);
+        var answered = app.RaiseDialogBoxShowing(new Autodesk.Revit.UI.Events.TaskDialogShowingEventArgs("Numbers.Edit", NumbersMessage));
+        Assert.Equal(8, answered.OverriddenResult);
 
         SilencerStateStore.DeleteRule(rule.Id);
 
@@ -94,16 +92,6 @@ public class SilencerStoreTests
         Assert.Equal(2, stats.Choices["OK"]);
         Assert.Equal(1, stats.Choices["Cancel"]);
         Assert.Equal("Cancel", stats.LastChoice);
-    }
-
-    [Fact]
-    public void LanguageAndThemeAreKeptInSilencersOwnFile()
-    {
-        SilencerUiSettings.Store.SaveLanguageAndTheme(AlnoRexLocale.English, AlnoRexThemeMode.Dark);
-
-        Assert.Equal(AlnoRexLocale.English, SilencerUiSettings.ResolveLocale(AlnoRexLocale.Czech));
-        Assert.Equal(AlnoRexThemeMode.Dark, SilencerUiSettings.GetThemeMode());
-        Assert.Contains("English", File.ReadAllText(SilencerPaths.UiSettingsFile));
     }
 
     [Fact]

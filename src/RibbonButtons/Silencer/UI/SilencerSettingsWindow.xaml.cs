@@ -17,7 +17,6 @@ namespace AlnoRex.RibbonButtons.Silencer.UI
         private readonly AlnoRexLocalization _loc;
         private readonly IAppUiSettingsStore _settingsStore;
         private readonly AlnoRexLocale _autoLocale;
-        private bool _isInitializing = true;
 
         public SilencerSettingsWindow(Window owner, AlnoRexLocalization localization, IAppUiSettingsStore settingsStore, AlnoRexLocale autoLocale)
         {
@@ -47,8 +46,8 @@ namespace AlnoRex.RibbonButtons.Silencer.UI
 
             Select(LanguageComboBox, _settingsStore?.GetLanguage());
             Select(ThemeComboBox, _settingsStore?.GetThemeMode() ?? AlnoRexThemeMode.Auto);
-            ApplyTheme();
-            _isInitializing = false;
+            // The window takes the stored theme; a new choice is stored on Save.
+            AlnoRexThemeService.Apply(Resources, GetSelectedThemeMode(), true);
         }
 
         /// <summary>
@@ -83,22 +82,6 @@ namespace AlnoRex.RibbonButtons.Silencer.UI
         private AlnoRexThemeMode GetSelectedThemeMode()
         {
             return (ThemeComboBox.SelectedItem as ComboBoxItem)?.Tag as AlnoRexThemeMode? ?? AlnoRexThemeMode.Auto;
-        }
-
-        private void ThemeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
-        {
-            if (_isInitializing)
-            {
-                return;
-            }
-
-            ApplyTheme();
-        }
-
-        private void ApplyTheme()
-        {
-            // Previews the theme on this window only; it is stored on Save.
-            AlnoRexThemeService.Apply(Resources, GetSelectedThemeMode(), true);
         }
 
         private void SaveButton_Click(object sender, RoutedEventArgs e)
