@@ -58,27 +58,14 @@ public partial class FilteredWorksetCollector : IEnumerable<Workset>
 
 public partial class Workset
 {
-    private Workset(WorksetId id, string name)
-    {
-        Id = id;
-        Name = name;
-    }
+    private Workset() { }
 
-    public WorksetId Id { get; }
-    public string Name { get; }
+    public WorksetId Id { get; } = new();
+    public string Name { get; } = "";
     public WorksetKind Kind => WorksetKind.UserWorkset;
-
-    /// <summary>Adds a user workset to the document.</summary>
-    public static Workset Create(Document document, string name)
-    {
-        var workset = new Workset(new WorksetId(document.Worksets.Count + 1), name);
-        document.Worksets.Add(workset);
-        return workset;
-    }
 }
 
 public partial class WorksetId
 {
-    public WorksetId(int id) => IntegerValue = id;
     public int IntegerValue { get; }
 }

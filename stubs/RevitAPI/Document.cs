@@ -16,15 +16,15 @@ public partial class Document
         ProjectInformation = new ProjectInfo(this);
     }
 
-    public string Title { get; set; }
+    public string Title { get; }
     public string PathName { get; set; } = "";
-    public UnitSystem DisplayUnitSystem { get; set; } = UnitSystem.Metric;
-    public bool IsWorkshared { get; set; }
+    public UnitSystem DisplayUnitSystem { get; } = UnitSystem.Metric;
+    public bool IsWorkshared { get; }
     public bool IsValidObject => true;
     public ProjectInfo ProjectInformation { get; }
     public PhaseArray Phases { get; } = new();
     public BindingMap ParameterBindings { get; } = new();
-    public Application Application { get; set; } = new();
+    public Application Application { get; } = new();
     public View? ActiveView { get; set; }
 
     internal Transaction? ActiveTransaction { get; set; }

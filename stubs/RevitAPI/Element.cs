@@ -25,7 +25,6 @@ public partial class Element
     public ElementId Id { get; }
     public string UniqueId { get; }
     public Category? Category { get; }
-    public bool IsValidObject => Document.Contains(this);
 
     public virtual string Name
     {
@@ -178,9 +177,9 @@ public partial class FamilyInstance : Element
     public FamilySymbol Symbol { get; }
     public override string Name { get => Symbol.Name; set => base.Name = value; }
 
-    public Architecture.Room? Room { get; set; }
-    public Architecture.Room? FromRoom { get; set; }
-    public Architecture.Room? ToRoom { get; set; }
+    public Architecture.Room? Room { get; }
+    public Architecture.Room? FromRoom { get; }
+    public Architecture.Room? ToRoom { get; }
     public Architecture.Room? get_Room(Phase phase) => Room;
     public Architecture.Room? get_FromRoom(Phase phase) => FromRoom;
     public Architecture.Room? get_ToRoom(Phase phase) => ToRoom;
@@ -205,10 +204,7 @@ public partial class Level : Element
 
 public partial class Phase : Element
 {
-    public Phase(Document document, string name) : base(document, name)
-    {
-        document.Phases.Items.Add(this);
-    }
+    private Phase(Document document, string name) : base(document, name) { }
 }
 
 public partial class PhaseArray : System.Collections.IEnumerable
@@ -248,12 +244,7 @@ public partial class ParameterElement : Element
 
 public partial class SharedParameterElement : ParameterElement
 {
-    public SharedParameterElement(Document document, string name, ForgeTypeId dataType, Guid guid)
-        : base(document, name, dataType)
-    {
-        GuidValue = guid;
-        GetDefinition().SharedGuid = guid;
-    }
+    private SharedParameterElement(Document document, string name, ForgeTypeId dataType) : base(document, name, dataType) { }
 
     public Guid GuidValue { get; }
 }

@@ -28,7 +28,6 @@ public partial class Schema
     }
 
     public Field? GetField(string fieldName) => _fields.FirstOrDefault(f => f.FieldName == fieldName);
-    public IList<Field> ListFields() => _fields.ToList();
 
     internal static void Register(Schema schema)
     {

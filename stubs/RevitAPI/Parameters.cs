@@ -93,8 +93,6 @@ public partial class ParameterSet : System.Collections.IEnumerable
 {
     private readonly List<Parameter> _items;
     internal ParameterSet(IEnumerable<Parameter> items) => _items = items.ToList();
-    public int Size => _items.Count;
-    public bool IsEmpty => _items.Count == 0;
     public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
 }
 
@@ -121,10 +119,8 @@ public partial class InternalDefinition : Definition
     }
 
     public ElementId Id { get; }
-    public BuiltInParameter BuiltInParameter =>
-        Id.Value < 0 && Enum.IsDefined(typeof(BuiltInParameter), (int)Id.Value) ? (BuiltInParameter)(int)Id.Value : BuiltInParameter.INVALID;
 
-    internal Guid? SharedGuid { get; set; }
+    internal Guid? SharedGuid { get; }
 }
 
 public partial class BindingMap
@@ -132,12 +128,6 @@ public partial class BindingMap
     private readonly Dictionary<Definition, Binding> _map = new();
 
     public Binding? this[Definition key] => _map.TryGetValue(key, out var b) ? b : null;
-
-    public bool Insert(Definition key, Binding item)
-    {
-        _map[key] = item;
-        return true;
-    }
 }
 
 public abstract partial class Binding

@@ -40,7 +40,7 @@ public partial class ScheduleDefinition
     public bool ShowGrandTotalTitle { get; set; } = true;
     public bool ShowGrandTotalCount { get; set; }
     public bool ShowGridLines { get; set; } = true;
-    public string GrandTotalTitle { get; set; } = "Grand total";
+    public string GrandTotalTitle { get; private set; } = "Grand total";
 
     internal IReadOnlyList<ScheduleField> Fields => _fields;
     internal IReadOnlyList<ScheduleFilter> Filters => _filters;
@@ -90,13 +90,6 @@ public partial class ScheduleDefinition
             schedulableField.ParameterId, schedulableField.GetName(Document));
         _fields.Insert(index, field);
         return field;
-    }
-
-    public void RemoveField(ScheduleFieldId fieldId)
-    {
-        _fields.Remove(GetField(fieldId));
-        _filters.RemoveAll(f => f.FieldId == fieldId);
-        _sortGroupFields.RemoveAll(f => f.FieldId == fieldId);
     }
 
     public IList<ScheduleFilter> GetFilters() => _filters.ToList();
@@ -230,8 +223,8 @@ public partial class ScheduleSortGroupField
         SortOrder = sortOrder;
     }
 
-    public ScheduleFieldId FieldId { get; set; }
-    public ScheduleSortOrder SortOrder { get; set; }
+    public ScheduleFieldId FieldId { get; }
+    public ScheduleSortOrder SortOrder { get; }
     public bool ShowHeader { get; set; }
     public bool ShowFooter { get; set; }
     public bool ShowFooterTitle { get; set; }

@@ -46,7 +46,7 @@ public partial class FormatOptions
     }
 
     private readonly ForgeTypeId _unitTypeId;
-    public double Accuracy { get; set; }
+    public double Accuracy { get; }
     public ForgeTypeId GetUnitTypeId() => _unitTypeId;
 }
 

@@ -11,7 +11,7 @@ public partial class View : Element
 
     public ViewType ViewType { get; }
     public bool IsTemplate { get; set; }
-    public bool CanBePrinted { get; set; } = true;
+    public bool CanBePrinted { get; } = true;
 
     internal override bool NameClashesWith(Element other) => other is View;
 
@@ -36,12 +36,9 @@ public partial class TableView : View
 
 public partial class ViewSheet : View
 {
-    public ViewSheet(Document document, string sheetNumber, string name) : base(document, name, ViewType.DrawingSheet)
-    {
-        SheetNumber = sheetNumber;
-    }
+    private ViewSheet(Document document, string name) : base(document, name, ViewType.DrawingSheet) { }
 
-    public string SheetNumber { get; set; }
+    public string SheetNumber { get; } = "";
 }
 
 /// <summary>A schedule whose table text is computed from its definition and the model.</summary>
@@ -52,9 +49,6 @@ public partial class ViewSchedule : TableView
     {
         Definition = new ScheduleDefinition(this, categoryId);
     }
-
-    public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) =>
-        new(document, categoryId, "Schedule " + (document.Elements.OfType<ViewSchedule>().Count() + 1));
 
     public ScheduleDefinition Definition { get; }
 

@@ -46,7 +46,6 @@ public partial class RibbonPanel
     internal RibbonPanel(string name) => Name = name;
 
     public string Name { get; }
-    public string Title { get; set; } = "";
 
     public RibbonItem AddItem(RibbonItemData itemData)
     {
@@ -70,7 +69,7 @@ public abstract partial class RibbonItemData
 public abstract partial class ButtonData : RibbonItemData
 {
     protected ButtonData(string name, string text) : base(name) => Text = text;
-    public string Text { get; set; }
+    public string Text { get; }
 }
 
 public partial class PushButtonData : ButtonData
@@ -95,8 +94,8 @@ public partial class RibbonItem
     }
 
     public string Name { get; }
-    public string ItemText { get; set; }
-    public string ToolTip { get; set; }
+    public string ItemText { get; }
+    public string ToolTip { get; }
     public bool Enabled { get; set; } = true;
 }
 

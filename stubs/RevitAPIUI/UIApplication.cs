@@ -5,7 +5,7 @@ using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.UI;
 
-/// <summary>The running Revit UI over one document; a test or host raises its events through the Raise methods.</summary>
+/// <summary>The running Revit UI over one document; a test raises its dialogs through RaiseDialogBoxShowing.</summary>
 public partial class UIApplication
 {
     /// <summary>Stand-in constructor: a session with this document active (or none). The newest one receives ExternalEvent calls.</summary>
@@ -25,12 +25,6 @@ public partial class UIApplication
     public event EventHandler<IdlingEventArgs>? Idling;
     public event EventHandler<ViewActivatedEventArgs>? ViewActivated;
     public event EventHandler<DialogBoxShowingEventArgs>? DialogBoxShowing;
-
-    /// <summary>Stand-in helper: raises Idling.</summary>
-    public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
-
-    /// <summary>Stand-in helper: raises ViewActivated.</summary>
-    public void RaiseViewActivated() => ViewActivated?.Invoke(this, new ViewActivatedEventArgs());
 
     /// <summary>Stand-in helper: raises DialogBoxShowing; the handlers' OverrideResult is read back from the arguments.</summary>
     public DialogBoxShowingEventArgs RaiseDialogBoxShowing(DialogBoxShowingEventArgs args)
@@ -76,5 +70,5 @@ public partial class UIView
 public partial class ExternalCommandData
 {
     public ExternalCommandData(UIApplication application) => Application = application;
-    public UIApplication Application { get; set; }
+    public UIApplication Application { get; }
 }
