@@ -17,6 +17,9 @@ public sealed class LicenseServerSettings
     /// <summary>Where received feedback is appended, one JSON object a line.</summary>
     public string FeedbackFile { get; set; } = "feedback.jsonl";
 
+    /// <summary>F1 help pages: dialog id -> page URL; other dialogs have none.</summary>
+    public Dictionary<string, string> HelpPages { get; set; } = new();
+
     public static LicenseServerSettings Load(string path)
     {
         var settings = JsonSerializer.Deserialize<LicenseServerSettings>(

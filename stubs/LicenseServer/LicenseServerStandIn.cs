@@ -1,7 +1,7 @@
 // Stand-in of the EvreNex licence/distribution server (not the real server), on 127.0.0.1 only.
 // It always refuses a licence (validate, heartbeat), answers the update checks by comparing the
-// client's version with its own LatestVersion setting, stores the feedback it receives and knows
-// no help pages.
+// client's version with its own LatestVersion setting, stores the feedback it receives and
+// answers help lookups from its HelpPages setting.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -92,7 +92,7 @@ public sealed class LicenseServerStandIn : IDisposable
             ("POST", "/api/distribution/check-update-public") => CheckUpdate(body, licensed: false),
             ("POST", "/api/distribution/check-update") => CheckUpdate(body, licensed: true),
             ("GET", "/api/downloads") => (401, new JsonObject { ["detail"] = "Neznámá relace." }),
-            ("GET", "/api/kb/resolve") => (404, new JsonObject { ["message"] = "Žádná stránka nápovědy." }),
+            ("GET", "/api/kb/resolve") => ResolveHelp(request.QueryString["dialog_id"]),
             _ => (404, new JsonObject { ["message"] = "Not found." })
         };
 
@@ -148,6 +148,16 @@ public sealed class LicenseServerStandIn : IDisposable
         }
 
         return (200, new JsonObject { ["ok"] = true });
+    }
+
+    /// <summary>
+    /// The page that HelpPages gives for the dialog id; any other dialog has none.
+    /// </summary>
+    private (int, JsonObject) ResolveHelp(string? dialogId)
+    {
+        return dialogId != null && Settings.HelpPages.TryGetValue(dialogId, out var page)
+            ? (200, new JsonObject { ["url"] = page })
+            : (404, new JsonObject { ["message"] = "Žádná stránka nápovědy." });
     }
 
     /// <summary>
