@@ -93,6 +93,31 @@ public class LicenceServicesTests
     }
 
     [Fact]
+    public async Task Help_key_opens_the_servers_page_for_the_dialog_else_the_main_page()
+    {
+        using var server = LicenceTestServer.Start();
+        server.Settings.HelpPages["AboutWindow"] = "https://help.example.test/about.html?part=2";
+        LicenceTestServer.WriteConfigFile("{\"ServerUrl\": \"" + server.Url + "\"}");
+        try
+        {
+            // As the F1 handler: the client over license.config.json, then the lang query.
+            var client = new ArcKbResolverClient(ArcLicenseConfig.Load(), null);
+            var page = ArcDialogHelpRouter.AppendLangQuery(
+                await client.ResolveHelpUrlAsync("AboutWindow", "AboutWindow", "en", default), "en");
+            var unknown = ArcDialogHelpRouter.AppendLangQuery(
+                await client.ResolveHelpUrlAsync("NoSuchWindow", "NoSuchWindow", "en", default), "en");
+
+            Assert.Equal("https://help.example.test/about.html?part=2&lang=en", page);
+            Assert.Equal(ArcDialogHelpRouter.BuildMainFallbackUrl("en"), unknown);
+            Assert.EndsWith("?lang=en", unknown);
+        }
+        finally
+        {
+            LicenceTestServer.WriteConfigFile(null);
+        }
+    }
+
+    [Fact]
     public async Task Dashboard_credential_change_is_refused_and_logout_clears_the_key()
     {
         using var server = LicenceTestServer.Start();
