@@ -189,7 +189,7 @@ public sealed class LicenseServerStandIn : IDisposable
     /// <summary>
     /// Numeric comparison part by part ("1.4.0" &lt; "1.4.1" &lt; "1.10"); a missing part is 0.
     /// </summary>
-    public static int CompareVersions(string? left, string? right)
+    private static int CompareVersions(string? left, string? right)
     {
         var l = SplitVersion(left);
         var r = SplitVersion(right);
