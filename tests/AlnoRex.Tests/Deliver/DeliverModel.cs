@@ -1,5 +1,4 @@
 using AlnoRex.RibbonButtons.Deliver.Models;
-using AlnoRex.RibbonButtons.Deliver.Services;
 using Autodesk.Revit.DB;
 
 namespace AlnoRex.Tests.Deliver;
@@ -9,14 +8,11 @@ namespace AlnoRex.Tests.Deliver;
 /// itemized door schedule (Family and Type, Mark; sorted by Family and Type) and a non-itemized
 /// one (Family and Type, Count).
 /// </summary>
-internal sealed class DeliverModel
+internal sealed class DeliverModel : DeliverModelBase
 {
-    public static readonly Category Doors = new(-2000023, "Doors");
-    private static readonly ElementId MarkId = new(BuiltInParameter.ALL_MODEL_MARK);
-
     public DeliverModel()
+        : base(new Document("Office"))
     {
-        Document = new Document("Office");
         var family = new Family(Document, Doors, "Door");
         TypeOne = new FamilySymbol(Document, family, "T1");
         TypeTwo = new FamilySymbol(Document, family, "T2");
@@ -34,7 +30,6 @@ internal sealed class DeliverModel
         Grouped.Definition.IsItemized = false;
     }
 
-    public Document Document { get; }
     public FamilySymbol TypeOne { get; }
     public FamilySymbol TypeTwo { get; }
     public FamilyInstance[] Doors1 { get; }
@@ -47,18 +42,6 @@ internal sealed class DeliverModel
         door.AddParameter(new Parameter(new InternalDefinition("Mark", MarkId), StorageType.String, mark));
         return door;
     }
-
-    /// <summary>Runs a model edit inside a committed transaction, as the add-in's commands do.</summary>
-    public void Edit(Action change)
-    {
-        using var transaction = new Transaction(Document, "Test edit");
-        transaction.Start();
-        change();
-        transaction.Commit();
-    }
-
-    public DLVRExportSnapshot Snapshot(ViewSchedule schedule) =>
-        new DLVRSnapshotBuildService().BuildSnapshot(Document, schedule, "A4", DLVROrientation.Portrait);
 
     public static List<DLVRExportSnapshotRow> DataRows(DLVRExportSnapshot snapshot) =>
         snapshot.Rows.Where(r => r.RowKind == DLVRExportSnapshotRowKind.Data).OrderBy(r => r.RowIndex).ToList();

@@ -1,8 +1,8 @@
 using System.Reflection;
 using AlnoRex.RibbonButtons.Deliver.FormattedExport;
-using AlnoRex.RibbonButtons.Deliver.Models;
 using AlnoRex.RibbonButtons.Deliver.Services;
 using AlnoRex.RibbonButtons.Flow.Localization;
+using AlnoRex.Tests.Deliver;
 using Autodesk.Revit.DB;
 using ClosedXML.Excel;
 
@@ -13,15 +13,13 @@ namespace AlnoRex.Tests.DeliverUi;
 /// itemized door schedule (Family and Type, Mark, Finish; sorted by Family and Type) and a
 /// window schedule (Mark); and the workbook step of the formatted export.
 /// </summary>
-internal sealed class DeliverUiModel
+internal sealed class DeliverUiModel : DeliverModelBase
 {
-    public static readonly Category Doors = new(-2000023, "Doors");
     public static readonly Category Windows = new(-2000014, "Windows");
-    private static readonly ElementId MarkId = new(BuiltInParameter.ALL_MODEL_MARK);
 
     public DeliverUiModel()
+        : base(new Document("Office") { PathName = "/projects/Office.rvt" })
     {
-        Document = new Document("Office") { PathName = "/projects/Office.rvt" };
         Finish = new ParameterElement(Document, "Finish", new ForgeTypeId("autodesk.spec:spec.string-2.0.0"));
         var family = new Family(Document, Doors, "Door");
         TypeOne = new FamilySymbol(Document, family, "T1");
@@ -48,7 +46,6 @@ internal sealed class DeliverUiModel
         WindowSchedule.Definition.AddField(ScheduleFieldType.Instance, MarkId);
     }
 
-    public Document Document { get; }
     public ParameterElement Finish { get; }
     public FamilySymbol TypeOne { get; }
     public FamilyInstance A { get; }
@@ -64,18 +61,6 @@ internal sealed class DeliverUiModel
         door.AddParameter(new Parameter(Finish.GetDefinition(), StorageType.String, finish));
         return door;
     }
-
-    /// <summary>Runs a model edit inside a committed transaction.</summary>
-    public void Edit(Action change)
-    {
-        using var transaction = new Transaction(Document, "Test edit");
-        transaction.Start();
-        change();
-        transaction.Commit();
-    }
-
-    public DLVRExportSnapshot Snapshot(ViewSchedule schedule) =>
-        new DLVRSnapshotBuildService().BuildSnapshot(Document, schedule, "A4", DLVROrientation.Portrait);
 
     /// <summary>
     /// The workbook part of FormattedScheduleExcelExporter.ExportMultiSheet (MultiFile: one workbook
