@@ -41,15 +41,19 @@ namespace AlnoRex.Utils
             }
         }
 
+        /// <summary>A log line as both logs write it: timestamp, level, message and the exception.</summary>
+        internal static string FormatLine(string level, string message, Exception ex)
+        {
+            var line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)
+                + " [" + level + "] " + (message ?? string.Empty);
+            return ex != null ? line + Environment.NewLine + ex : line;
+        }
+
         private static void Write(string level, string message, Exception ex)
         {
             try
             {
-                var line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)
-                    + " [" + level + "] " + (message ?? string.Empty);
-                if (ex != null)
-                    line += Environment.NewLine + ex;
-
+                var line = FormatLine(level, message, ex);
                 lock (SyncRoot)
                 {
                     RecentEntries.Enqueue(line);

@@ -333,31 +333,10 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
             return Math.Max(1, total);
         }
 
-        // The WPF measuring lines stand in their own non-inlined methods, so a missing WPF
+        // The WPF measuring lines stand in their own non-inlined method, so a missing WPF
         // runtime fails inside the callers' try blocks and their fallbacks apply.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static double MeasureWpfSingleLineHeightPx(string fontName, double sizePx)
-        {
-            Typeface typeface = new Typeface(
-                new FontFamily(fontName ?? "Arial"),
-                FontStyles.Normal,
-                FontWeights.Normal,
-                FontStretches.Normal);
-
-            FormattedText ft = new FormattedText(
-                "Ag",
-                CultureInfo.InvariantCulture,
-                FlowDirection.LeftToRight,
-                typeface,
-                sizePx,
-                Brushes.Black,
-                1.0);
-
-            return ft.Height;
-        }
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static double MeasureWpfTextWidthPx(string text, string fontName, double sizePx)
+        private static (double Width, double Height) MeasureWpfTextPx(string text, string fontName, double sizePx)
         {
             Typeface typeface = new Typeface(
                 new FontFamily(fontName ?? "Arial"),
@@ -374,7 +353,7 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
                 Brushes.Black,
                 1.0);
 
-            return ft.WidthIncludingTrailingWhitespace;
+            return (ft.WidthIncludingTrailingWhitespace, ft.Height);
         }
 
         /// <summary>
@@ -387,7 +366,7 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
             try
             {
                 double sizePx = fontSizePt * 96.0 / 72.0;
-                double heightPx = MeasureWpfSingleLineHeightPx(fontName, sizePx);
+                double heightPx = MeasureWpfTextPx("Ag", fontName, sizePx).Height;
                 double heightPt = heightPx * 72.0 / 96.0;
 
                 return heightPt * Math.Max(1.0, lineHeightMultiplier);
@@ -407,7 +386,7 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
                 double sizePx = fontSizePt * 96.0 / 72.0;
 
                 // Trailing spaces are included in the width, and the result is never below 1 px.
-                return Math.Max(1.0, MeasureWpfTextWidthPx(text, fontName, sizePx));
+                return Math.Max(1.0, MeasureWpfTextPx(text, fontName, sizePx).Width);
             }
             catch
             {

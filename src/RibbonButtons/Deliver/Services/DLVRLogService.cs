@@ -50,13 +50,7 @@ public static class DLVRLogService
     {
         try
         {
-            var line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)
-                + " [" + level + "] " + (message ?? string.Empty);
-            if (ex != null)
-            {
-                line += Environment.NewLine + ex;
-            }
-
+            var line = ArcLogger.FormatLine(level, message, ex);
             lock (SyncRoot)
             {
                 Directory.CreateDirectory(DeliverPaths.LogsDirectory);
