@@ -139,6 +139,7 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
                     size = styles.TableFooterFontSize;
                     break;
 
+                case FormattedScheduleRowKind.Data:
                 case FormattedScheduleRowKind.Empty:
                     size = styles.DataFontSize;
                     break;
