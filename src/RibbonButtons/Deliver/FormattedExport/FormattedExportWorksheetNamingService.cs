@@ -27,7 +27,7 @@ namespace AlnoRex.RibbonButtons.Deliver.FormattedExport
 
             // Cutting to 31 characters happens last, so the result may end in a space.
             if (safe.Length > 31)
-                safe = safe.Substring(0, 31);
+                safe = safe.Substring(0, 31).TrimEnd('\'');
 
             return safe;
         }
