@@ -606,6 +606,12 @@ public sealed class FormattedScheduleExcelExporter
             }
         }
 
+        if (scheduleDataCount > 0 && _lastExportedFiles.Count == 0)
+        {
+            ArcLogger.Warn($"Flow formatted export multi-file produced no files in '{folder}'.");
+            return FormattedExportResult.IoRetryableFailure(localization?.T("feature.formatted_export.failed", "Formatted export failed.") ?? "Formatted export failed.");
+        }
+
         if (openAfterExport)
         {
             try
