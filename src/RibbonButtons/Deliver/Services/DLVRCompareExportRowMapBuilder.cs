@@ -470,7 +470,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                 // newIndex makes the next current gap empty, and rows already emitted are not
                 // repeated.
                 prevOld = anchor.oldIndex;
-                prevNew = anchor.newIndex;
+                prevNew = Math.Max(prevNew, anchor.newIndex);
             }
 
             debug.Add($"Matched section '{snapshotSection.SectionKey}' rendered.");
@@ -818,11 +818,10 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
 
             foreach (var current in renderRows.Where(r => r.SourceKind == DLVRCompareRenderSourceKind.Current && r.ComparableNewListIndex.HasValue))
             {
-                // Here VisibleSignature is the normalized join of the row's visible texts without
-                // a per-cell trim. Because Normalize collapses whitespace, that gives the same
-                // string as a trimmed join.
+                // The signature is rebuilt from the row's visible texts with a per-cell trim, so it
+                // is built the same way as the sheet signatures.
                 string sig = !string.IsNullOrWhiteSpace(current.VisibleSignature)
-                    ? current.VisibleSignature
+                    ? BuildVisibleSignature(current.CurrentRow?.VisibleCellTexts)
                     : BuildVisibleSignature(current.CellTexts);
                 if (string.IsNullOrWhiteSpace(sig))
                 {
