@@ -258,7 +258,24 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                 tolerance = 0.0001;
             }
 
+            // Text outside the number may be missing on one side (a unit symbol), but when both
+            // sides carry text it must agree, so "D1" and "W1" do not match.
+            string rowRest = StripDirectDisplayNumber(rowValue);
+            string elementRest = StripDirectDisplayNumber(elementValue);
+            if (rowRest.Length > 0 && elementRest.Length > 0 && !string.Equals(rowRest, elementRest, StringComparison.Ordinal))
+            {
+                return false;
+            }
+
             return Math.Abs(rowNumber - elementNumber) <= tolerance;
+        }
+
+        private static string StripDirectDisplayNumber(string value)
+        {
+            string text = (value ?? string.Empty).Trim();
+            Match match = Regex.Match(text, @"[-+]?\d+[\d\s\.,]*", RegexOptions.CultureInvariant);
+            string rest = match.Success ? text.Remove(match.Index, match.Length) : text;
+            return NormalizeDirectFieldValue(rest);
         }
 
         private static bool TryExtractDirectDisplayNumber(string value, out double number)
