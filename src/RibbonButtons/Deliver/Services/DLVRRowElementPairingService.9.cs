@@ -603,7 +603,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
             {
                 // The tolerance is in display units, so it has to be converted into the same
                 // internal units as the parsed value before the two are compared.
-                return ADB.UnitUtils.ConvertToInternalUnits(tolerance, unitTypeId);
+                return ADB.UnitUtils.ConvertToInternalUnits(tolerance, unitTypeId) - ADB.UnitUtils.ConvertToInternalUnits(0, unitTypeId);
             }
             catch
             {
@@ -636,7 +636,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                     return displayTolerance;
                 }
 
-                return ADB.UnitUtils.ConvertToInternalUnits(displayTolerance, unitTypeId);
+                return ADB.UnitUtils.ConvertToInternalUnits(displayTolerance, unitTypeId) - ADB.UnitUtils.ConvertToInternalUnits(0, unitTypeId);
             }
             catch
             {
@@ -734,7 +734,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
             string normalized = Normalize(value);
             // Each non-alphanumeric character becomes a space. A single Replace pass collapses
             // pairs of spaces only, so runs of three or more can leave double spaces behind.
-            return string.Join(" ", normalized
+            return new string(normalized
                 .Select(ch => char.IsLetterOrDigit(ch) ? ch : ' ')
                 .ToArray()).Replace("  ", " ").Trim();
         }
