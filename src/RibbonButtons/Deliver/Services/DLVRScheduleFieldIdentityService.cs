@@ -7,7 +7,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
     internal static class DLVRScheduleFieldIdentityService
     {
         /// <summary>
-        /// A parameter key wins whenever ParameterId is non-null, and is otherwise the heading or
+        /// A parameter key wins whenever ParameterId is non-null and not the invalid id, and is otherwise the heading or
         /// name prefixed with "name:". An unreadable id yields the text of long.MinValue, which is
         /// not blank, so the name fallback is not used in that case.
         /// </summary>
@@ -32,6 +32,8 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                 return string.Empty;
 
             long value = ReadElementIdValue(field.ParameterId);
+            if (value == ReadElementIdValue(ElementId.InvalidElementId))
+                return string.Empty;
             return value.ToString();
         }
 
