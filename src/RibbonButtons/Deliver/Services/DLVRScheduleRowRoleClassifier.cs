@@ -47,9 +47,8 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
             var originalFields = BuildOriginalFieldCatalog(definition);
             var visibleFields = originalFields.VisibleFields;
 
-            // This never throws. If the temporary copy fails, the failure is logged and whatever
-            // was filled in so far is returned. With no temp rows, nothing matches, and no row
-            // becomes Data.
+            // If the temporary copy fails, the failure is logged and rethrown, so classification
+            // stops before any role is assigned.
             TempDataOnlyRows tempData = BuildTempDataRows(
                 schedule,
                 bodyReader,
@@ -214,8 +213,8 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                     catch
                     {
                         // The rollback happens only while the transaction is still open. The
-                        // exception is then rethrown to the outer catch, which logs it and returns
-                        // the partial result.
+                        // exception is then rethrown to the outer catch, which logs it and
+                        // rethrows it.
                         if (transaction.GetStatus() == TransactionStatus.Started)
                             transaction.RollBack();
                         throw;
@@ -225,6 +224,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
             catch (Exception ex)
             {
                 ArcLogger.Warn("Deliver row role classifier: temp data-only schedule failed. " + ex.Message);
+                throw;
             }
 
             return result;
