@@ -141,9 +141,8 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
 
                 transaction.Start();
 
-                // A corrupt index loads here as an empty one, because the load error is discarded.
-                // Saving then overwrites it, and the blob elements it listed are no longer
-                // referenced by the index.
+                // A corrupt index makes the load throw, so the save stops here and the stored
+                // index and the blob elements it lists stay as they are.
                 DLVRSnapshotIndex index = LoadIndexWithoutTransaction(document);
                 index.Entries ??= new List<DLVRSnapshotIndexEntry>();
 
@@ -319,7 +318,8 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
 
                 transaction.Start();
 
-                DLVRSnapshotIndex index = LoadIndexWithoutTransaction(document);
+                // Reset must also clear an index that cannot be read, so its load error is ignored.
+                TryLoadIndex(document, out DLVRSnapshotIndex index, out _);
                 // Only blobs listed in the index are deleted. Chunk elements that are not
                 // referenced by any index entry stay in the document.
                 foreach (DLVRSnapshotIndexEntry entry in index?.Entries ?? new List<DLVRSnapshotIndexEntry>())
@@ -523,15 +523,18 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
         }
 
         /// <summary>
-        /// This delegates to TryLoadIndex and ignores its result, so any load failure becomes an
-        /// empty index with a non-null entry list.
+        /// This delegates to TryLoadIndex and throws when the load fails, so a stored index that
+        /// cannot be read is never replaced by an empty one.
         /// </summary>
         private DLVRSnapshotIndex LoadIndexWithoutTransaction(Document document)
         {
-            TryLoadIndex(
+            if (!TryLoadIndex(
                 document,
                 out DLVRSnapshotIndex index,
-                out _);
+                out string loadError))
+            {
+                throw new InvalidOperationException(loadError);
+            }
 
             index ??= new DLVRSnapshotIndex();
             index.Entries ??= new List<DLVRSnapshotIndexEntry>();
