@@ -350,10 +350,19 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
                 return;
             }
 
-            // Setting ActiveView switches Revit's view, and the highlight flags are recomputed
-            // afterward so only the schedule now active is marked.
-            _uiDocument.ActiveView = schedule;
-            RefreshActiveScheduleHighlight();
+            if (_apiEventHandler == null || _apiEvent == null)
+            {
+                return;
+            }
+
+            // Setting ActiveView switches Revit's view in the Revit API context, and the highlight
+            // flags are recomputed afterward on the UI thread so only the schedule now active is marked.
+            _apiEventHandler.Enqueue(_ =>
+            {
+                _uiDocument.ActiveView = schedule;
+                Dispatcher.BeginInvoke(new Action(RefreshActiveScheduleHighlight));
+            });
+            _apiEvent.Raise();
         }
 
         private void RefreshActiveScheduleHighlight()
