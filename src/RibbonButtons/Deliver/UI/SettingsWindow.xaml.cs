@@ -986,6 +986,8 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
                     FontColorHex = src.DataRowStyle.FontColorHex,
                     StripeFillHex = src.DataRowStyle.StripeFillHex,
                     EnableStriping = src.DataRowStyle.EnableStriping,
+                    HorizontalAlignment = src.DataRowStyle.HorizontalAlignment,
+                    VerticalAlignment = src.DataRowStyle.VerticalAlignment,
                     OuterBorder = src.DataRowStyle.OuterBorder,
                     InnerHorizontalBorder = src.DataRowStyle.InnerHorizontalBorder,
                     InnerVerticalBorder = src.DataRowStyle.InnerVerticalBorder,
@@ -1574,6 +1576,7 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
 
         private void ChangedCellEditButton_Click(object sender, RoutedEventArgs e)
         {
+            UpdateCompareFormattingPreviews();
             OpenCompareFormattingEditor("ChangedCell", _deliverProjectSettings!.CompareFormatting!.ChangedCellStyle, updated =>
             {
                 _deliverProjectSettings!.CompareFormatting!.ChangedCellStyle = updated;
@@ -1584,6 +1587,7 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
 
         private void ChangedRowEditButton_Click(object sender, RoutedEventArgs e)
         {
+            UpdateCompareFormattingPreviews();
             OpenCompareFormattingEditor("ChangedRow", _deliverProjectSettings!.CompareFormatting!.ChangedRowStyle, updated =>
             {
                 _deliverProjectSettings!.CompareFormatting!.ChangedRowStyle = updated;
@@ -1594,6 +1598,7 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
 
         private void AddedRowEditButton_Click(object sender, RoutedEventArgs e)
         {
+            UpdateCompareFormattingPreviews();
             OpenCompareFormattingEditor("AddedRow", _deliverProjectSettings!.CompareFormatting!.AddedRowStyle, updated =>
             {
                 _deliverProjectSettings!.CompareFormatting!.AddedRowStyle = updated;
@@ -1604,6 +1609,7 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
 
         private void DeletedRowEditButton_Click(object sender, RoutedEventArgs e)
         {
+            UpdateCompareFormattingPreviews();
             OpenCompareFormattingEditor("DeletedRow", _deliverProjectSettings!.CompareFormatting!.DeletedRowStyle, updated =>
             {
                 _deliverProjectSettings!.CompareFormatting!.DeletedRowStyle = updated;
