@@ -163,8 +163,9 @@ namespace AlnoRex.RibbonButtons.Flow.FlowTable
             };
 
 
-            // The parameter list is kept aligned with Fields, whose entries here do not touch
-            // RevitParametersIds.
+            // The parameter list is kept aligned with Fields, so the fixed entries take a
+            // placeholder in RevitParametersIds.
+            RevitParametersIds.Add(ElementId.InvalidElementId);
             ScheduleFieldTypes.Add(ScheduleFieldType.Instance);
 
             return field;
@@ -186,6 +187,7 @@ namespace AlnoRex.RibbonButtons.Flow.FlowTable
                 IsReadOnly = true
             };
 
+            RevitParametersIds.Add(ElementId.InvalidElementId);
             ScheduleFieldTypes.Add(ScheduleFieldType.Instance);
 
             return field;
