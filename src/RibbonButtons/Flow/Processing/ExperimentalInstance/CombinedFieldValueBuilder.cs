@@ -52,6 +52,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
             }
 
             StringBuilder resultBuilder = new StringBuilder();
+            string pendingSeparator = null;
 
             foreach (object part in combinedParts)
             {
@@ -80,6 +81,11 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
                     continue;
                 }
 
+                if (!string.IsNullOrEmpty(pendingSeparator))
+                {
+                    resultBuilder.Append(pendingSeparator);
+                }
+
                 if (!string.IsNullOrEmpty(leadingText))
                 {
                     resultBuilder.Append(leadingText);
@@ -92,12 +98,9 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
                     resultBuilder.Append(trailingText);
                 }
 
-                // The separator follows every appended part, including the last, so the result can
-                // end with a separator.
-                if (!string.IsNullOrEmpty(separator))
-                {
-                    resultBuilder.Append(separator);
-                }
+                // The separator of an appended part is written only when a further part follows, so
+                // the result never ends with a separator.
+                pendingSeparator = separator;
             }
 
             return ParameterConverter.ToTableParameter(resultBuilder.ToString(), field);
