@@ -184,12 +184,12 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
                     if (field?.IsCombinedField == true)
                     {
                         TableElementParameter combinedParameter =
-                            _combinedFieldValueBuilder.Build(table, field, revitElement, revitMaterial);
+                            _combinedFieldValueBuilder.Build(table, field, revitElement, revitMaterial)
+                            ?? ParameterConverter.ToTableParameter(string.Empty, field);
                         // Combined values are always read-only.
                         combinedParameter.IsReadOnly = true;
 
-                        tableElement.TableParameters.Add(combinedParameter ??
-                                ParameterConverter.ToTableParameter(string.Empty, field));
+                        tableElement.TableParameters.Add(combinedParameter);
                         continue;
                     }
 
