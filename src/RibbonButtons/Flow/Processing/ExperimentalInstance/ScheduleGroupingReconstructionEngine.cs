@@ -52,6 +52,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
             // seen in the ordered list.
             IList<Element> orderedElements = _orderingService.Order(elements, table.RevitSchedule, sortMode, _document);
             IList<ScheduleField> groupingFields = ResolveGroupingFields(table.RevitSchedule.Definition);
+            bool itemizeEveryInstance = table.RevitSchedule.Definition.IsItemized;
             // Keys are compared ordinally to match the invariant values, so "A" and "a" form
             // different rows.
             var rowsByKey = new Dictionary<string, VisibleScheduleRow>(StringComparer.Ordinal);
@@ -67,7 +68,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
                 }
 
                 string groupKey = _groupingKeyBuilder.Build(element, groupingFields, _document);
-                if (!rowsByKey.TryGetValue(groupKey, out VisibleScheduleRow row))
+                if (itemizeEveryInstance || !rowsByKey.TryGetValue(groupKey, out VisibleScheduleRow row))
                 {
                     row = new VisibleScheduleRow
                     {
