@@ -80,6 +80,10 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
                 .Where(row => !string.IsNullOrWhiteSpace(row.IdentityKey))
                 .GroupBy(row => row.IdentityKey, StringComparer.Ordinal)
                 .ToDictionary(group => group.Key, group => new Queue<VirtualOverlayRow>(group), StringComparer.Ordinal);
+            var exportedIdentityKeys = new HashSet<string>(table.TableElements.Select(BuildIdentityKey), StringComparer.Ordinal);
+            var fallbackRenderedRows = renderedRows
+                .Where(row => string.IsNullOrWhiteSpace(row.IdentityKey) || !exportedIdentityKeys.Contains(row.IdentityKey))
+                .ToList();
 
             int fallbackRenderedIndex = 0;
             for (int i = 0; i < table.TableElements.Count; i++)
@@ -105,9 +109,9 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
                 {
                     renderedRow = queue.Dequeue();
                 }
-                else if (fallbackRenderedIndex < renderedRows.Count)
+                else if (fallbackRenderedIndex < fallbackRenderedRows.Count)
                 {
-                    renderedRow = renderedRows[fallbackRenderedIndex++];
+                    renderedRow = fallbackRenderedRows[fallbackRenderedIndex++];
                 }
 
                 if (renderedRow == null)
