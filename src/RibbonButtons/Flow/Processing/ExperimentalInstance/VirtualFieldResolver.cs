@@ -58,7 +58,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
                 return new TableElementParameter(field.ParameterId, field.Name)
                 {
                     Value = count,
-                    IsReadOnly = false,
+                    IsReadOnly = true,
                     StorageType = StorageType.Integer,
                     ValueKind = FlowParameterValueKind.Integer,
                     IsType = false
