@@ -1378,11 +1378,12 @@ public class ImportParametersProcessor
         int combinedColumn,
         IList<TypeIdentityChange> changes)
     {
-        // ToDictionary throws if two changes share a type id, which happens when several rows of
-        // one type all differ from the model.
+        // Several rows of one type can each add a change. They all share the same old names, so
+        // the first change per type id is kept.
         Dictionary<long, TypeIdentityChange> byTypeId = changes
             .Where(x => x?.ElementType != null)
-            .ToDictionary(x => x.ElementType.Id.Value, x => x);
+            .GroupBy(x => x.ElementType.Id.Value)
+            .ToDictionary(g => g.Key, g => g.First());
 
         int elementCount = table.TableElements.Count;
         for (int i = 0; i < elementCount; i++)
