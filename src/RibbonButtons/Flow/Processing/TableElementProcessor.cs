@@ -103,6 +103,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
                 .Where(element => element != null && element is not Material)
                 .OrderBy(element => element.Id?.Value ?? long.MinValue)
                 .ToList();
+            table.RevitElements = new List<Element>();
             Material firstMaterial = null;
             // Pick the first element, in id order, that has a readable material. Field sources are
             // then classified once against that element and material. If no element has one,
