@@ -241,9 +241,8 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
             int familyIndex = FindColumn(table, -1002002L);
             int typeIndex = FindColumn(table, -1002050L);
 
-            // Index 0 is rejected as well as -1, so a family or type column sitting in the first
-            // field position disables sorting.
-            if (familyIndex <= 0 || typeIndex <= 0)
+            // A missing column (-1) disables sorting.
+            if (familyIndex < 0 || typeIndex < 0)
                 return elementTypes;
 
             var scheduleRows = new List<string>();
