@@ -46,7 +46,7 @@ namespace AlnoRex.RibbonButtons.Flow.Services
 
             // Elements and data rows are paired by position, so when the lists differ in length
             // only the first Min(a, b) of each are reordered. With 10 elements and 8 data rows,
-            // the last 2 elements are dropped from TableElements once it is reassigned below.
+            // the last 2 elements keep their place at the end of TableElements.
             int count = Math.Min(table.TableElements.Count, dataRows.Count);
             if (count <= 1)
             {
@@ -84,6 +84,7 @@ namespace AlnoRex.RibbonButtons.Flow.Services
 
             table.TableElements = orderedBundles
                 .Select(bundle => bundle.TableElement)
+                .Concat(table.TableElements.Skip(count))
                 .ToList();
 
             // RevitElements is replaced only when it already had items. Entries past its end were
@@ -93,6 +94,7 @@ namespace AlnoRex.RibbonButtons.Flow.Services
             {
                 table.RevitElements = orderedBundles
                     .Select(bundle => bundle.RevitElement)
+                    .Concat(table.RevitElements.Skip(count))
                     .ToList();
             }
 
@@ -102,7 +104,7 @@ namespace AlnoRex.RibbonButtons.Flow.Services
             var orderedRows = orderedBundles.Select(bundle => bundle.Row).ToList();
             // Rows are rebuilt only after every cancellation check, so a cancelled run leaves the
             // table unchanged.
-            table.Rows = nonDataRows.Concat(orderedRows).ToList();
+            table.Rows = nonDataRows.Concat(orderedRows).Concat(dataRows.Skip(count)).ToList();
 
             RenumberRows(table.Rows);
         }
