@@ -143,6 +143,7 @@ namespace AlnoRex.RibbonButtons.Flow.UI
                 // After a successful send, Send stays off so the same feedback cannot be submitted
                 // again.
                 SendButton.IsEnabled = false;
+                CancelButton.IsEnabled = true;
                 CancelButton.Content = _loc.T("feedback.btn_close", "Zavřít");
             }
             else
