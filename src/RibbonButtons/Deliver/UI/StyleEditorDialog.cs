@@ -865,7 +865,7 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
 
         private void TitleBar_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (e.ButtonState == MouseButtonState.Pressed)
+            if (e.ChangedButton == MouseButton.Left && e.ButtonState == MouseButtonState.Pressed)
             {
                 DragMove();
             }

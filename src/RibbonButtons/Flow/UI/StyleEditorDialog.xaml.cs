@@ -468,9 +468,9 @@ namespace AlnoRex.RibbonButtons.Flow.UI
 
         private void TitleBar_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            // DragMove is called only while a button is held down, because it requires a pressed
-            // mouse button.
-            if (e.ButtonState == MouseButtonState.Pressed)
+            // DragMove is called only while the left button is held down, because it requires a
+            // pressed left mouse button.
+            if (e.ChangedButton == MouseButton.Left && e.ButtonState == MouseButtonState.Pressed)
                 DragMove();
         }
 
