@@ -272,13 +272,13 @@ namespace AlnoRex.RibbonButtons.Flow.UI
             var options = new List<(string, string)>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            // Inconsistent items list every non-blank changed value. Not-all-changed items get
-            // exactly one entry, the first changed value, which may be empty and is skipped later.
+            // Inconsistent items list every changed value; blank pairs are skipped later. Not-all-changed
+            // items get exactly one entry, the first changed value, which may be empty and is skipped later.
             var changedValues = isInconsistent
-                ? (item?.ChangedValues?.Where(value => !string.IsNullOrWhiteSpace(value)).ToList() ?? new List<string>())
+                ? (item?.ChangedValues?.ToList() ?? new List<string>())
                 : new List<string> { item?.ChangedValues?.FirstOrDefault() ?? string.Empty };
             var changedInternalValues = isInconsistent
-                ? (item?.ChangedInternalValues?.Where(value => !string.IsNullOrWhiteSpace(value)).ToList() ?? new List<string>())
+                ? (item?.ChangedInternalValues?.ToList() ?? new List<string>())
                 : new List<string> { item?.ChangedInternalValues?.FirstOrDefault() ?? item?.ChangedValues?.FirstOrDefault() ?? string.Empty };
 
             // The longer list sets the count, so an index past the end of either list reads as an
@@ -287,11 +287,10 @@ namespace AlnoRex.RibbonButtons.Flow.UI
             for (var i = 0; i < count; i++)
             {
                 var rawChoice = i < changedValues.Count ? changedValues[i] ?? string.Empty : string.Empty;
-                // A null internal entry at a valid index falls back to the display text, so the
+                // A null or blank internal entry at a valid index falls back to the display text, so the
                 // returned internal value is never null. Display and internal lists are paired by
-                // index only after blanks are filtered out, so a blank on one side shifts the
-                // pairing.
-                var rawInternalChoice = i < changedInternalValues.Count ? changedInternalValues[i] ?? rawChoice : rawChoice;
+                // their original index, so a blank on one side does not shift the pairing.
+                var rawInternalChoice = i < changedInternalValues.Count && !string.IsNullOrWhiteSpace(changedInternalValues[i]) ? changedInternalValues[i] : rawChoice;
 
                 if (string.IsNullOrWhiteSpace(rawChoice) && string.IsNullOrWhiteSpace(rawInternalChoice))
                 {
