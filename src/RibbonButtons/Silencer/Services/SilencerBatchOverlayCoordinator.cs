@@ -30,6 +30,7 @@ namespace AlnoRex.RibbonButtons.Silencer.Services
         private static string _activeSessionId = string.Empty;
         private static SilencerActiveHistoryOverlayWindow _activeOverlayWindow;
         private static DialogResolutionBatch _activeOverlayDisplayBatch;
+        private static DialogResolutionBatch _lastOverlayIncomingBatch;
         private static System.Threading.Timer _completionTimer;
         private static bool _idlingSubscribed;
 
@@ -382,6 +383,7 @@ namespace AlnoRex.RibbonButtons.Silencer.Services
                             {
                                 _activeOverlayWindow = null;
                                 _activeOverlayDisplayBatch = null;
+                                _lastOverlayIncomingBatch = null;
                                 _activeOverlayBatchId = string.Empty;
                             }
                         };
@@ -399,6 +401,7 @@ namespace AlnoRex.RibbonButtons.Silencer.Services
                     else
                         _activeOverlayDisplayBatch = CloneBatch(batch);
 
+                    _lastOverlayIncomingBatch = CloneBatch(batch);
                     _activeOverlayBatchId = _activeOverlayDisplayBatch.BatchId;
                     _activeOverlayWindow.UpdateBatch(_activeOverlayDisplayBatch, activeProject, true);
 
@@ -480,12 +483,13 @@ namespace AlnoRex.RibbonButtons.Silencer.Services
             DateTime incomingLastDialogUtc = incoming.LastDialogUtc;
 
             bool sameBatch = string.Equals(currentDisplay.BatchId ?? string.Empty, incoming.BatchId ?? string.Empty, StringComparison.Ordinal);
-            // Two snapshots of the same batch each carry the full running count, so the larger one
-            // is taken. Different batches are added. For example, 3 and 5 give 5 for the same
-            // batch and 8 for different batches. Negative values count as 0.
-            int mergedAutoResolved = sameBatch ? Math.Max(Math.Max(0, currentDisplay.AutoResolvedCount), Math.Max(0, incoming.AutoResolvedCount)) : Math.Max(0, currentDisplay.AutoResolvedCount) + Math.Max(0, incoming.AutoResolvedCount);
-            int mergedManual = sameBatch ? Math.Max(Math.Max(0, currentDisplay.ManualCount), Math.Max(0, incoming.ManualCount)) : Math.Max(0, currentDisplay.ManualCount) + Math.Max(0, incoming.ManualCount);
-            int mergedDiscoveryOnly = sameBatch ? Math.Max(Math.Max(0, currentDisplay.DiscoveryOnlyCount), Math.Max(0, incoming.DiscoveryOnlyCount)) : Math.Max(0, currentDisplay.DiscoveryOnlyCount) + Math.Max(0, incoming.DiscoveryOnlyCount);
+            // Snapshots of the same batch each carry the full running count, so only the growth
+            // since the previous snapshot is added. Different batches are added. For example, 3 and
+            // 5 give 5 for the same batch and 8 for different batches. Negative values count as 0.
+            DialogResolutionBatch previous = sameBatch ? _lastOverlayIncomingBatch : null;
+            int mergedAutoResolved = sameBatch ? Math.Max(0, currentDisplay.AutoResolvedCount) + Math.Max(0, Math.Max(0, incoming.AutoResolvedCount) - Math.Max(0, previous?.AutoResolvedCount ?? currentDisplay.AutoResolvedCount)) : Math.Max(0, currentDisplay.AutoResolvedCount) + Math.Max(0, incoming.AutoResolvedCount);
+            int mergedManual = sameBatch ? Math.Max(0, currentDisplay.ManualCount) + Math.Max(0, Math.Max(0, incoming.ManualCount) - Math.Max(0, previous?.ManualCount ?? currentDisplay.ManualCount)) : Math.Max(0, currentDisplay.ManualCount) + Math.Max(0, incoming.ManualCount);
+            int mergedDiscoveryOnly = sameBatch ? Math.Max(0, currentDisplay.DiscoveryOnlyCount) + Math.Max(0, Math.Max(0, incoming.DiscoveryOnlyCount) - Math.Max(0, previous?.DiscoveryOnlyCount ?? currentDisplay.DiscoveryOnlyCount)) : Math.Max(0, currentDisplay.DiscoveryOnlyCount) + Math.Max(0, incoming.DiscoveryOnlyCount);
 
             return new DialogResolutionBatch
             {
