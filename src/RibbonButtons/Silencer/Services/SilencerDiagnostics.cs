@@ -61,7 +61,7 @@ namespace AlnoRex.RibbonButtons.Silencer.Services
                 {
                     // If an earlier subscription threw, the flag stays false, so a later call
                     // retries and may subscribe the earlier handlers twice.
-                    WriteLine("ERROR", "SilencerDiagnostics.InstallGlobalHooksOnce", ex.ToString());
+                    WriteException("SilencerDiagnostics.InstallGlobalHooksOnce", ex);
                 }
             }
         }
