@@ -759,25 +759,18 @@ namespace AlnoRex.RibbonButtons.Silencer.Services
         }
 
         /// <summary>
-        /// A missing, unreadable or null-parsing file returns the fallback. The next save then
-        /// overwrites the bad file with defaults.
+        /// A missing or null-parsing file returns the fallback. An unreadable file throws, so the
+        /// stored file is kept and the next call retries the load.
         /// </summary>
         private static T LoadFromFile<T>(string path, T fallback) where T : class
         {
-            try
-            {
-                if (!File.Exists(path))
-                {
-                    return fallback;
-                }
-
-                var json = File.ReadAllText(path);
-                return JsonSerializer.Deserialize<T>(json, JsonOptions) ?? fallback;
-            }
-            catch
+            if (!File.Exists(path))
             {
                 return fallback;
             }
+
+            var json = File.ReadAllText(path);
+            return JsonSerializer.Deserialize<T>(json, JsonOptions) ?? fallback;
         }
 
         private static void MigrateLegacyStateIfPresentUnsafe()
