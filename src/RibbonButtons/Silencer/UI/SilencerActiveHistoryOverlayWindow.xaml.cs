@@ -165,6 +165,7 @@ namespace AlnoRex.RibbonButtons.Silencer.UI
             // For example, a client area at screen X 0 with width 1920 and a window width of 380
             // gives 0 + 1920 - 380 - 30 = 1510.
             Left = point.X + clientWidth - Width - RightOffsetPx;
+            BeginAnimation(TopProperty, null);
             Top = point.Y + clientHeight - Height - BottomOffsetPx;
         }
 
@@ -213,16 +214,16 @@ namespace AlnoRex.RibbonButtons.Silencer.UI
             }
             SummaryText.Text = summaryText;
             ProjectText.Text = _projectLine;
+            if (restartVisibilityTimer)
+                RestartVisibilityTimer();
+            // The position is recomputed against the last owner, because the owner may have
+            // moved.
+            if (_lastOwnerHandle != IntPtr.Zero)
+                PositionToOwnerBottomRight(_lastOwnerHandle);
             // When the details are open, new rows change the content height, so the window is
             // reflowed to fit them.
             if (_detailsVisible)
                 ReflowExpandedHeight(animate: true);
-            if (restartVisibilityTimer)
-                RestartVisibilityTimer();
-            // The position is recomputed against the last owner, because the height may have
-            // changed.
-            if (_lastOwnerHandle != IntPtr.Zero)
-                PositionToOwnerBottomRight(_lastOwnerHandle);
         }
 
         private void OpenHistoryButton_Click(object sender, RoutedEventArgs e)
