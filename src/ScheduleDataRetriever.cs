@@ -408,14 +408,16 @@ public class ScheduleDataRetriever : IExternalEventHandler
             order.Remove(familyFieldId);
             order.Remove(typeFieldId);
             order.Insert(0, familyFieldId);
-            order.Insert(1, typeFieldId);
+            if (typeFieldId.IntegerValue != familyFieldId.IntegerValue)
+                order.Insert(1, typeFieldId);
             definition.SetFieldOrder(order);
 
             // Any user sort is dropped here, so the preferred settings passed in are not applied;
             // only Family, Type and ElementId, all ascending, drive the grouping.
             definition.ClearSortGroupFields();
             definition.AddSortGroupField(new ScheduleSortGroupField(familyFieldId, ScheduleSortOrder.Ascending));
-            definition.AddSortGroupField(new ScheduleSortGroupField(typeFieldId, ScheduleSortOrder.Ascending));
+            if (typeFieldId.IntegerValue != familyFieldId.IntegerValue)
+                definition.AddSortGroupField(new ScheduleSortGroupField(typeFieldId, ScheduleSortOrder.Ascending));
 
             var idFieldId = EnsureFieldByParameterId(
                 definition, new ElementId((BuiltInParameter)IdParamIntValue), makeVisible: false);
@@ -446,7 +448,8 @@ public class ScheduleDataRetriever : IExternalEventHandler
         ScheduleField? detectedFamilyField = null;
         ScheduleField? detectedTypeField = null;
 
-        // The first matching field wins for each role. A single field can satisfy both checks; for
+        // The first matching field wins for each role, except that a Type field matched by its
+        // parameter ID replaces one matched only by text. A single field can satisfy both checks; for
         // example, a heading containing "family type" matches both.
         for (int i = 0; i < definition.GetFieldCount(); i++)
         {
@@ -457,10 +460,11 @@ public class ScheduleDataRetriever : IExternalEventHandler
             if (detectedFamilyField == null && IsFamilyIdentityField(field))
                 detectedFamilyField = field;
 
-            if (detectedTypeField == null && IsTypeIdentityField(field))
+            if (IsTypeIdentityField(field) &&
+                (detectedTypeField == null || (IsTypeParameterField(field) && !IsTypeParameterField(detectedTypeField))))
                 detectedTypeField = field;
 
-            if (detectedFamilyField != null && detectedTypeField != null)
+            if (detectedFamilyField != null && detectedTypeField != null && IsTypeParameterField(detectedTypeField))
                 break;
         }
 
@@ -554,6 +558,12 @@ public class ScheduleDataRetriever : IExternalEventHandler
         // second; labels such as "prototype" also match.
         return label.IndexOf("type", StringComparison.OrdinalIgnoreCase) >= 0 ||
                label.IndexOf("typ", StringComparison.OrdinalIgnoreCase) >= 0;
+    }
+
+    private static bool IsTypeParameterField(ScheduleField field)
+    {
+        long paramValue = field?.ParameterId?.Value ?? long.MaxValue;
+        return paramValue == -1002001L || paramValue == -1002050L;
     }
 
     /// <summary>
