@@ -335,21 +335,21 @@ namespace AlnoRex.Utils.Converters
         }
 
         /// <summary>
-        /// The rule "equals empty string" is built and then inverted by the second argument, true.
-        /// The filter therefore keeps elements whose value is not empty.
+        /// The "has value" rule keeps elements that have the parameter with a value set, for any
+        /// storage type.
         /// </summary>
         private static ElementParameterFilter CreateHasValueFilter(ElementId parameterId)
         {
-            return new ElementParameterFilter(ParameterFilterRuleFactory.CreateEqualsRule(parameterId, string.Empty), true);
+            return new ElementParameterFilter(ParameterFilterRuleFactory.CreateHasValueParameterRule(parameterId));
         }
 
         /// <summary>
-        /// This is the same rule as in CreateHasValueFilter but not inverted, so it keeps elements
-        /// whose value equals the empty string.
+        /// The "has no value" rule keeps elements that have the parameter but no value set, for any
+        /// storage type.
         /// </summary>
         private static ElementParameterFilter CreateHasNoValueFilter(ElementId parameterId)
         {
-            return new ElementParameterFilter(ParameterFilterRuleFactory.CreateEqualsRule(parameterId, string.Empty));
+            return new ElementParameterFilter(ParameterFilterRuleFactory.CreateHasNoValueParameterRule(parameterId));
         }
         #endregion
     }
