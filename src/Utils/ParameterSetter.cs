@@ -95,11 +95,11 @@ namespace AlnoRex.Utils
                 var revitParameter = element.RevitParameters[index];
                 string value = parameter.Value;
 
-                // One null parameter or null value returns from the whole method, so the rest of
-                // the row is not processed.
+                // A null parameter or null value skips only that parameter, and the rest of
+                // the row is still processed.
                 if (revitParameter == null || value == null)
                 {
-                    return;
+                    continue;
                 }
 
                 switch (revitParameter.StorageType)
@@ -108,12 +108,12 @@ namespace AlnoRex.Utils
                         revitParameter.Set(value);
                         break;
                     // Values that do not parse are skipped without a report. The double parse uses
-                    // the current culture and does no unit conversion.
+                    // the current culture and the value is converted from display to internal units.
                     case StorageType.Integer when int.TryParse(value, out var intValue):
                         revitParameter.Set(intValue);
                         break;
                     case StorageType.Double when double.TryParse(value, out var doubleValue):
-                        revitParameter.Set(doubleValue);
+                        SetDoubleValueAsInternal(revitParameter, doubleValue);
                         break;
                 }
             }
@@ -333,7 +333,12 @@ namespace AlnoRex.Utils
             var worksetLookup = GetOrCreateWorksetLookup(parameter.Element.Document);
             if (!TryResolveId(worksetName, worksetLookup.Lookup, out int targetWorksetId))
             {
-                return false;
+                lock (WorksetCacheLock) { WorksetLookupCache.Remove(BuildWorksetCacheKey(parameter.Element.Document)); }
+                worksetLookup = GetOrCreateWorksetLookup(parameter.Element.Document);
+                if (!TryResolveId(worksetName, worksetLookup.Lookup, out targetWorksetId))
+                {
+                    return false;
+                }
             }
 
             // The workset id is set as a plain integer, while the other references are set as
@@ -351,7 +356,12 @@ namespace AlnoRex.Utils
             var materialLookup = GetOrCreateMaterialLookup(parameter.Element.Document);
             if (!TryResolveId(materialName, materialLookup.Lookup, out int targetMaterialId))
             {
-                return false;
+                lock (MaterialCacheLock) { MaterialLookupCache.Remove(BuildWorksetCacheKey(parameter.Element.Document)); }
+                materialLookup = GetOrCreateMaterialLookup(parameter.Element.Document);
+                if (!TryResolveId(materialName, materialLookup.Lookup, out targetMaterialId))
+                {
+                    return false;
+                }
             }
 
             return parameter.Set(new ElementId(targetMaterialId));
@@ -367,7 +377,12 @@ namespace AlnoRex.Utils
             var levelLookup = GetOrCreateLevelLookup(parameter.Element.Document);
             if (!TryResolveId(levelName, levelLookup.Lookup, out int targetLevelId))
             {
-                return false;
+                lock (LevelCacheLock) { LevelLookupCache.Remove(BuildWorksetCacheKey(parameter.Element.Document)); }
+                levelLookup = GetOrCreateLevelLookup(parameter.Element.Document);
+                if (!TryResolveId(levelName, levelLookup.Lookup, out targetLevelId))
+                {
+                    return false;
+                }
             }
 
             return parameter.Set(new ElementId(targetLevelId));
@@ -401,7 +416,12 @@ namespace AlnoRex.Utils
             var phaseLookup = GetOrCreatePhaseLookup(parameter.Element.Document);
             if (!TryResolveId(phaseName, phaseLookup.Lookup, out int targetPhaseId))
             {
-                return false;
+                lock (PhaseCacheLock) { PhaseLookupCache.Remove(BuildWorksetCacheKey(parameter.Element.Document)); }
+                phaseLookup = GetOrCreatePhaseLookup(parameter.Element.Document);
+                if (!TryResolveId(phaseName, phaseLookup.Lookup, out targetPhaseId))
+                {
+                    return false;
+                }
             }
 
             return parameter.Set(new ElementId(targetPhaseId));
@@ -468,8 +488,8 @@ namespace AlnoRex.Utils
 
             var cacheKey = BuildWorksetCacheKey(document);
             // The whole build runs under the lock, so concurrent callers for one document build
-            // the lookup only once. Entries stay until the process ends, so items added later are
-            // not seen.
+            // the lookup only once. Entries are rebuilt when a value fails to resolve, so items
+            // added later are found.
             lock (WorksetCacheLock)
             {
                 if (WorksetLookupCache.TryGetValue(cacheKey, out var cachedLookup))
