@@ -117,8 +117,9 @@ public static class ParameterTypeChecker
 
     /// <summary>
     /// Order matters: Yes/No must be tested before the Integer storage check or it would be
-    /// reported as Integer. Because every storage type returns earlier, the Material branch below
-    /// is only reached for StorageType.None.
+    /// reported as Integer. An element id parameter is Material when IsMaterial says so. Because
+    /// every storage type returns earlier, the last Material branch is only reached for
+    /// StorageType.None.
     /// </summary>
     public static Enums.ParameterDataType GetParameterDataType(this Parameter parameter, Document document)
     {
@@ -128,7 +129,7 @@ public static class ParameterTypeChecker
             return Enums.ParameterDataType.Bool;
 
         if (parameter.StorageType == StorageType.ElementId)
-            return Enums.ParameterDataType.ElementId;
+            return IsMaterial(parameter, document) ? Enums.ParameterDataType.Material : Enums.ParameterDataType.ElementId;
 
         if (parameter.StorageType == StorageType.Integer)
             return Enums.ParameterDataType.Integer;
