@@ -54,6 +54,25 @@ public class SilencerStoreTests
     }
 
     [Fact]
+    public void ARulesFileThatCannotBeReadIsKept()
+    {
+        SilencerStateStore.GetMode();
+        string stored = File.ReadAllText(SilencerPaths.RulesFile);
+        File.WriteAllText(SilencerPaths.RulesFile, "{ \"Rules\": [");
+        SilencerTestSupport.ReloadStore();
+        try
+        {
+            Assert.ThrowsAny<System.Text.Json.JsonException>(() => SilencerStateStore.GetSnapshot());
+            Assert.Equal("{ \"Rules\": [", File.ReadAllText(SilencerPaths.RulesFile));
+        }
+        finally
+        {
+            File.WriteAllText(SilencerPaths.RulesFile, stored);
+            SilencerTestSupport.ReloadStore();
+        }
+    }
+
+    [Fact]
     public void RuleCanBeDisabledChangedAndDeleted()
     {
         var app = SilencerTestSupport.App("C:/Work/Edit.rvt");
