@@ -116,4 +116,51 @@ public class FlowExportTests
         Assert.Equal(new[] { "Walls 01" }, new FilteredElementCollector(model.Document).OfClass(typeof(ViewSchedule)).Select(v => v.Name));
         Assert.Equal(3, definition.GetFieldCount());
     }
+
+    [Fact]
+    public void Itemized_material_takeoff_keeps_each_row_paired_with_its_element()
+    {
+        var model = new FlowModel();
+        var document = model.Document;
+        var finish = new ParameterElement(document, "Finish code", new ForgeTypeId("autodesk.spec:spec.string-2.0.0"));
+        var brick = new Material(document, "Brick");
+        var plaster = new Material(document, "Plaster");
+        brick.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "B-1"));
+        plaster.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "P-2"));
+        model.First.SetMaterialQuantity(brick.Id, 10, 2);
+        model.First.SetMaterialQuantity(plaster.Id, 10, 0.2);
+        model.Second.SetMaterialQuantity(brick.Id, 5, 1);
+        var takeoff = new ViewSchedule(document, FlowModel.Walls.Id, "Wall materials");
+        takeoff.Definition.IsMaterialTakeoff = true;
+        takeoff.Definition.AddField(ScheduleFieldType.Material, finish.Id);
+
+        // FeatureExportProcessor.ContinueProcessing, itemized (not material) mode.
+        var table = new Table(takeoff, takeoff.Name, takeoff.Definition.GetFilters());
+        new TableFieldProcessor(document).Process(takeoff, table);
+        new TableElementProcessor(document).Process(table, FlowElementSortMode.ByElementId);
+
+        // One row per wall and material, and RevitElements[i] is the wall of TableElements[i].
+        Assert.Equal(3, table.TableElements.Count);
+        Assert.Equal(table.TableElements.Select(e => e.ElementId), table.RevitElements.Select(e => e.Id));
+    }
+
+    [Fact]
+    public void Type_export_body_of_a_schedule_with_a_family_and_type_column_has_one_row_per_type()
+    {
+        var model = new FlowModel();
+        var otherType = new FamilySymbol(model.Document, model.WallType.Family, "Generic 300");
+        new FamilyInstance(model.Document, FlowModel.Walls, otherType);
+        var schedule = new ViewSchedule(model.Document, FlowModel.Walls.Id, "Walls by type");
+        schedule.Definition.AddField(ScheduleFieldType.Instance, new ElementId(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM));
+        var table = new Table(schedule, schedule.Name, schedule.Definition.GetFilters());
+
+        // What FeatureExportProcessor raises for a type export; Revit then calls Execute.
+        var retriever = new ScheduleDataRetriever();
+        retriever.SetSchedule(schedule, schedule.Name, table, true, FlowElementSortMode.ByElementId, (name, s, t, typeExport) => { });
+        retriever.Execute(new UIApplication(model.Document));
+
+        // Grouped by Family and Type (then ElementId), so each type's name reaches the body.
+        Assert.Contains("Basic Wall: Generic 200", table.TableBodyData.Select(row => row[2]));
+        Assert.Contains("Basic Wall: Generic 300", table.TableBodyData.Select(row => row[2]));
+    }
 }

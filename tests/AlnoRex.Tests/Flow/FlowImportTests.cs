@@ -154,4 +154,62 @@ public class FlowImportTests
         Assert.Equal("Brick Wall", model.WallType.FamilyName);
         Assert.Equal("Generic 250", model.First.Name);
     }
+
+    [Fact]
+    public void Rejected_rename_of_a_type_shown_on_several_rows_restores_every_row()
+    {
+        var model = new FlowModel();
+        var path = Path.Combine(TestProfile.NewFolder("flow-import"), "instances.xlsx");
+        using (var workbook = new XLWorkbook())
+        {
+            // An instance sheet with family and type columns; both walls share one type.
+            var sheet = workbook.Worksheets.Add("Walls 01");
+            sheet.Cell(1, 1).Value = "Name: UniqueId\r\nIsReadOnly: True\r\nParameterId:";
+            sheet.Cell(1, 2).Value = "Name: ElementIdField\r\nIsReadOnly: True\r\nParameterId:";
+            sheet.Cell(1, 3).Value = "Name: FamilyName\r\nParameterId: -1002002\r\nParameterSource: Type\r\nValueKind: Text";
+            sheet.Cell(1, 4).Value = "Name: TypeName\r\nParameterId: -1002050\r\nParameterSource: Type\r\nValueKind: Text";
+            sheet.Cell(2, 1).Value = "UniqueID";
+            var row = 3;
+            foreach (var wall in new[] { model.First, model.Second })
+            {
+                sheet.Cell(row, 1).Value = wall.UniqueId;
+                sheet.Cell(row, 2).Value = wall.Id.ToString();
+                sheet.Cell(row, 3).Value = "Basic Wall";
+                sheet.Cell(row, 4).Value = "Generic 250";
+                row++;
+            }
+            workbook.SaveAs(path);
+        }
+
+        var table = ReadSheet(model.Document, path, "Walls 01");
+        // What ImportParametersProcessor.HandleTypeIdentityRenames does once the warning is answered Reject.
+        var processor = new ImportParametersProcessor(model.Document);
+        var changes = typeof(ImportParametersProcessor).GetMethod("CollectTypeIdentityChanges", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(processor, new object[] { table, 3, 4, -1 });
+        typeof(ImportParametersProcessor).GetMethod("RejectTypeIdentityChangesInTable", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(processor, new[] { table, 3, 4, -1, changes });
+
+        Assert.Equal("Generic 200", model.WallType.Name);
+        Assert.All(table.TableElements, e => Assert.Equal("Generic 200", table.Rows[e.SourceRowIndex].Cells[3].Content));
+    }
+
+    [Fact]
+    public void Material_added_after_an_earlier_lookup_is_found_by_name()
+    {
+        var model = new FlowModel();
+        var document = model.Document;
+        new Material(document, "Concrete");
+        var structural = new ParameterElement(document, "Structural material", SpecTypeId.Reference.Material);
+        var parameter = model.First.AddParameter(new Parameter(structural.GetDefinition(), StorageType.ElementId, ElementId.InvalidElementId));
+
+        using var transaction = new Transaction(document, "AlnoRex Flow - Import");
+        transaction.Start();
+        Assert.Null(ParameterSetter.SetParameterWithReport(parameter, "Concrete"));
+        // A material made after the first import lookup (or renamed by the import itself).
+        var brick = new Material(document, "Brick");
+        Assert.Null(ParameterSetter.SetParameterWithReport(parameter, "Brick"));
+        transaction.Commit();
+
+        Assert.Equal(brick.Id, parameter.AsElementId());
+    }
 }

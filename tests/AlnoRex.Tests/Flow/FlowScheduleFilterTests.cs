@@ -25,4 +25,19 @@ public class FlowScheduleFilterTests
         var error = Assert.Throws<InvalidOperationException>(() => service.ApplyScheduleFilters(model.Document, model.Schedule, candidates));
         Assert.Contains("Invalid", error.Message);
     }
+
+    [Fact]
+    public void Has_value_filter_keeps_only_elements_whose_parameter_has_a_value()
+    {
+        var model = new FlowModel();
+        var definition = model.Schedule.Definition;
+        // A third wall that has no Offset parameter at all: the schedule leaves it out.
+        var bare = new FamilyInstance(model.Document, FlowModel.Walls, model.WallType);
+        definition.AddFilter(new ScheduleFilter(definition.GetFieldId(2), ScheduleFilterType.HasValue));
+
+        var kept = new ScheduleElementFilterService()
+            .ApplyScheduleFilters(model.Document, model.Schedule, new Element[] { model.First, model.Second, bare });
+
+        Assert.Equal(new[] { model.First.Id, model.Second.Id }, kept.Select(e => e.Id));
+    }
 }
