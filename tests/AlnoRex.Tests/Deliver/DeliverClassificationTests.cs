@@ -71,4 +71,14 @@ public class DeliverClassificationTests
         Assert.Equal(DLVRCompareStatus.ExportOnly, unsorted.Status);
         Assert.False(unsorted.CanCompare);
     }
+
+    [Fact]
+    public void Fields_without_a_parameter_get_distinct_keys()
+    {
+        var model = new DeliverModel();
+        var count = model.Grouped.Definition.GetField(1);
+
+        Assert.Equal(string.Empty, DLVRScheduleFieldIdentityService.BuildParameterKey(count));
+        Assert.Equal("name:Count", DLVRScheduleFieldIdentityService.BuildFieldKey(count));
+    }
 }

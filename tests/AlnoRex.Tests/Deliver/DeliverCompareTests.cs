@@ -119,4 +119,59 @@ public class DeliverCompareTests
         Assert.Equal("IncompatibleSnapshotMode", result.PairingMode);
         Assert.Empty(result.RowDiffs);
     }
+
+    [Fact]
+    public void Compare_map_lists_an_added_row_once_when_matched_rows_swap_places()
+    {
+        var oldA = Row(0, "A", "1"); var oldB = Row(1, "B", "2");
+        var newB = Row(0, "B", "2"); var newX = Row(1, "X", "9"); var newA = Row(2, "A", "1");
+        var comparison = new DLVRComparisonResult
+        {
+            RowDiffs =
+            {
+                new DLVRRowDiff { OldRow = oldA, NewRow = newA, OldListIndex = 0, NewListIndex = 2, Status = DLVRRowCompareStatus.Unchanged, OutputOrderIndex = 0 },
+                new DLVRRowDiff { OldRow = oldB, NewRow = newB, OldListIndex = 1, NewListIndex = 0, Status = DLVRRowCompareStatus.Unchanged, OutputOrderIndex = 1 },
+                new DLVRRowDiff { NewRow = newX, NewListIndex = 1, Status = DLVRRowCompareStatus.Added, OutputOrderIndex = 2 },
+            }
+        };
+        using var workbook = new XLWorkbook();
+
+        var map = new DLVRCompareExportRowMapBuilder().Build(SheetOf(workbook, newB, newX, newA), comparison);
+
+        Assert.Single(map.Entries, e => e.ComparableNewListIndex == 1);
+        Assert.Equal(3, map.Entries.Count);
+    }
+
+    [Fact]
+    public void Compare_map_finds_the_sheet_row_of_a_current_row_whose_cell_ends_in_a_space()
+    {
+        var oldRow = Row(0, "D1", "Door: T1");
+        var newRow = Row(0, "D1 ", "Door: T1");
+        var comparison = new DLVRComparisonResult
+        {
+            RowDiffs = { new DLVRRowDiff { OldRow = oldRow, NewRow = newRow, OldListIndex = 0, NewListIndex = 0, Status = DLVRRowCompareStatus.Unchanged, OutputOrderIndex = 0 } }
+        };
+        using var workbook = new XLWorkbook();
+
+        var map = new DLVRCompareExportRowMapBuilder().Build(SheetOf(workbook, newRow), comparison);
+
+        Assert.Equal(1, Assert.Single(map.Entries).ExcelRowNumberBeforeSyntheticInsertion);
+        Assert.Empty(map.BuildWarnings);
+    }
+
+    private static DLVRExportSnapshotRow Row(int index, params string[] cells) => new()
+    {
+        RowIndex = index,
+        RowKind = DLVRExportSnapshotRowKind.Data,
+        VisibleCellTexts = cells.ToList()
+    };
+
+    private static IXLWorksheet SheetOf(XLWorkbook workbook, params DLVRExportSnapshotRow[] rows)
+    {
+        var sheet = workbook.Worksheets.Add("Doors");
+        for (var i = 0; i < rows.Length; i++)
+            for (var c = 0; c < rows[i].VisibleCellTexts.Count; c++)
+                sheet.Cell(i + 1, c + 1).Value = rows[i].VisibleCellTexts[c];
+        return sheet;
+    }
 }

@@ -37,4 +37,22 @@ public class DeliverSettingsTests
 
         Assert.Equal(new[] { "first", "third" }, ran);
     }
+
+    [Fact]
+    public void Table_footer_and_unknown_rows_inherit_normalized_colours_and_sizes()
+    {
+        var settings = DeliverFormattedExportStyleSettings.CreateDefault();
+        settings.FooterStyle.FillHex = "ffeeaa";
+        settings.FooterStyle.Font.FontSize = 0;
+        settings.TableFooterStyle.FillHex = "";
+        settings.TableFooterStyle.Font = null!;
+        settings.DataRowStyle.FontColorHex = " ";
+        settings.UnknownRowStyle.FontColorHex = "";
+
+        var styles = settings.ToRuntimeStyles();
+
+        Assert.Equal("#ffeeaa", styles.TableFooterFillHex);
+        Assert.Equal(12, styles.TableFooterFontSize);
+        Assert.Equal("#000000", styles.UnknownRowFontColorHex);
+    }
 }

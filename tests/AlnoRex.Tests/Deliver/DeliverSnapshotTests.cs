@@ -148,4 +148,63 @@ public class DeliverSnapshotTests
         builder.AddSimpleField("UpdatedAtUtc", typeof(string));
         return builder.Finish();
     }
+
+    [Fact]
+    public void A_legacy_raw_snapshot_keeps_its_name_when_the_payload_is_read()
+    {
+        var model = new DeliverModel();
+        var snapshot = model.Snapshot(model.Itemized);
+        var legacy = new DLVRSnapshotPayload
+        {
+            Snapshots = new List<DLVRSnapshotPayloadEntry>
+            {
+                new() { SnapshotId = snapshot.SnapshotId, SnapshotName = "Issue A", ScheduleUniqueId = snapshot.ScheduleUniqueId, Snapshot = snapshot }
+            }
+        };
+
+        var payload = DLVRSnapshotPayloadStore.Deserialize(System.Text.Json.JsonSerializer.Serialize(legacy), out _);
+
+        Assert.Equal("Issue A", Assert.Single(payload.Snapshots).SnapshotName);
+    }
+
+    [Fact]
+    public void An_index_that_cannot_be_read_is_kept_by_a_delete_and_cleared_by_a_reset()
+    {
+        var model = new DeliverModel();
+        Assert.True(_storage.SaveNamedSnapshot(model.Document, model.Snapshot(model.Itemized), "Issue A", out _, out var error), error);
+        var corrupted = CorruptIndex(model);
+
+        Assert.False(_storage.TryDeleteSnapshot(model.Document, "some-other-id", out _));
+        Assert.Equal(corrupted, ReadIndexBytes(model));
+
+        Assert.True(_storage.TryDeleteAllSnapshots(model.Document, out error), error);
+        Assert.True(_storage.SaveNamedSnapshot(model.Document, model.Snapshot(model.Itemized), "Issue B", out _, out error), error);
+    }
+
+    private static readonly Guid IndexSchemaGuid = new("0b13c0e5-08ef-43e4-a88e-9d6ef3abf4e1");
+
+    private static DataStorage IndexStorage(DeliverModel model, Schema schema) =>
+        new FilteredElementCollector(model.Document).OfClass(typeof(DataStorage)).Cast<DataStorage>()
+            .Single(s => s.GetEntity(schema).IsValid());
+
+    private static byte[] ReadIndexBytes(DeliverModel model)
+    {
+        var schema = Schema.Lookup(IndexSchemaGuid);
+        return IndexStorage(model, schema).GetEntity(schema).Get<IList<byte>>(schema.GetField("SnapshotIndexPayload")).ToArray();
+    }
+
+    private static byte[] CorruptIndex(DeliverModel model)
+    {
+        var schema = Schema.Lookup(IndexSchemaGuid);
+        var storage = IndexStorage(model, schema);
+        // Valid compressed bytes without the index header, so the decode throws.
+        var bytes = new DLVRSnapshotCompressor().Compress(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+        model.Edit(() =>
+        {
+            var entity = storage.GetEntity(schema);
+            entity.Set<IList<byte>>(schema.GetField("SnapshotIndexPayload"), bytes);
+            storage.SetEntity(entity);
+        });
+        return bytes;
+    }
 }

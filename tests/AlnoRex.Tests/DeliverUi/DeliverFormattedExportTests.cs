@@ -97,4 +97,16 @@ public class DeliverFormattedExportTests
 
     private static string[] Row(IXLWorksheet sheet, int row) =>
         Enumerable.Range(1, 3).Select(c => sheet.Cell(row, c).GetString()).ToArray();
+
+    [Fact]
+    public void A_long_schedule_name_cut_at_an_apostrophe_still_names_a_sheet()
+    {
+        var name = FormattedExportWorksheetNamingService.BuildSafeWorksheetName(new string('x', 30) + "'s doors and windows");
+
+        using var workbook = new XLWorkbook();
+        var sheet = workbook.Worksheets.Add(name);
+
+        Assert.False(sheet.Name.EndsWith("'"));
+        Assert.True(sheet.Name.Length <= 31);
+    }
 }
