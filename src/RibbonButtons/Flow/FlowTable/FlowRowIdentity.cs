@@ -42,7 +42,7 @@ namespace AlnoRex.RibbonButtons.Flow.FlowTable
 
         public static FlowRowIdentity FromElement(Element element)
         {
-            if ((object)element == null)
+            if (element == null)
                 return new FlowRowIdentity();
 
             return new FlowRowIdentity

@@ -28,7 +28,7 @@ namespace AlnoRex.RibbonButtons.Flow.FlowTable
                 for (int i = 0; i < count; i++)
                 {
                     ScheduleField field = schedule.Definition.GetField(i);
-                    if ((object)field == null) continue;
+                    if (field == null) continue;
                     // A material-quantity or link-instance field is enough to treat the schedule
                     // as a takeoff.
                     if (field.FieldType == ScheduleFieldType.MaterialQuantity ||
