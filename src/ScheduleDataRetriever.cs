@@ -191,19 +191,19 @@ public class ScheduleDataRetriever : IExternalEventHandler
             return;
 
         ReadScheduleBody(tempSchedule, idColIndex, omitIdColumn,
-                          out var sortedRows1, out var sortedIds1);
+                          out var sortedRows, out var sortedIds);
         // Phase A: rows in the user's sort order. Rows without a parsable positive ID, such as
         // blank or grouping rows, keep -1 and are left out of the ID list.
-        table.RevitSortedBodyData = sortedRows1;
-        var positiveSortedIds1 = sortedIds1.Where(id => id > 0).ToList();
-        if (positiveSortedIds1.Count > 0)
+        table.RevitSortedBodyData = sortedRows;
+        var positiveSortedIds = sortedIds.Where(id => id > 0).ToList();
+        if (positiveSortedIds.Count > 0)
         {
-            table.RevitSortedElementIds = positiveSortedIds1;
+            table.RevitSortedElementIds = positiveSortedIds;
             AlnoRex.Utils.ArcLogger.Action(
-                $"Flow export: captured {positiveSortedIds1.Count} Revit-sorted element IDs for schedule '{tempSchedule.Name}'.");
+                $"Flow export: captured {positiveSortedIds.Count} Revit-sorted element IDs for schedule '{tempSchedule.Name}'.");
         }
         AlnoRex.Utils.ArcLogger.Action(
-            $"Flow export: Phase A sorted body rows = {sortedRows1.Count} for schedule '{tempSchedule.Name}'.");
+            $"Flow export: Phase A sorted body rows = {sortedRows.Count} for schedule '{tempSchedule.Name}'.");
 
         if (isCancellationRequested?.Invoke() == true)
             return;

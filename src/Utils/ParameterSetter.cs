@@ -127,7 +127,7 @@ namespace AlnoRex.Utils
         /// <returns>Failed parameter report if data are not passed</returns>
         public static TableRow? SetParameterWithReport(this Parameter parameter, string value)
         {
-            var failedParametersDto = new FailReportProcessor();
+            var failReportProcessor = new FailReportProcessor();
             // Null input and read-only parameters return null without a report, so they are
             // silently skipped rather than listed as failures.
             if (parameter == null || value == null || parameter.IsReadOnly)
@@ -156,7 +156,7 @@ namespace AlnoRex.Utils
                 {
                     if (!parameter.SetWorksetName(value))
                     {
-                        return failedParametersDto.ReportFailedParameters(parameter.Element, parameter, value);
+                        return failReportProcessor.ReportFailedParameters(parameter.Element, parameter, value);
                     }
                     return null;
                 }
@@ -165,7 +165,7 @@ namespace AlnoRex.Utils
                 if (parameter.Id.Value == -1001006L)
                 {
                     if (!parameter.SetFunctionName(value))
-                        return failedParametersDto.ReportFailedParameters(parameter.Element, parameter, value);
+                        return failReportProcessor.ReportFailedParameters(parameter.Element, parameter, value);
                     return null;
                 }
 
@@ -174,7 +174,7 @@ namespace AlnoRex.Utils
                 {
                     if (!parameter.SetMaterialName(value))
                     {
-                        return failedParametersDto.ReportFailedParameters(parameter.Element, parameter, value);
+                        return failReportProcessor.ReportFailedParameters(parameter.Element, parameter, value);
                     }
                     return null;
                 }
@@ -183,7 +183,7 @@ namespace AlnoRex.Utils
                 {
                     if (!parameter.SetLevelName(value))
                     {
-                        return failedParametersDto.ReportFailedParameters(parameter.Element, parameter, value);
+                        return failReportProcessor.ReportFailedParameters(parameter.Element, parameter, value);
                     }
                     return null;
                 }
@@ -192,7 +192,7 @@ namespace AlnoRex.Utils
                 {
                     if (!parameter.SetPhaseName(value))
                     {
-                        return failedParametersDto.ReportFailedParameters(parameter.Element, parameter, value);
+                        return failReportProcessor.ReportFailedParameters(parameter.Element, parameter, value);
                     }
                     return null;
                 }
@@ -222,7 +222,7 @@ namespace AlnoRex.Utils
                     {
                         if (!IfcToggleValueConverter.TryParse(value, out var normalizedInt))
                         {
-                            return failedParametersDto.ReportFailedParameters(parameter.Element, parameter, value);
+                            return failReportProcessor.ReportFailedParameters(parameter.Element, parameter, value);
                         }
                         value = normalizedInt.ToString(CultureInfo.InvariantCulture);
                     }
@@ -253,7 +253,7 @@ namespace AlnoRex.Utils
                             // Type parameters must be YesNo 0 or 1.
                             if (ParameterTypeChecker.IsType(parameter) && ParameterTypeChecker.IsYesNo(parameter) && intValue > 1)
                             {
-                                return failedParametersDto.ReportFailedParameters(parameter.Element, parameter, value);
+                                return failReportProcessor.ReportFailedParameters(parameter.Element, parameter, value);
                             }
 
                             // A parameter that has no value and is given 0 is left unset and not
@@ -298,28 +298,28 @@ namespace AlnoRex.Utils
                         }
                         else
                         {
-                            return failedParametersDto.ReportFailedParameters(parameter.Element, parameter, value);
+                            return failReportProcessor.ReportFailedParameters(parameter.Element, parameter, value);
                         }
                     }
                     else
                     {
                         // Integer storage with text that does not parse, and any other storage
                         // type, ends up here as a failure.
-                        return failedParametersDto.ReportFailedParameters(parameter.Element, parameter, value);
+                        return failReportProcessor.ReportFailedParameters(parameter.Element, parameter, value);
                     }
                 }
             }
             catch (Exception ex)
             {
                 ArcLogger.Error($"SetParameter exception: param='{parameter.Definition?.Name}' value='{value}' element={parameter.Element?.Id?.Value}", ex);
-                return failedParametersDto.ReportFailedParameters(parameter.Element, parameter, value);
+                return failReportProcessor.ReportFailedParameters(parameter.Element, parameter, value);
             }
 
             return null;
         }
-        private static void SetDoubleValueAsInternal(Parameter parameter, double diplayValue)
+        private static void SetDoubleValueAsInternal(Parameter parameter, double displayValue)
         {
-            double internalValue = RevitValueConverter.ToInternal(parameter, diplayValue);
+            double internalValue = RevitValueConverter.ToInternal(parameter, displayValue);
             parameter.Set(internalValue);
         }
 

@@ -31,7 +31,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
         private ExcelExporter _excelExporter;
 
         private readonly ScheduleDataRetriever _tempScheduler;
-        private readonly ExternalEvent _retireveData;
+        private readonly ExternalEvent _retrieveData;
         private readonly TableRowProcessor _rowProcessor;
 
         private readonly TableTypeElementProcessor _tableTypeElementProcessor;
@@ -73,7 +73,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
             _excelExporter.SetCancellationProbe(IsCancellationRequested);
             _excelExporter.WriteProgressChanged += OnExcelWriteProgressChanged;
             _tempScheduler = new ScheduleDataRetriever();
-            _retireveData = ExternalEvent.Create(_tempScheduler);
+            _retrieveData = ExternalEvent.Create(_tempScheduler);
             _rowProcessor = new TableRowProcessor();
 
             _tableTypeElementProcessor = new TableTypeElementProcessor(document);
@@ -234,7 +234,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
                 }, IsCancellationRequested);
                 // Raising the external event returns at once; the work runs later in the Revit API
                 // context and resumes through the ContinueProcessing callback.
-                _retireveData.Raise();
+                _retrieveData.Raise();
                 return;
             }
 
@@ -243,7 +243,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
                 ContinueProcessing(name, sched, tbl, isTypeExp, useExperimentalPath: false);
             }, IsCancellationRequested);
 
-            _retireveData.Raise();
+            _retrieveData.Raise();
         }
 
         private void FinalizeExport()

@@ -344,8 +344,8 @@ public class ImportParametersProcessor
         if (!deferred.ChangedApplyByComparable.ContainsKey(comparable))
             deferred.ChangedApplyByComparable[comparable] = importInternalNormalized;
 
-        if (!deferred.ChangedDisplayByInternal.ContainsKey(comparable))
-            deferred.ChangedDisplayByInternal[comparable] = importDisplayNormalized;
+        if (!deferred.ChangedDisplayByComparable.ContainsKey(comparable))
+            deferred.ChangedDisplayByComparable[comparable] = importDisplayNormalized;
     }
 
     private bool ApplyDeferredTypeParameterWrites(
@@ -381,7 +381,7 @@ public class ImportParametersProcessor
                 .Select(value => deferred.ChangedApplyByComparable.TryGetValue(value, out string? raw) ? raw : value)
                 .ToList();
             List<string> displayAll = changedComparableValues
-                .Select(value => deferred.ChangedDisplayByInternal.TryGetValue(value, out string? display) ? display : value)
+                .Select(value => deferred.ChangedDisplayByComparable.TryGetValue(value, out string? display) ? display : value)
                 .ToList();
 
             // Exactly one new value: if every row changed to it, it is applied without asking. If
@@ -509,8 +509,8 @@ public class ImportParametersProcessor
         if (!deferred.ChangedApplyByComparable.ContainsKey(comparable))
             deferred.ChangedApplyByComparable[comparable] = importInternalNormalized;
 
-        if (!deferred.ChangedDisplayByInternal.ContainsKey(comparable))
-            deferred.ChangedDisplayByInternal[comparable] = importDisplayNormalized;
+        if (!deferred.ChangedDisplayByComparable.ContainsKey(comparable))
+            deferred.ChangedDisplayByComparable[comparable] = importDisplayNormalized;
     }
 
     private bool ApplyDeferredMaterialParameterWrites(
@@ -543,7 +543,7 @@ public class ImportParametersProcessor
                 .Select(value => deferred.ChangedApplyByComparable.TryGetValue(value, out string? raw) ? raw : value)
                 .ToList();
             List<string> displayAll = changedComparableValues
-                .Select(value => deferred.ChangedDisplayByInternal.TryGetValue(value, out string? display) ? display : value)
+                .Select(value => deferred.ChangedDisplayByComparable.TryGetValue(value, out string? display) ? display : value)
                 .ToList();
 
             if (applyAll.Count == 1)
@@ -1102,7 +1102,7 @@ public class ImportParametersProcessor
         public bool SawCurrentValue { get; set; }
         public HashSet<string> ChangedComparableValues { get; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, string> ChangedApplyByComparable { get; } = new(StringComparer.OrdinalIgnoreCase);
-        public Dictionary<string, string> ChangedDisplayByInternal { get; } = new(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, string> ChangedDisplayByComparable { get; } = new(StringComparer.OrdinalIgnoreCase);
     }
 
     private sealed class DeferredMaterialParameterWrite
@@ -1119,7 +1119,7 @@ public class ImportParametersProcessor
         public bool SawCurrentValue { get; set; }
         public HashSet<string> ChangedComparableValues { get; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, string> ChangedApplyByComparable { get; } = new(StringComparer.OrdinalIgnoreCase);
-        public Dictionary<string, string> ChangedDisplayByInternal { get; } = new(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, string> ChangedDisplayByComparable { get; } = new(StringComparer.OrdinalIgnoreCase);
     }
 
     private IList<MaterialIdentityChange> CollectMaterialIdentityChanges(Table table, int materialNameColumn)

@@ -79,7 +79,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
                 // Only positive ids point at a ParameterElement in the document, so only those are
                 // looked up for shared or project parameter details.
                 if (parameterId != ElementId.InvalidElementId && parameterId.Value > 0L)
-                    ProcessUserParameres(parameterId, tableField);
+                    ProcessUserParameters(parameterId, tableField);
 
                 tableField.FieldType = scheduleField.FieldType;
                 // With no table the field is resolved as if the schedule were a normal schedule.
@@ -233,7 +233,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
         /// </summary>
         /// <param name="parameterId"> Parameter id </param>
         /// <param name="tableField"> Table field </param>
-        private void ProcessUserParameres(ElementId parameterId, TableField tableField)
+        private void ProcessUserParameters(ElementId parameterId, TableField tableField)
         {
             // The id may resolve to something that is not a ParameterElement, in which case the
             // field keeps no parameter element or unique id.
