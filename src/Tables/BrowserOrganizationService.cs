@@ -991,11 +991,11 @@ namespace AlnoRex.Tables
         {
             if (value == null)
             {
-                return "???";
+                return UndefinedGroupName;
             }
 
             string normalized = value.Trim();
-            return normalized.Length == 0 ? "???" : normalized;
+            return normalized.Length == 0 ? EmptyGroupName : normalized;
         }
 
         /// <summary>

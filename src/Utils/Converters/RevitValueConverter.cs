@@ -15,10 +15,10 @@ namespace AlnoRex.Utils.Converters
             return UnitUtils.ConvertFromInternalUnits(value, unitType);
         }
 
-        public static double ToInternal(this Parameter parameter, double diplayValue)
+        public static double ToInternal(this Parameter parameter, double displayValue)
         {
             var unitType = GetDisplayUnitType(parameter);
-            return UnitUtils.ConvertToInternalUnits(diplayValue, unitType);
+            return UnitUtils.ConvertToInternalUnits(displayValue, unitType);
         }
 
         /// <summary>
@@ -30,8 +30,7 @@ namespace AlnoRex.Utils.Converters
             var document = parameter.Element.Document;
             var dataType = parameter.Definition.GetDataType();
 
-            var unitTypeId = document.GetUnits().GetFormatOptions(dataType).GetUnitTypeId();
-            return unitTypeId;
+            return document.GetUnits().GetFormatOptions(dataType).GetUnitTypeId();
         }
     }
 }

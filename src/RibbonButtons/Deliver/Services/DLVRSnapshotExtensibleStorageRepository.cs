@@ -854,7 +854,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
 
             return DLVRSnapshotPayloadCodec.DecompressFromBase64(
                 value,
-                "gzip+base64");
+                DLVRSnapshotPayloadCodec.EncodingName);
         }
     }
 

@@ -32,8 +32,7 @@ public static class DeliverFormattedExportSettingsStore
 
     public static DeliverFormattedExportStyleSettings GetFormattedExportStyleSettings(Document document = null)
     {
-        var source = string.Empty;
-        return GetFormattedExportStyleSettings(document, out source);
+        return GetFormattedExportStyleSettings(document, out _);
     }
 
     /// <summary>

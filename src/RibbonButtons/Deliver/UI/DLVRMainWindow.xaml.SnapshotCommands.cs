@@ -187,7 +187,6 @@ public partial class DLVRMainWindow
         DLVRSnapshotManagerRequest request,
         DLVRSnapshotManagerWindow? manager)
     {
-        const string operationName = "snapshot-create";
         var suggestedName = BuildSuggestedSnapshotName(request);
         // Cancelling the name prompt or failing validation returns before any busy state or
         // progress has started.

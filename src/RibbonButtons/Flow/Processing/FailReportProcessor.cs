@@ -22,9 +22,7 @@ namespace AlnoRex.RibbonButtons.Flow.Processing
             string originalValue = parameter.AsValueString();
             string isReadOnly = parameter.IsReadOnly.ToString();
 
-            var tRow = new FailReportRow(id, paraName, isReadOnly, storageType, originalValue, value);
-
-            return tRow;
+            return new FailReportRow(id, paraName, isReadOnly, storageType, originalValue, value);
         } 
     }
 }

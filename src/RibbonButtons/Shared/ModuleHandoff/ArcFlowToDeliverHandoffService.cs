@@ -72,9 +72,7 @@ public sealed class ArcFlowToDeliverHandoffService
         var doc = uiDocument.Document;
         // Only deduplicated ids that still resolve to schedules are preselected in Deliver.
         var validScheduleIds = ResolveValidScheduleIds(doc, request.ScheduleIds);
-        var uiapp2 = uiapp;
-        var uiDocument2 = uiDocument;
-        var preferredOwnerHandle = uiapp2?.MainWindowHandle ?? IntPtr.Zero;
+        var preferredOwnerHandle = uiapp?.MainWindowHandle ?? IntPtr.Zero;
 
         try
         {
@@ -86,7 +84,7 @@ public sealed class ArcFlowToDeliverHandoffService
             var language = DeliverLocalSettingsService.ResolveLanguage(settings);
             // A language saved in Deliver settings takes precedence over the host language.
             var locale = DLVRLocalization.Load(
-                language ?? AlnoRexLocaleResolver.FromRevitLanguage(uiapp2!.Application.Language));
+                language ?? AlnoRexLocaleResolver.FromRevitLanguage(uiapp!.Application.Language));
 
             // Prepared handlers and events are reused when supplied; otherwise new ones are
             // created here.
@@ -97,7 +95,7 @@ public sealed class ArcFlowToDeliverHandoffService
             var deliverWindow = new Deliver.UI.DLVRMainWindow(
                 schedules,
                 doc,
-                uiDocument2,
+                uiDocument,
                 locale,
                 apiEventHandler,
                 apiEvent,

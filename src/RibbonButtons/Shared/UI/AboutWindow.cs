@@ -50,7 +50,7 @@ namespace AlnoRex.RibbonButtons.Shared.UI
             // file from the same theme mode.
             AlnoRexThemeService.Apply(
                 Resources,
-                (AlnoRexThemeMode)(_settingsStore?.GetThemeMode() ?? AlnoRexThemeMode.Auto),
+                _settingsStore?.GetThemeMode() ?? AlnoRexThemeMode.Auto,
                 false);
 
             ApplyLocalizedTexts();
@@ -137,7 +137,7 @@ namespace AlnoRex.RibbonButtons.Shared.UI
                 }
 
                 var assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
-                var mode = (AlnoRexThemeMode)(_settingsStore?.GetThemeMode() ?? AlnoRexThemeMode.Auto);
+                var mode = _settingsStore?.GetThemeMode() ?? AlnoRexThemeMode.Auto;
                 var fileName = AlnoRexThemeService.ResolveIsDark(mode)
                     ? "AlnoRexLogo_White.png"
                     : "AlnoRexLogo_Black.png";

@@ -502,9 +502,9 @@ namespace AlnoRex.RibbonButtons.Shared.UI
 
         private void ApplyTheme()
         {
-            // With no settings store, theme mode 0 is applied. The animation is off because the
+            // With no settings store, theme mode Auto is applied. The animation is off because the
             // window is not yet shown.
-            AlnoRexThemeService.Apply(Resources, (AlnoRexThemeMode)(_settingsStore?.GetThemeMode() ?? 0));
+            AlnoRexThemeService.Apply(Resources, _settingsStore?.GetThemeMode() ?? AlnoRexThemeMode.Auto);
         }
     }
 }
