@@ -402,13 +402,15 @@ public class ScheduleDataRetriever : IExternalEventHandler
                 return;
             }
 
+            // One combined Family and Type field can serve both roles; it is then placed once.
+            bool separateTypeField = typeFieldId != familyFieldId;
             var order = definition.GetFieldOrder();
             // Family and Type are moved to the first two columns, so in type-export rows they
             // follow the two placeholder cells.
             order.Remove(familyFieldId);
             order.Remove(typeFieldId);
             order.Insert(0, familyFieldId);
-            if (typeFieldId.IntegerValue != familyFieldId.IntegerValue)
+            if (separateTypeField)
                 order.Insert(1, typeFieldId);
             definition.SetFieldOrder(order);
 
@@ -416,7 +418,7 @@ public class ScheduleDataRetriever : IExternalEventHandler
             // only Family, Type and ElementId, all ascending, drive the grouping.
             definition.ClearSortGroupFields();
             definition.AddSortGroupField(new ScheduleSortGroupField(familyFieldId, ScheduleSortOrder.Ascending));
-            if (typeFieldId.IntegerValue != familyFieldId.IntegerValue)
+            if (separateTypeField)
                 definition.AddSortGroupField(new ScheduleSortGroupField(typeFieldId, ScheduleSortOrder.Ascending));
 
             var idFieldId = EnsureFieldByParameterId(
