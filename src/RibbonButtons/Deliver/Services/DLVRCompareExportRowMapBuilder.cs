@@ -274,7 +274,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                             SectionKey = ordered.CurrentSection.SectionKey,
                             GroupPath = current.Row?.GroupPath ?? string.Empty,
                             StableKey = current.Row?.StableKey ?? string.Empty,
-                            VisibleSignature = Normalize(string.Join("|", current.Row?.VisibleCellTexts ?? new List<string>())),
+                            VisibleSignature = BuildVisibleSignature(current.Row?.VisibleCellTexts),
                             RowKey = BuildRowKey(current.Row),
                             CurrentRow = current.Row,
                             ComparableNewListIndex = current.Index,
@@ -307,7 +307,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                             SectionKey = ordered.SnapshotSection.SectionKey,
                             GroupPath = snapshot.Row?.GroupPath ?? string.Empty,
                             StableKey = snapshot.Row?.StableKey ?? string.Empty,
-                            VisibleSignature = Normalize(string.Join("|", snapshot.Row?.VisibleCellTexts ?? new List<string>())),
+                            VisibleSignature = BuildVisibleSignature(snapshot.Row?.VisibleCellTexts),
                             RowKey = BuildRowKey(snapshot.Row),
                             SnapshotRow = snapshot.Row,
                             ComparableOldListIndex = snapshot.Index,
@@ -397,7 +397,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                             SectionKey = snapshotSection.SectionKey,
                             GroupPath = snapshot.Row?.GroupPath ?? string.Empty,
                             StableKey = snapshot.Row?.StableKey ?? string.Empty,
-                            VisibleSignature = Normalize(string.Join("|", snapshot.Row?.VisibleCellTexts ?? new List<string>())),
+                            VisibleSignature = BuildVisibleSignature(snapshot.Row?.VisibleCellTexts),
                             RowKey = BuildRowKey(snapshot.Row),
                             SnapshotRow = snapshot.Row,
                             ComparableOldListIndex = snapshot.Index,
@@ -429,7 +429,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                             SectionKey = currentSection.SectionKey,
                             GroupPath = current.Row?.GroupPath ?? string.Empty,
                             StableKey = current.Row?.StableKey ?? string.Empty,
-                            VisibleSignature = Normalize(string.Join("|", current.Row?.VisibleCellTexts ?? new List<string>())),
+                            VisibleSignature = BuildVisibleSignature(current.Row?.VisibleCellTexts),
                             RowKey = BuildRowKey(current.Row),
                             CurrentRow = current.Row,
                             ComparableNewListIndex = current.Index,
@@ -454,7 +454,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                         SectionKey = currentSection.SectionKey,
                         GroupPath = anchor.diff.NewRow?.GroupPath ?? string.Empty,
                         StableKey = anchor.diff.NewRow?.StableKey ?? string.Empty,
-                        VisibleSignature = Normalize(string.Join("|", anchor.diff.NewRow?.VisibleCellTexts ?? new List<string>())),
+                        VisibleSignature = BuildVisibleSignature(anchor.diff.NewRow?.VisibleCellTexts),
                         RowKey = BuildRowKey(anchor.diff.NewRow),
                         CurrentRow = anchor.diff.NewRow,
                         SnapshotRow = anchor.diff.OldRow,
@@ -818,10 +818,10 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
 
             foreach (var current in renderRows.Where(r => r.SourceKind == DLVRCompareRenderSourceKind.Current && r.ComparableNewListIndex.HasValue))
             {
-                // The signature is rebuilt from the row's visible texts with a per-cell trim, so it
-                // is built the same way as the sheet signatures.
+                // VisibleSignature is built by BuildVisibleSignature, the same way as the sheet
+                // signatures.
                 string sig = !string.IsNullOrWhiteSpace(current.VisibleSignature)
-                    ? BuildVisibleSignature(current.CurrentRow?.VisibleCellTexts)
+                    ? current.VisibleSignature
                     : BuildVisibleSignature(current.CellTexts);
                 if (string.IsNullOrWhiteSpace(sig))
                 {
