@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 
 namespace AlnoRex.Licensing
@@ -22,8 +21,7 @@ namespace AlnoRex.Licensing
         {
             try
             {
-                var line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)
-                           + " [" + level + "] " + (message ?? string.Empty);
+                var line = AlnoRex.Utils.ArcLogger.FormatLine(level, message, null);
                 lock (SyncRoot)
                 {
                     Directory.CreateDirectory(ArcLicensePaths.LogsDirectory);
