@@ -5,6 +5,12 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
 {
     internal static class DLVRScheduleFamilyAndTypeFieldService
     {
+        /// <summary>Family and Type (-1002052) first, then the other family-and-type ids.</summary>
+        private static readonly long[] FamilyAndTypeParameterIds =
+        {
+            (long)BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, -1002003L, -1012017L, -1139998L, -1012106L
+        };
+
         /// <summary>
         /// Matches on the parameter id first, then on the field name with whitespace collapsed and
         /// compared case-insensitively. ReadElementIdValue returns long.MinValue for a missing id,
@@ -16,11 +22,7 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                 return false;
 
             long parameterId = DLVRScheduleFieldIdentityService.ReadElementIdValue(field.ParameterId);
-            if (parameterId == (long)BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM
-                || parameterId == -1002003L
-                || parameterId == -1012017L
-                || parameterId == -1139998L
-                || parameterId == -1012106L)
+            if (FamilyAndTypeParameterIds.Contains(parameterId))
                 return true;
 
             string fieldName = NormalizeComparable(DLVRScheduleFieldIdentityService.ReadFieldName(field)).ToUpperInvariant();
@@ -54,9 +56,10 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
             if (definition == null || FindFamilyAndTypeField(definition) != null)
                 return;
 
-            foreach (long parameterId in new[] { (long)BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, -1002003L, -1012017L, -1139998L, -1012106L })
+            var schedulableFields = definition.GetSchedulableFields();
+            foreach (long parameterId in FamilyAndTypeParameterIds)
             {
-                SchedulableField schedulableField = definition.GetSchedulableFields()?.FirstOrDefault(f => f?.ParameterId?.Value == parameterId);
+                SchedulableField schedulableField = schedulableFields?.FirstOrDefault(f => f?.ParameterId?.Value == parameterId);
                 if (schedulableField == null)
                     continue;
 

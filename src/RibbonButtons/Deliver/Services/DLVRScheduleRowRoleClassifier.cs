@@ -243,6 +243,8 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
             IReadOnlyList<string> tempSignatures)
         {
             int tempCursor = 0;
+            // The compare anchors recreated elements on the row's family and type.
+            int familyAndTypeColumn = tempData.FieldMap.Fields.FirstOrDefault(f => f.IsFamilyAndTypeHelper && f.TempColumnIndex >= 0)?.TempColumnIndex ?? -1;
 
             for (int i = 0; i < rows.Count; i++)
             {
@@ -267,8 +269,6 @@ namespace AlnoRex.RibbonButtons.Deliver.Services
                     row.DataOnlyFieldKeys = tempData.FieldMap.Fields.Select(f => f.FieldKey).ToList();
                     row.DataOnlyCellTexts = CopyRow(tempCursor < tempData.FullRows.Count ? tempData.FullRows[tempCursor] : null);
                     row.DataOnlyProjectedVisibleCellTexts = CopyRow(tempCursor < tempData.ProjectedVisibleRows.Count ? tempData.ProjectedVisibleRows[tempCursor] : null);
-                    // The compare anchors recreated elements on the row's family and type.
-                    int familyAndTypeColumn = tempData.FieldMap.Fields.FirstOrDefault(f => f.IsFamilyAndTypeHelper && f.TempColumnIndex >= 0)?.TempColumnIndex ?? -1;
                     row.FamilyAndType = familyAndTypeColumn >= 0 && familyAndTypeColumn < row.DataOnlyCellTexts.Count ? row.DataOnlyCellTexts[familyAndTypeColumn] : string.Empty;
                     tempCursor++;
                 }
