@@ -130,9 +130,7 @@ namespace AlnoRex.RibbonButtons.Flow.UI
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             // The hex box only changes through ApplyHex or typing, so it can hold unfinished text
-            // that did not parse. Such text is ignored and the last valid color is kept.
-            Color c;
-            if (TryParse(HexBox.Text, out c)) SelectedHex = $"#{c.R:X2}{c.G:X2}{c.B:X2}";
+            // that did not parse. Such text is ignored: SelectedHex keeps the last valid color.
             DialogResult = true;
             Close();
         }
