@@ -39,10 +39,7 @@ public class DeliverCompareTests
 
         // The exported sheet of the current rows gets one synthetic row for the deleted door.
         using var workbook = new XLWorkbook();
-        var sheet = workbook.Worksheets.Add("Doors");
-        for (var i = 0; i < after.Rows.Count; i++)
-            for (var c = 0; c < after.Rows[i].VisibleCellTexts.Count; c++)
-                sheet.Cell(i + 1, c + 1).Value = after.Rows[i].VisibleCellTexts[c];
+        var sheet = SheetOf(workbook, after.Rows.ToArray());
         var map = new DLVRCompareExportRowMapBuilder().Build(sheet, result);
         var deleted = Assert.Single(map.Entries, e => e.IsSynthetic);
         Assert.Equal(DLVRCompareRenderSourceKind.SnapshotDeleted, deleted.SourceKind);

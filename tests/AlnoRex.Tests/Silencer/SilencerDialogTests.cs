@@ -13,11 +13,6 @@ public class SilencerDialogTests
 {
     private const string GeometryMessage = "Geometrie přesahuje větší rozsah (1E9). Kliknutím na tlačítko OK pokračujte.";
 
-    public SilencerDialogTests()
-    {
-        SilencerTestSupport.Prepare();
-    }
-
     [Fact]
     public void DialogInDiscoveryIsRecordedAndNotAnswered()
     {

@@ -7,11 +7,6 @@ namespace AlnoRex.Tests.Silencer;
 [Collection("Silencer")]
 public class SilencerHistoryTests
 {
-    public SilencerHistoryTests()
-    {
-        SilencerTestSupport.Prepare();
-    }
-
     [Fact]
     public void SessionRecordsEntriesAndAutoActions()
     {

@@ -9,11 +9,6 @@ public class SilencerStoreTests
 {
     private const string NumbersMessage = "Numerical data out of range in 3 elements.";
 
-    public SilencerStoreTests()
-    {
-        SilencerTestSupport.Prepare();
-    }
-
     [Fact]
     public void RulesAndModeSurviveAStoreRoundTrip()
     {

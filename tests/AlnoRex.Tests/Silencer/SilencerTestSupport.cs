@@ -20,14 +20,6 @@ public class SilencerCollection
 internal static class SilencerTestSupport
 {
     /// <summary>
-    /// Silencer's files go under ApplicationData, which is the test profile's XDG_CONFIG_HOME.
-    /// </summary>
-    public static void Prepare()
-    {
-        Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"));
-    }
-
-    /// <summary>
     /// A session over a document at this path, with SilencerDialogLogger's own dialog handler
     /// attached to its DialogBoxShowing as EnsureStarted attaches it, with the session's log path
     /// (EnsureStarted itself stops at the WPF overlay on Linux). Dialogs are raised with the
