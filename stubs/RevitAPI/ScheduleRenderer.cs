@@ -17,7 +17,7 @@ internal static class ScheduleRenderer
         var definition = schedule.Definition;
         return CategoryElements(definition).Where(e => definition.Filters.All(f =>
         {
-            var field = definition.Fields.FirstOrDefault(x => x.FieldId == f.FieldId);
+            var field = definition.FindField(f.FieldId);
             return field is null || Comparison.Passes(f.FilterType, FieldParameter(e, field), f.Value, 1e-9);
         }));
     }
@@ -49,8 +49,8 @@ internal static class ScheduleRenderer
             rows.Add(visible.Select(f => f.ColumnHeading).ToArray());
 
         var levels = definition.SortGroupFields
-            .Where(s => definition.Fields.Any(f => f.FieldId == s.FieldId))
-            .Select(s => (Sort: s, Field: definition.Fields.First(f => f.FieldId == s.FieldId)))
+            .Select(s => (Sort: s, Field: definition.FindField(s.FieldId)!))
+            .Where(level => level.Field is not null)
             .ToList();
 
         IEnumerable<Element> ordered = ShownElements(schedule).ToList();
@@ -93,7 +93,7 @@ internal static class ScheduleRenderer
             {
                 var title = sort.ShowFooterTitle ? CellText(sample, levels[depth].Field) : "";
                 var count = sort.ShowFooterCount ? counts[depth].ToString(CultureInfo.InvariantCulture) : "";
-                rows.Add(Row(title.Length > 0 && count.Length > 0 ? title + ": " + count : title + count));
+                rows.Add(Row(Caption(title, count)));
             }
             if (sort.ShowBlankLine)
                 rows.Add(Row());
@@ -126,10 +126,14 @@ internal static class ScheduleRenderer
         {
             var title = definition.ShowGrandTotalTitle ? definition.GrandTotalTitle : "";
             var count = definition.ShowGrandTotalCount ? elements.Count.ToString(CultureInfo.InvariantCulture) : "";
-            rows.Add(Row(title.Length > 0 && count.Length > 0 ? title + ": " + count : title + count));
+            rows.Add(Row(Caption(title, count)));
         }
         return new Table(columns, rows);
     }
+
+    /// <summary>A footer or grand-total caption: "title: count", or whichever of the two is shown.</summary>
+    private static string Caption(string title, string count) =>
+        title.Length > 0 && count.Length > 0 ? title + ": " + count : title + count;
 
     private static string ItemText(List<Element> item, ScheduleField field)
     {

@@ -50,7 +50,8 @@ public partial class ScheduleDefinition
     public int GetFieldCount() => _fields.Count;
     public ScheduleField GetField(int index) => _fields[index];
     public ScheduleField GetField(ScheduleFieldId fieldId) =>
-        _fields.FirstOrDefault(f => f.FieldId == fieldId) ?? throw new ArgumentException("No field with this id.", nameof(fieldId));
+        FindField(fieldId) ?? throw new ArgumentException("No field with this id.", nameof(fieldId));
+    internal ScheduleField? FindField(ScheduleFieldId fieldId) => _fields.FirstOrDefault(f => f.FieldId == fieldId);
     public ScheduleFieldId GetFieldId(int index) => _fields[index].FieldId;
     public IList<ScheduleFieldId> GetFieldOrder() => _fields.Select(f => f.FieldId).ToList();
 

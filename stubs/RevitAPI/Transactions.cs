@@ -11,10 +11,7 @@ public partial class Transaction : IDisposable
     public Transaction(Document document, string name)
     {
         _document = document;
-        Name = name;
     }
-
-    internal string Name { get; }
 
     public TransactionStatus Start()
     {
