@@ -55,17 +55,7 @@ public class FlowExportTests
     {
         var model = new FlowModel();
         var document = model.Document;
-        var finish = new ParameterElement(document, "Finish code", new ForgeTypeId("autodesk.spec:spec.string-2.0.0"));
-        var brick = new Material(document, "Brick");
-        var plaster = new Material(document, "Plaster");
-        brick.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "B-1"));
-        plaster.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "P-2"));
-        model.First.SetMaterialQuantity(brick.Id, 10, 2);
-        model.First.SetMaterialQuantity(plaster.Id, 10, 0.2);
-        model.Second.SetMaterialQuantity(brick.Id, 5, 1);
-        var takeoff = new ViewSchedule(document, FlowModel.Walls.Id, "Wall materials");
-        takeoff.Definition.IsMaterialTakeoff = true;
-        takeoff.Definition.AddField(ScheduleFieldType.Material, finish.Id);
+        var (takeoff, brick, plaster) = model.AddMaterialTakeoff();
 
         // FeatureExportProcessor.ContinueProcessing, material mode.
         var table = new Table(takeoff, takeoff.Name, takeoff.Definition.GetFilters());
@@ -122,17 +112,7 @@ public class FlowExportTests
     {
         var model = new FlowModel();
         var document = model.Document;
-        var finish = new ParameterElement(document, "Finish code", new ForgeTypeId("autodesk.spec:spec.string-2.0.0"));
-        var brick = new Material(document, "Brick");
-        var plaster = new Material(document, "Plaster");
-        brick.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "B-1"));
-        plaster.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "P-2"));
-        model.First.SetMaterialQuantity(brick.Id, 10, 2);
-        model.First.SetMaterialQuantity(plaster.Id, 10, 0.2);
-        model.Second.SetMaterialQuantity(brick.Id, 5, 1);
-        var takeoff = new ViewSchedule(document, FlowModel.Walls.Id, "Wall materials");
-        takeoff.Definition.IsMaterialTakeoff = true;
-        takeoff.Definition.AddField(ScheduleFieldType.Material, finish.Id);
+        var (takeoff, _, _) = model.AddMaterialTakeoff();
 
         // FeatureExportProcessor.ContinueProcessing, itemized (not material) mode.
         var table = new Table(takeoff, takeoff.Name, takeoff.Definition.GetFilters());

@@ -43,6 +43,26 @@ internal sealed class FlowModel
     public FamilyInstance Second { get; }
     public ViewSchedule Schedule { get; }
 
+    /// <summary>
+    /// Brick (Finish code B-1) in both walls and Plaster (P-2) in the first, with a material
+    /// takeoff of the walls showing the materials' Finish code.
+    /// </summary>
+    public (ViewSchedule Takeoff, Material Brick, Material Plaster) AddMaterialTakeoff()
+    {
+        var finish = new ParameterElement(Document, "Finish code", new ForgeTypeId("autodesk.spec:spec.string-2.0.0"));
+        var brick = new Material(Document, "Brick");
+        var plaster = new Material(Document, "Plaster");
+        brick.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "B-1"));
+        plaster.AddParameter(new Parameter(finish.GetDefinition(), StorageType.String, "P-2"));
+        First.SetMaterialQuantity(brick.Id, 10, 2);
+        First.SetMaterialQuantity(plaster.Id, 10, 0.2);
+        Second.SetMaterialQuantity(brick.Id, 5, 1);
+        var takeoff = new ViewSchedule(Document, Walls.Id, "Wall materials");
+        takeoff.Definition.IsMaterialTakeoff = true;
+        takeoff.Definition.AddField(ScheduleFieldType.Material, finish.Id);
+        return (takeoff, brick, plaster);
+    }
+
     private FamilyInstance AddWall(string comment, int isChecked, double offsetFeet)
     {
         var wall = new FamilyInstance(Document, Walls, WallType);
