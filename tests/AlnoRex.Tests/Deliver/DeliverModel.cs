@@ -36,13 +36,6 @@ internal sealed class DeliverModel : DeliverModelBase
     public ViewSchedule Itemized { get; }
     public ViewSchedule Grouped { get; }
 
-    public FamilyInstance AddDoor(FamilySymbol type, string mark)
-    {
-        var door = new FamilyInstance(Document, Doors, type);
-        door.AddParameter(new Parameter(new InternalDefinition("Mark", MarkId), StorageType.String, mark));
-        return door;
-    }
-
     public static List<DLVRExportSnapshotRow> DataRows(DLVRExportSnapshot snapshot) =>
         snapshot.Rows.Where(r => r.RowKind == DLVRExportSnapshotRowKind.Data).OrderBy(r => r.RowIndex).ToList();
 }

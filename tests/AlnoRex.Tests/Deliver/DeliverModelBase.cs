@@ -17,6 +17,16 @@ internal abstract class DeliverModelBase
 
     public Document Document { get; }
 
+    public FamilyInstance AddDoor(FamilySymbol type, string mark)
+    {
+        var door = new FamilyInstance(Document, Doors, type);
+        door.AddParameter(Mark(mark));
+        return door;
+    }
+
+    protected static Parameter Mark(string mark) =>
+        new(new InternalDefinition("Mark", MarkId), StorageType.String, mark);
+
     /// <summary>Runs a model edit inside a committed transaction, as the add-in's commands do.</summary>
     public void Edit(Action change)
     {

@@ -38,8 +38,7 @@ internal sealed class DeliverUiModel : DeliverModelBase
         var windowType = new FamilySymbol(Document, windowFamily, "W1");
         foreach (var mark in new[] { "W1", "W2" })
         {
-            var window = new FamilyInstance(Document, Windows, windowType);
-            window.AddParameter(new Parameter(new InternalDefinition("Mark", MarkId), StorageType.String, mark));
+            new FamilyInstance(Document, Windows, windowType).AddParameter(Mark(mark));
         }
 
         WindowSchedule = new ViewSchedule(Document, Windows.Id, "Windows");
@@ -56,8 +55,7 @@ internal sealed class DeliverUiModel : DeliverModelBase
 
     public FamilyInstance AddDoor(FamilySymbol type, string mark, string finish)
     {
-        var door = new FamilyInstance(Document, Doors, type);
-        door.AddParameter(new Parameter(new InternalDefinition("Mark", MarkId), StorageType.String, mark));
+        var door = AddDoor(type, mark);
         door.AddParameter(new Parameter(Finish.GetDefinition(), StorageType.String, finish));
         return door;
     }
