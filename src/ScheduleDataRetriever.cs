@@ -105,9 +105,9 @@ public class ScheduleDataRetriever : IExternalEventHandler
                 if (_typeExport)
                 {
                     AddAndSortByFamilyAndType(tempSchedule, preferredSortSettings);
-                    // Itemization is switched off only after the Family, Type and ElementId
-                    // sorters exist, so rows collapse into one row per distinct sort key rather
-                    // than per instance.
+                    // Itemization is switched off only after the Family and Type sorters exist,
+                    // so rows collapse into one row per distinct sort key rather than per
+                    // instance.
                     tempSchedule.Definition.IsItemized = false;
                 }
 
@@ -415,24 +415,16 @@ public class ScheduleDataRetriever : IExternalEventHandler
             definition.SetFieldOrder(order);
 
             // Any user sort is dropped here, so the preferred settings passed in are not applied;
-            // only Family, Type and ElementId, all ascending, drive the grouping.
+            // only Family and Type, both ascending, drive the grouping.
             definition.ClearSortGroupFields();
             definition.AddSortGroupField(new ScheduleSortGroupField(familyFieldId, ScheduleSortOrder.Ascending));
             if (separateTypeField)
                 definition.AddSortGroupField(new ScheduleSortGroupField(typeFieldId, ScheduleSortOrder.Ascending));
 
-            var idFieldId = EnsureFieldByParameterId(
-                definition, new ElementId((BuiltInParameter)IdParamIntValue), makeVisible: false);
-            if (idFieldId != null)
-            {
-                definition.AddSortGroupField(
-                    new ScheduleSortGroupField(idFieldId, ScheduleSortOrder.Ascending));
-            }
-
             AlnoRex.Utils.ArcLogger.Action(
                 $"Type export temp identity layout: hasFamily={layout.HasFamilyColumn}, hasType={layout.HasTypeColumn}, " +
                 $"injectFamily={layout.InjectFamily}, injectType={layout.InjectType}. " +
-                "Group/sort => C:Family, D:Type, then ElementId.");
+                "Group/sort => C:Family, D:Type.");
         }
         catch (Exception ex)
         {

@@ -1,5 +1,8 @@
+using System.Reflection;
 using AlnoRex.RibbonButtons.Flow.Excel;
 using AlnoRex.RibbonButtons.Flow.FlowTable;
+using AlnoRex.RibbonButtons.Flow.FormattedExport;
+using AlnoRex.RibbonButtons.Flow.Localization;
 using AlnoRex.RibbonButtons.Flow.Processing;
 using AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance;
 using AlnoRex.RibbonButtons.Flow.Services;
@@ -139,8 +142,30 @@ public class FlowExportTests
         retriever.SetSchedule(schedule, schedule.Name, table, true, FlowElementSortMode.ByElementId, (name, s, t, typeExport) => { });
         retriever.Execute(new UIApplication(model.Document));
 
-        // Grouped by Family and Type (then ElementId), so each type's name reaches the body.
+        // Grouped by Family and Type, so each type's name reaches the body.
         Assert.Contains("Basic Wall: Generic 200", table.TableBodyData.Select(row => row[2]));
         Assert.Contains("Basic Wall: Generic 300", table.TableBodyData.Select(row => row[2]));
+        // The two Generic 200 walls collapse into their type's one row.
+        Assert.Equal(2, table.TableBodyData.Count);
+    }
+
+    [Fact]
+    public void Formatted_export_keeps_a_long_column_at_the_400_pixel_cap_with_wrapped_text()
+    {
+        var model = new FlowModel();
+        new FamilyInstance(model.Document, FlowModel.Walls, model.WallType).AddParameter(
+            new Parameter(new InternalDefinition("Comments", new ElementId(FlowModel.CommentsId)), StorageType.String, new string('x', 200)));
+
+        // FormattedExportController builds the export data; ExportMultiFile then fills one worksheet.
+        var controller = new FormattedExportController(FlowLocalization.Load(FlowLocale.English));
+        var data = typeof(FormattedExportController).GetMethod("BuildExportData", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(controller, new object[] { model.Schedule });
+        using var workbook = new XLWorkbook();
+        var sheet = workbook.Worksheets.Add("Walls 01");
+        typeof(FormattedScheduleExcelExporter).GetMethod("ExportScheduleToWorksheet", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new[] { workbook, sheet, data, new FormattedExportStyles(), new FormattedExportOptions(), false });
+
+        Assert.Equal(ExcelWidthConverter.PixelsToExcelWidth(400), sheet.Column(1).Width, 3);
+        Assert.True(sheet.Column(1).LastCellUsed().Style.Alignment.WrapText);
     }
 }

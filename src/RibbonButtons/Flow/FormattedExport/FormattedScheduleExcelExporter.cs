@@ -191,14 +191,6 @@ namespace AlnoRex.RibbonButtons.Flow.FormattedExport
 
             ApplyFreezePanes(worksheet, rowsToExport);
             SetupPrintAndPageLayout(worksheet, rowCount, columnCount);
-
-            // This final auto-fit runs after the explicit widths and heights. It can replace them,
-            // including the 400-pixel cap and the 18 to 120 row-height clamp.
-            if (rowCount > 0)
-            {
-                worksheet.Columns(1, columnCount).AdjustToContents();
-                worksheet.Rows(1, rowCount).AdjustToContents();
-            }
         }
 
         // ------------------------------------------------------------------
