@@ -23,8 +23,8 @@ namespace AlnoRex.Tables
                 return sourceSchedules.OrderBy(schedule => schedule.Name, StringComparer.CurrentCultureIgnoreCase).ThenBy(schedule => schedule.Id.Value).ToList();
 
             var snapshot = _scheduleGroupingService.GetSnapshot(document, sourceSchedules);
-            // Without browser organization, falls back to the same name-then-id order as Name
-            // mode.
+            // Without browser organization, falls back to the same name-then-id order as
+            // Alphabetical mode.
             if (!snapshot.IsAvailable)
                 return sourceSchedules.OrderBy(schedule => schedule.Name, StringComparer.CurrentCultureIgnoreCase).ThenBy(schedule => schedule.Id.Value).ToList();
 

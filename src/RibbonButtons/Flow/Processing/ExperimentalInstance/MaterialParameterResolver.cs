@@ -58,8 +58,8 @@ namespace AlnoRex.RibbonButtons.Flow.Processing.ExperimentalInstance
 
             try
             {
-                // Materials of inserts such as doors in walls are excluded. The "first" material
-                // follows the order of the returned collection.
+                // Paint materials are excluded. The "first" material follows the order of the
+                // returned collection.
                 var materialIds = element.GetMaterialIds(returnPaintMaterials: false);
                 if (materialIds != null && materialIds.Count > 0)
                 {
