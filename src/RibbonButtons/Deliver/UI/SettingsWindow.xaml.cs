@@ -1619,12 +1619,13 @@ namespace AlnoRex.RibbonButtons.Deliver.UI
         }
 
         /// <summary>
-        /// The editor is given the live style object. Changes are applied only through the
-        /// callback, which updates the preview and saves.
+        /// The editor is given a copy of the style, so a cancelled edit leaves the live style as it
+        /// was. Changes are applied only through the callback, which updates the preview and saves.
         /// </summary>
         private void OpenCompareFormattingEditor(string styleName, DLVRCellStyle style, Action<DLVRCellStyle> onSave)
         {
-            _ = new StyleEditorDialog(this, _deliverLoc!, style, styleName, ResolveIsDarkThemeForCurrentSelection())
+            var workingCopy = System.Text.Json.JsonSerializer.Deserialize<DLVRCellStyle>(System.Text.Json.JsonSerializer.Serialize(style));
+            _ = new StyleEditorDialog(this, _deliverLoc!, workingCopy, styleName, ResolveIsDarkThemeForCurrentSelection())
             {
                 CompareStyleSaved = onSave
             }.ShowDialog();
